@@ -1,0 +1,21 @@
+using RALRAVIK.Contracts;
+
+namespace RALRAVIK.Analysis;
+
+public sealed record PrintIssue(
+    IssueSeverity Severity,
+    string Code,
+    string Message,
+    int Count = 1,
+    int? FirstLayer = null);
+
+public sealed record PrintabilitySummary(
+    bool Printable,
+    IReadOnlyList<PrintIssue> Issues,
+    double MaxVolumetricFlowMm3s,
+    double MaxTiltDeg,
+    double MaxRadiusMm,
+    double MaxHeightMm,
+    double MinLayerTimeS,
+    int CoolingLayers,
+    int Layers);

@@ -1,0 +1,4 @@
+namespace RALRAVIK.Core.Polygons;
+
+public enum EndCap { Round, Square, Butt, Joined }
+public enum JoinStyle { Miter, Round, Square }

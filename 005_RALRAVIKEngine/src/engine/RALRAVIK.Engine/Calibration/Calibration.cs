@@ -1,0 +1,19 @@
+#pragma warning disable CA1822
+using System.IO.Compression;
+using RALRAVIK.Contracts;
+
+namespace RALRAVIK.Engine.Calibration;
+
+// ─────────────────────────────────────────────────  SCHEMA
+/// <summary>S-9.8: calibration coupon kinds.</summary>
+public enum CalibrationKind
+{
+    TemperatureTower,
+    Flow,
+    PressureAdvance,
+    PressureAdvancePattern,
+    Retraction,
+    MaxVolumetricSpeed,
+    OverhangAngles,
+    Tolerance,
+}
