@@ -86,9 +86,3 @@ public interface IAnalysis
     /// <summary>Orientació suggerida del model sobre la placa (rotació); `loadDirection`: direcció de càrrega esperada per a la puntuació de resistència.</summary>
     Transform3 AutoOrient(TriangleMesh mesh, ConfigSet settings, Vec3? loadDirection = null);
 }
-
-public interface IProgressSink
-{
-    void Report(string stage, double fraction, string? detail = null);
-    CancellationToken Token { get; }
-}

@@ -50,8 +50,8 @@ public static class CutTool
             }
         }
 
-        var cut = MeshCut.Cut(world, planePoint, normal, fill: true,
-            belowCaptures: belowCaps, aboveCaptures: aboveCaps, outWarnings: result.Warnings);
+        var cut = MeshCut.Cut(world, planePoint, normal, cap: true,
+            belowFeatures: belowCaps, aboveFeatures: aboveCaps, warnings: result.Warnings);
         if (belowCaps.Count > 0)
         {
             // A candidate is a connector only when both halves built it. When they
@@ -63,8 +63,8 @@ public static class CutTool
             {
                 belowCaps = belowCaps.Where(f => both.Any(c => (c - f.Center).Length < 1e-9)).ToList();
                 aboveCaps = aboveCaps.Where(f => both.Any(c => (c - f.Center).Length < 1e-9)).ToList();
-                cut = MeshCut.Cut(world, planePoint, normal, fill: true,
-                    belowCaptures: belowCaps, aboveCaptures: aboveCaps);
+                cut = MeshCut.Cut(world, planePoint, normal, cap: true,
+                    belowFeatures: belowCaps, aboveFeatures: aboveCaps, warnings: null);
             }
             result.Connectors.AddRange(both);
         }
@@ -190,7 +190,7 @@ public static class CutTool
     {
         var n = planeNormal.Normalized();
         var (u, v) = Triangulator.Basis(n);
-        var below = MeshCut.Cut(world, planePoint, n, fill: false).Below;
+        var below = MeshCut.Cut(world, planePoint, n, cap: false).Below;
         var topology = new MeshTopology(below);
         var regions = new List<Polygon2>();
         double offset = n.Dot(planePoint);

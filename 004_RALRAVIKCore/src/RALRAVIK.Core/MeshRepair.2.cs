@@ -29,7 +29,7 @@ public sealed class MeshRepair : IMeshRepair
         if (d.BoundaryLoops > 0) issues.Add($"{d.BoundaryLoops} holes");
         if (d.InvertedShells > 0) issues.Add($"{d.InvertedShells} inverted shells");
         return new MeshReport(d.Vertices, d.Triangles, d.Manifold, d.OpenEdges, d.FlippedFaces, d.Shells,
-            d.Volume, d.Area, issues);
+            d.Volume, d.Area, issues, d.NonManifoldEdges, d.BoundaryLoops);
     }
 
     public MeshDiagnostics Diagnose(TriangleMesh m) => Diagnose(m, null);
@@ -310,7 +310,7 @@ public sealed class MeshRepair : IMeshRepair
         if (log.Count == 0) log.Add("no problems found");
 
         report = new MeshReport(mesh.Vertices.Count, mesh.Triangles.Count, diag.Manifold, diag.OpenEdges,
-            totalFlipped, diag.Shells, diag.Volume, diag.Area, log);
+            totalFlipped, diag.Shells, diag.Volume, diag.Area, log, diag.NonManifoldEdges, diag.BoundaryLoops);
         return mesh;
     }
 

@@ -70,7 +70,7 @@ public static class Placement
     {
         var fp = ConvexHull2D.FootprintXY(world);
         if (fp.Count == 0) return 1;
-        double r = ConvexHull2D.MinEnclosingCircle(fp).Radius;
+        double r = ConvexHull2D.MinEnclosingCircle(fp).radius;
         var b = MeshMath.Bounds(world);
         double f = double.MaxValue;
         if (r > 0) f = Math.Min(f, diameter / 2.0 / r); // r==0 (single point) ⇒ unbounded by radius

@@ -1,4 +1,4 @@
 namespace RALRAVIK.Core.Polygons;
 
-public enum EndCap { Round, Square, Butt, Joined }
+public enum EndCap { Round, Square, Butt, Joined, OneSideLeft, OpenRound = Round }
 public enum JoinStyle { Miter, Round, Square }

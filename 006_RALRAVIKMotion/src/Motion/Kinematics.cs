@@ -25,7 +25,7 @@ public sealed class Kinematics : IKinematics
     }
 
     /// <summary>Machine axes for tool tip <paramref name="p"/> and tool axis <paramref name="n"/>. C is taken nearest <paramref name="cPrev"/>; when that is more than 90° away, C turns by 180° and B changes sign. A vertical axis keeps C at <paramref name="cPrev"/>.</summary>
-    public (double X, double Y, double Z, double BDeg, double CDeg) Inverse(Vec3 p, Vec3 n, double cPrev)
+    public (double X, double Y, double Z, double B, double C) Inverse(Vec3 p, Vec3 n, double cPrev)
     {
         double nx = n.X, ny = n.Y, nz = n.Z;
         double norm3 = Math.Sqrt(nx * nx + ny * ny + nz * nz);
@@ -75,7 +75,7 @@ public sealed class Kinematics : IKinematics
     }
 
     /// <summary>Whether a pose is allowed: true, else false with the reason. Checks the B range, the X maximum, the B-dependent X minimum (head vs Z carriage) and the head cable loop.</summary>
-    public (bool Allowed, string Reason) PoseAllowed(double x, double b)
+    public (bool Ok, string? Reason) PoseAllowed(double x, double b)
     {
         var m = Machine;
         if (!(m.B.Min <= b && b <= m.B.Max)) return (false, $"B {PyMath.F1(b)} outside +/-{Lim(m.B.Max)}");
@@ -145,7 +145,7 @@ public sealed class Kinematics : IKinematics
                 var pm = sph ? LerpSpherical(in pts[i - 1], in pts[i], 0.5) : Lerp(in pts[i - 1], in pts[i], 0.5);
                 c = Split(pts[i - 1], pm, maxMm, maxDeg, c, depth - 1, output, sph);
                 c = Split(pm, pts[i], maxMm, maxDeg, c, depth - 1, output, sph);
-                az = Inverse(pts[i].P, pts[i].N, c).BDeg;
+                az = Inverse(pts[i].P, pts[i].N, c).B;
                 continue;
             }
             output.Add(pts[i]);

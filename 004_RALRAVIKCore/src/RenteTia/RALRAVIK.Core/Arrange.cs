@@ -11,7 +11,7 @@ public static class Arrange
 {
     public static List<ArrangeResult> Pack(
         IReadOnlyList<IReadOnlyList<Vec2>> footprints,
-        ArrangeOptions? options = null) => Pack(footprints, options ?? new ArrangeOptions(), null);
+        NestOptions? options = null) => Pack(footprints, options ?? new NestOptions(), null);
 
     /// <summary>Pack with additional immovable obstacle footprints (e.g. parts already placed by a
     /// previous prefix placement). Their collision space is offset by half the spacing, matching the
@@ -19,7 +19,7 @@ public static class Arrange
     /// coordinates are absolute plate coordinates (the result positions are absolute too).</summary>
     public static List<ArrangeResult> Pack(
         IReadOnlyList<IReadOnlyList<Vec2>> footprints,
-        ArrangeOptions opt,
+        NestOptions opt,
         IReadOnlyList<IReadOnlyList<Vec2>>? fixedObstacles)
     {
         int n = footprints.Count;
@@ -79,7 +79,7 @@ public static class Arrange
     /// are inflated by half the configured spacing so the visual gap is at least Spacing; edge
     /// margins clip the usable bed, so no runtime checks ever inspect margins.</summary>
     private static List<ArrangeResult> Greedy(
-        List<Vec2>[] hulls, Vec2[] cents, ArrangeOptions opt, Vec2 target,
+        List<Vec2>[] hulls, Vec2[] cents, NestOptions opt, Vec2 target,
         IReadOnlyList<IReadOnlyList<Vec2>>? fixedObstacles)
     {
         int n = hulls.Length;
@@ -97,7 +97,7 @@ public static class Arrange
 
         var order = Enumerable.Range(0, n).OrderByDescending(i => Math.Abs(ConvexHull2D.SignedArea(hulls[i]))).ThenBy(i => i).ToList();
         foreach (int i in order) {
-            int steps = opt.AllowRotation ? Math.Max(1, opt.RotationSteps) : 1;
+            int steps = Math.Max(1, opt.Rotations);
             bool hasBest = false;
             double bestScore = double.MaxValue;
             Vec2 bestPos = default;
@@ -202,7 +202,7 @@ public static class Arrange
 
     /// <summary>Extra candidates from the bed: the four box corners (for rectangles), touches with
     /// bed edges (NFP vs reversed bed edge segments), and the target projected onto the bed.</summary>
-    private static IEnumerable<Vec2> BedCandidates(List<Vec2> shape, ArrangeOptions o, Vec2 target, List<List<Vec2>> nfps)
+    private static IEnumerable<Vec2> BedCandidates(List<Vec2> shape, NestOptions o, Vec2 target, List<List<Vec2>> nfps)
     {
         if (shape.Count == 0) { yield break; }
 
@@ -271,7 +271,7 @@ public static class Arrange
         return true;
     }
 
-    private static bool InsideBed(List<Vec2> shape, Vec2 pos, ArrangeOptions o)
+    private static bool InsideBed(List<Vec2> shape, Vec2 pos, NestOptions o)
     {
         const double eps = 1e-6;
         if (o.Shape == BedShape.Rectangle) {
@@ -292,7 +292,7 @@ public static class Arrange
     }
 
     /// <summary>Clamp a convex shape into the bed (minimal translation); null if it cannot fit.</summary>
-    private static Vec2? ClampIntoBed(List<Vec2> shape, Vec2 target, ArrangeOptions o)
+    private static Vec2? ClampIntoBed(List<Vec2> shape, Vec2 target, NestOptions o)
     {
         if (shape.Count == 0) { return target; }
         if (o.Shape == BedShape.Rectangle) {
@@ -313,9 +313,9 @@ public static class Arrange
     /// comes from its world mesh. Objects too large for the bed stay where
     /// they are (honest report). Returns the number actually moved.
     /// </summary>
-    public static int ArrangeObjects(IReadOnlyList<ModelObject> objects, ArrangeOptions? options = null)
+    public static int ArrangeObjects(IReadOnlyList<ModelObject> objects, NestOptions? options = null)
     {
-        options ??= new ArrangeOptions();
+        options ??= new NestOptions();
         var footprints = objects.Select(o => ConvexHull2D.FootprintXY(MeshMath.WorldMesh(o))).ToList();
         var results = Pack(footprints, options);
         int n = 0;

@@ -77,7 +77,7 @@ public sealed class FallbackKinematics : IKinematics
 
     /// <summary>Bool: is the pose allowed (B within the machine's B range, X at most the machine's X maximum,
     /// X at least XMinForB(B), and X &gt;= -133 whenever B &lt; -15 deg). Returns reason.</summary>
-    public (bool ok, string why) PoseAllowed(double x, double b)
+    public (bool Ok, string? Reason) PoseAllowed(double x, double b)
     {
         var m = Machine;
         if (b < m.B.Min || b > m.B.Max) return (false, $"B {b:0.0} outside +/-{m.B.Max:0}");

@@ -11,7 +11,7 @@ public sealed class RALRAVIKKinematics : IKinematics
     public MachineModel Machine { get; }
 
     /// <summary>World position p + per-pass tool normal n -> joint angles near cPrev. B = tilt from +Z, C = yaw.</summary>
-    public (double x, double y, double z, double b, double c) Inverse(Vec3 p, Vec3 n, double cPrev)
+    public (double X, double Y, double Z, double B, double C) Inverse(Vec3 p, Vec3 n, double cPrev)
     {
         var m = Machine;
         n = n.Normalized();
@@ -31,7 +31,7 @@ public sealed class RALRAVIKKinematics : IKinematics
     }
 
     /// <summary>Forward kinematics: tool tip world position and tool axis from joint coords (rendering/diagnostics).</summary>
-    public (Vec3 tip, Vec3 normal) Forward(double x, double y, double z, double bDeg, double cDeg)
+    public (Vec3 P, Vec3 N) Forward(double x, double y, double z, double bDeg, double cDeg)
     {
         var m = Machine;
         double bb = bDeg * Math.PI / 180, c = cDeg * Math.PI / 180;
@@ -44,7 +44,7 @@ public sealed class RALRAVIKKinematics : IKinematics
     }
 
     /// <summary>Reachability guard. Returns (ok, reason).</summary>
-    public (bool ok, string reason) PoseAllowed(double x, double b)
+    public (bool Ok, string? Reason) PoseAllowed(double x, double b)
     {
         if (b < -105 || b > 105) return (false, $"B {b:0.0} outside +/-105");
         if (x > 195) return (false, $"X {x:0.0} above +195");
