@@ -140,7 +140,7 @@ public static class ProjectIO
                 {
                     ["Name"] = obj.Name, ["Source"] = obj.SourcePath, ["Printable"] = obj.Printable, ["Visible"] = true,
                     ["Transform"] = Arr(obj.Transform.M), ["Overrides"] = Obj(obj.Overrides.Values),
-                    ["LayerRanges"] = new JsonArray(obj.LayerRangeOverrides.Select(r => (JsonNode)new JsonObject { ["From"] = r.From, ["To"] = r.To, ["Values"] = Obj(r.Set.Values) }).ToArray()),
+                    ["LayerRanges"] = new JsonArray(obj.LayerRangeOverrides.Select(r => (JsonNode)new JsonObject { ["From"] = r.Low, ["To"] = r.High, ["Values"] = Obj(r.S.Values) }).ToArray()),
                     ["Volumes"] = vols, ["Extruder"] = obj.Extruder,
                     ["LayerEvents"] = new JsonArray(obj.LayerEvents.Select(e => (JsonNode)new JsonObject { ["Z"] = e.Z, ["Kind"] = e.Kind.ToString(), ["Extruder"] = e.Extruder, ["Text"] = e.Text }).ToArray()),
                 });

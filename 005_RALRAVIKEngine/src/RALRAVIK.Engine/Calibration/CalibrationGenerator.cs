@@ -318,7 +318,7 @@ public static class CalibrationGenerator
             m.Overrides.Set("extrusion_multiplier", F(baseEm * f, "0.0000"));
             job.Objects.Add(m);
             job.Steps.Add(new CalibrationStep("x" + F(f, "0.00"), job.Objects.Count - 1, 0, 4,
-                new() { ["extrusion_multiplier"] = F(baseEm * f, "0.0000") }));
+                new Dictionary<string, string> { ["extrusion_multiplier"] = F(baseEm * f, "0.0000") }));
         }
         job.ProcessOverrides["top_solid_layers"] = "5";
         job.ProcessOverrides["ironing_type"] = "no_ironing";
@@ -378,7 +378,7 @@ public static class CalibrationGenerator
             m.LayerEvents.Add(new LayerEvent(0, LayerEventKind.GcodeEvent, 0, PaCommand(flavor, v)));
             job.Objects.Add(m);
             job.Steps.Add(new CalibrationStep(F(v, "0.000") + " s", job.Objects.Count - 1, 0, 1,
-                new() { ["pressure_advance"] = F(v, "0.0000") }));
+                new Dictionary<string, string> { ["pressure_advance"] = F(v, "0.0000") }));
         }
         job.ProcessOverrides["print_sequence"] = "by_object";
         job.ProcessOverrides["enable_pressure_advance"] = "1";

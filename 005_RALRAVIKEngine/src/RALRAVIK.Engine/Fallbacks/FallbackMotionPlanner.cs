@@ -88,7 +88,7 @@ public sealed class FallbackMotionPlanner : IMotionPlanner
         {
             if (cur is var c && c.HasValue)
             {
-                double d = (c.Value.p - p).Norm;
+                double d = (c.Value.p - p).Length;
                 double cosAng = c.Value.n.Dot(n);
                 if (d < 1e-4 && cosAng > Math.Cos(0.00017453292519943296)) return;   // already at the start pose
                 double h = cosAng > Math.Cos(0.017453292519943295) ? lift : reLift;   // higher lift when the head reorients
@@ -121,7 +121,7 @@ public sealed class FallbackMotionPlanner : IMotionPlanner
         {
             (double X, double Y, double Z, double B, double C) q = _kin.Inverse(p, n, C);
             C = q.C;
-            double d = cur is { } c ? (p - c.p).Norm : 0;
+            double d = cur is { } c ? (p - c.p).Length : 0;
             // time at the commanded feed rate, raised to what the per-axis speed limits allow
             double moveT = d / Math.Max(1e-3, v);
             if (poses.Count > 0)
@@ -218,7 +218,7 @@ public sealed class FallbackCollisionChecker : ICollisionChecker
             {
                 var q = motion.Poses[p];
                 var (tip, n) = _kin.Forward(q.X, q.Y, q.Z, q.B, q.C);
-                if (q.Extruding && !double.IsNaN(prevTip.X) && (tip - prevTip).Norm < 1.0 && n.Dot(prevN) > 0.9994)
+                if (q.Extruding && !double.IsNaN(prevTip.X) && (tip - prevTip).Length < 1.0 && n.Dot(prevN) > 0.9994)
                 { /* close to the last checked extruding pose: skip */ }
                 else
                 {
@@ -246,7 +246,7 @@ public sealed class FallbackCollisionChecker : ICollisionChecker
                 {
                     var A = path.Points[i].P; var B = path.Points[(i + 1) % path.Points.Count].P;
                     if (i == path.Points.Count - 1 && !path.Closed) B = A;
-                    int n = Math.Max(1, (int)Math.Ceiling((A - B).Norm / Cell));
+                    int n = Math.Max(1, (int)Math.Ceiling((A - B).Length / Cell));
                     for (int k = 0; k <= n; k++)
                     {
                         var pt = Vec3.Lerp(A, B, k / (double)n);

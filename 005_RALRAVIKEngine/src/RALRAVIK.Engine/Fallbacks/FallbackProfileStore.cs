@@ -53,7 +53,7 @@ public sealed class FallbackProfileStore : IProfileStore
                     using var j = JsonDocument.Parse(File.ReadAllText(file));
                     var name = j.RootElement.TryGetProperty("name", out var n) ? n.GetString() ?? Path.GetFileNameWithoutExtension(file) : Path.GetFileNameWithoutExtension(file);
                     var cs = new ConfigSet(name, null);
-                    if (j.RootElement.TryGetProperty("inherits", out var inh) && inh.ValueKind == JsonValueKind.String)
+                    if ((j.RootElement.TryGetProperty("inherits", out var inh) || j.RootElement.TryGetProperty("parent", out inh)) && inh.ValueKind == JsonValueKind.String)
                         cs.Parent = l.FirstOrDefault(x => x.Name == inh.GetString());
                     if (j.RootElement.TryGetProperty("values", out var vals))
                         foreach (var p in vals.EnumerateObject()) cs.Values[p.Name] = p.Value.ValueKind == JsonValueKind.String ? p.Value.GetString()! : p.Value.GetRawText();

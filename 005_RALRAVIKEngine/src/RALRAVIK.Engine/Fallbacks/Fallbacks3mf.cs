@@ -9,7 +9,7 @@ public sealed class FallbackStlImporter: IMeshImporter
 	public bool CanRead(string path) => path.EndsWith(".stl", StringComparison.OrdinalIgnoreCase);
 	public ModelObject Read(string path)
 	{
-		var mesh = MeshIO.ReadStl(path);
+		var mesh = Core.MeshIO.LoadMesh(path);
 		var obj = new ModelObject { Name = Path.GetFileNameWithoutExtension(path), SourcePath = path };
 		obj.Volumes.Add(new ModelVolume { Name = obj.Name, Mesh = mesh });
 		return obj;
@@ -22,7 +22,7 @@ public sealed class Fallback3mfImporter: IMeshImporter
 	public bool CanRead(string path) => path.EndsWith(".3mf", StringComparison.OrdinalIgnoreCase);
 	public ModelObject Read(string path)
 	{
-		var objs = MeshIO.Read3mf(path);
+		var objs = Core.MeshIO.ReadAll(path);
 		if (objs.Count == 1) return objs[0];
 		// Several objects become one object of several volumes.
 		var ag = new ModelObject { Name = Path.GetFileNameWithoutExtension(path), SourcePath = path };

@@ -171,7 +171,7 @@ public sealed class FallbackMeshExporter : IMeshExporter
     /// </summary>
     public void Write(string path, IReadOnlyList<ModelObject> objects)
     {
-        if (path.EndsWith(".3mf", StringComparison.OrdinalIgnoreCase)) { MeshIO.Write3mf(path, objects); return; }
+        if (path.EndsWith(".3mf", StringComparison.OrdinalIgnoreCase)) { Core.MeshIO.Write(path, objects); return; }
         var merged = new TriangleMesh();
         foreach (var o in objects)
         {
@@ -180,6 +180,6 @@ public sealed class FallbackMeshExporter : IMeshExporter
             merged.Vertices.AddRange(m.Vertices);
             foreach (var t in m.Triangles) merged.Triangles.Add((t.Item1 + b, t.Item2 + b, t.Item3 + b));
         }
-        MeshIO.WriteStl(path, merged, string.Join(",", objects.Select(o => o.Name)));
+        Core.MeshIO.Write(path, merged, string.Join(",", objects.Select(o => o.Name)));
     }
 }

@@ -1,0 +1,122 @@
+using RALRAVIK.Cli;
+using RALRAVIK.Contracts;
+using RALRAVIK.Core;
+using Xunit;
+
+namespace RALRAVIK.Tests;
+
+[CollectionDefinition("console", DisableParallelization = true)]
+public class ConsoleCollection;
+
+[Collection("console")]
+public class CliTests
+{
+    static (int Code, string Out, string Err) Cli(params string[] args)
+    {
+        var (o, e) = (new StringWriter(), new StringWriter());
+        var (oldOut, oldErr) = (Console.Out, Console.Error);
+        Console.SetOut(o); Console.SetError(e);
+        try { return (Program.Main(args), o.ToString(), e.ToString()); }
+        finally { Console.SetOut(oldOut); Console.SetError(oldErr); }
+    }
+
+    static string Model(TriangleMesh mesh, string name)
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "ralravik-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        var path = Path.Combine(dir, name + ".stl");
+        MeshIO.Write(path, mesh, name);
+        return path;
+    }
+
+    [Fact]
+    public void SlicesABoxAndReportsBindingsObjectEstimateAndTimings()
+    {
+        var box = Model(MeshPrimitives.Box(20, 20, 20), "box");
+        var (code, o, _) = Cli(box);
+        Assert.Equal(0, code);
+        var gcode = Path.ChangeExtension(box, ".gcode");
+        var moves = GCode.Extrusions(gcode);
+        Assert.Equal(20, moves.Max(m => m.Z), 0.3);
+        Assert.True(moves.GroupBy(m => m.Layer).Count() >= 90);
+        Assert.Contains("IToolpathGenerator", o);
+        Assert.Matches(@"object 'box': 8 vertices, 12 triangles, closed", o);
+        Assert.Matches(@"estimate: .*cost ₹\d+\.\d\d", o);
+        Assert.Contains("timing: gcode", o);
+        Assert.Contains("wrote " + gcode, o);
+    }
+
+    [Fact]
+    public void TwoModelsAreArrangedApart()
+    {
+        var (code, o, _) = Cli(Model(MeshPrimitives.Cube(10), "cube"), Model(MeshPrimitives.Cylinder(6, 8, 32), "cyl"),
+            "-o", CoreTests.Temp(".gcode"));
+        Assert.Equal(0, code);
+        var xs = System.Text.RegularExpressions.Regex.Matches(o, @"bounds \(([-\d.]+), [-\d.]+, [-\d.]+\) \.\. \(([-\d.]+),")
+            .Select(m => (Min: double.Parse(m.Groups[1].Value), Max: double.Parse(m.Groups[2].Value))).OrderBy(b => b.Min).ToList();
+        Assert.Equal(2, xs.Count);
+        Assert.True(xs[0].Max < xs[1].Min);
+    }
+
+    [Theory]
+    [InlineData(".stl")]
+    [InlineData(".3mf")]
+    [InlineData(".ralravik")]
+    public void StagedPlateIsWrittenAndLoadsBack(string ext)
+    {
+        var output = CoreTests.Temp(ext);
+        Assert.Equal(0, Cli(Model(MeshPrimitives.Cube(10), "cube"), Model(MeshPrimitives.Cube(6), "small"), "-o", output).Code);
+        var (code, o, _) = Cli(output, "-o", CoreTests.Temp(".gcode"));
+        Assert.Equal(0, code);
+        Assert.Matches(@"volume 1216 mm3|volume 1000 mm3", o);
+    }
+
+    [Fact]
+    public void OrientLaysAModelDownOnALargeFace()
+    {
+        var slab = Model(MeshPrimitives.Box(2, 10, 40), "slab");
+        var (_, plain, _) = Cli(slab, "-o", CoreTests.Temp(".gcode"));
+        var (code, oriented, _) = Cli(slab, "--orient", "-o", CoreTests.Temp(".gcode"));
+        Assert.Equal(0, code);
+        Assert.Contains("(1, 5, 40)", plain);
+        Assert.DoesNotContain(", 40)", oriented);
+    }
+
+    [Fact]
+    public void ConicalProcessTiltsTheHead()
+    {
+        var gcode = CoreTests.Temp(".gcode");
+        var (code, o, _) = Cli(Model(MeshPrimitives.Cylinder(8, 6, 32), "cyl"), "--process", "Conical", "-o", gcode);
+        Assert.Equal(0, code);
+        Assert.Contains("(conical)", o);
+        var moves = GCode.Extrusions(gcode);
+        Assert.Contains(moves, m => Math.Abs(m.B) > 10);
+        Assert.True(moves.Select(m => Math.Round(m.C)).Distinct().Count() > 10);
+    }
+
+    [Fact]
+    public void CalibrationProfileInTheProfilesDirectorySlicesTheTower()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "ralravik-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(dir, "processes"));
+        File.WriteAllText(Path.Combine(dir, "processes", "tower.json"),
+            """{"name": "Tower", "inherits": "0.20mm Standard", "values": {"calibration_mode": "temperature_tower"}}""");
+        var (code, o, _) = Cli(Model(MeshPrimitives.Cube(10), "cube"), "--profiles", dir, "--process", "Tower", "-o", CoreTests.Temp(".gcode"));
+        Assert.Equal(0, code);
+        Assert.Contains("object 'temperature tower'", o);
+    }
+
+    [Fact]
+    public void MistakesEndWithTheirExitCodeAndSayWhy()
+    {
+        var missing = Cli("/nonexistent/model.stl");
+        Assert.Equal(1, missing.Code);
+        Assert.Contains("model not found", missing.Err);
+        var unknown = Cli(Model(MeshPrimitives.Cube(5), "cube"), "--printer", "no such printer");
+        Assert.Equal(1, unknown.Code);
+        Assert.Contains("no printer profile 'no such printer'", unknown.Err);
+        var none = Cli();
+        Assert.Equal(2, none.Code);
+        Assert.Contains("usage:", none.Err);
+    }
+}
