@@ -2,6 +2,8 @@ using RALRAVIK.Contracts;
 
 namespace RALRAVIK.Analysis;
 
+public enum StrategyKind { Planar, Conical, Cylindrical, Curved, Auto }
+
 /// <summary>
 /// 切片策略的几何模型：把所选「策略」归一为一组参数。
 /// Planar 即三轴退化；Conical 与 Cylindrical 绕同一条竖直轴线按同一套公式倾斜；Curved 按面法线的水平方向倾斜。
@@ -176,6 +178,9 @@ public sealed class PlanLookup
         return best;
     }
 }
+
+/// <summary>包络实体的分组：b = 打印头，x = X 滑车，z = 龙门横梁。</summary>
+public enum EnvelopeGroup { Head, Carriage, Gantry }
 
 /// <summary>带分组的包络实体：底部与顶部高度及水平轮廓。</summary>
 public sealed record EnvelopeSolid(string Name, EnvelopeGroup Group, double BottomMm, double TopMm, IReadOnlyList<Vec2> Outline)

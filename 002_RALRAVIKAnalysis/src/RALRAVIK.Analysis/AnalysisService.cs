@@ -55,7 +55,7 @@ public sealed class AnalysisService : IAnalysis
 
     /// <summary>The lower-level sequential engine over objects and a settings sheet, with no machine envelope.</summary>
     public SequentialPlan SequentialPlan(IReadOnlyList<SequentialObject> objects, ConfigSet settings)
-        => SequentialPrinting.Plan(objects, settings, env: null);
+        => SequentialPrinting.Plan(objects, settings, envelope: null);
 
     /// <summary>Detect walls at the printer's resolution limit. Pure analysis.</summary>
     public ThinFeatureReport ThinFeatures(TriangleMesh mesh, ConfigSet settings) =>

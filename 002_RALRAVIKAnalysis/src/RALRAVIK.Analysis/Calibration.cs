@@ -39,9 +39,9 @@ public static class Calibration
     {
         mode ??= Cfg.Str(s, "calibration_mode", "none");
         if (KeyFor(mode) is null) return Array.Empty<double>();
-        var start = Cfg.Float(s, "calibration_start");
-        var end = Cfg.Float(s, "calibration_end");
-        var step = Cfg.Float(s, "calibration_step");
+        var start = Cfg.Float(s, "calibration_start", double.NaN);
+        var end = Cfg.Float(s, "calibration_end", double.NaN);
+        var step = Cfg.Float(s, "calibration_step", 0);
         if (mode == "temperature_tower" && Cfg.Bool(s, "calibration_use_filament_range", true))
         {
             // the filament's printable temperatures by default, hottest first
@@ -60,7 +60,7 @@ public static class Calibration
         mode ??= Cfg.Str(s, "calibration_mode", "none");
         var key = KeyFor(mode);
         if (key is null) return Array.Empty<(double, double)>();
-        var list = Cfg.Str(s, "calibration_schedule");
+        var list = Cfg.Str(s, "calibration_schedule", "");
         if (list.Length > 0)
         {
             var parsed = new List<(double Z, double Value)>();
@@ -79,7 +79,7 @@ public static class Calibration
             if (parsed.Count > 0) return parsed.OrderBy(b => b.Z).ToList();
         }
         var height = Cfg.Float(s, "calibration_band_height", 5);
-        var first = Cfg.Float(s, "calibration_first_band_z");
+        var first = Cfg.Float(s, "calibration_first_band_z", 0);
         return Values(s, mode).Select((v, i) => (i == 0 ? 0 : first + i * height, v)).ToList();
     }
 

@@ -432,8 +432,8 @@ public static class Estimator
         double[] Gz(PathPoint p)
         {
             var m = Kinematics5.Inverse(mach, p.P, p.N, cPrev);
-            cPrev = m.C;
-            return [m.X, m.Y, m.Z, m.B, m.C];
+            cPrev = m.CDeg;
+            return [m.X, m.Y, m.Z, m.BDeg, m.CDeg];
         }
 
         // backward pass: travels take the wipe-tower flag of the next real path.

@@ -190,7 +190,7 @@ public sealed class MachineEnvelope
     /// <summary>The lowest gantry part over the bed and the furthest-reaching non-gantry part
     /// below it, with the bed axis at x=<paramref name="cx"/>. Without a gantry part over the bed
     /// the height is positive infinity.</summary>
-    public (double classicXY, double classicY, string gantryPart, string radPart) ClassicEquivalent(double bedRadius = 125.0, double cx = 0.0)
+    public (double classicXY, double classicY, string radPart, string gantryPart) ClassicEquivalent(double bedRadius = 125.0, double cx = 0.0)
     {
         var gant = GantryOverBed(bedRadius, cx).OrderBy(s => s.BottomMm).FirstOrDefault();
         double zDatum = gant?.BottomMm ?? double.PositiveInfinity;

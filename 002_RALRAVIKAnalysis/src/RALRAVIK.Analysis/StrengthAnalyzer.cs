@@ -236,7 +236,7 @@ public static class StrengthAnalyzer
     }
 
     /// <summary>Whether a path role belongs to the part itself.</summary>
-    public static bool IsPartRole(PathRole r) => r is < PathRole.Support or > PathRole.Travel;
+    public static bool IsPartRole(PathRole r) => r is < PathRole.Skirt or PathRole.Thin or PathRole.GlueLine or PathRole.GlueLineMid;
 
     /// <summary>
     /// The printed geometry as the directions the beads actually lay: extruding path segments in a

@@ -25,7 +25,7 @@ public static class SequentialPrinting
     {
         var printable = scene.Objects.Where(o => o.Printable).ToList();
         var cfg = scene.Effective();
-        double tilt = (StrategyModel.Parse(Cfg.Str(cfg, "slicing_mode", "planar")) == SlicingMode.Planar)
+        double tilt = (StrategyModel.Parse(Cfg.Str(cfg, "slicing_mode", "planar")) == StrategyKind.Planar)
             ? 0.0
             : Cfg.Float(cfg, "max_tilt_angle", 60.0);
         return Plan(printable.Select(o => FromMesh(o.Name, o.WorldMesh(), tilt)).ToList(), cfg);

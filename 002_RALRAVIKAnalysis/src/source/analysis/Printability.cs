@@ -2,6 +2,8 @@ using RALRAVIK.Contracts;
 
 namespace RALRAVIK.Analysis;
 
+public enum IssueSeverity { Warning, Error }
+
 public sealed record PrintIssue(
     IssueSeverity Severity,
     string Code,
