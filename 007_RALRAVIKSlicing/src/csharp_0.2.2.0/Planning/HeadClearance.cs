@@ -105,7 +105,7 @@ public static class HeadClearance
                     if (!baseFoot.Contains(t.X + lp.X, t.Y + lp.Y)) continue;
                     double violation = clearance - lp.Z;
                     if (violation > worst.Worst)
-                        worst = new Result(violation, t.XY, bi < head.Profile.Count ? head.Profile[bi].Body : "", 0);
+                        worst = new Result(violation, t.XY, bi < head.Profile.Count ? head.Profile[bi].Source : "", 0);
                 }
             }
         }
@@ -148,7 +148,7 @@ public static class HeadClearance
             worst[ti] = (w, tip, at);
         });
         var pick = worst.OrderByDescending(x => x.W).First();
-        return new Result(pick.W, pick.At, pick.Idx >= 0 && pick.Idx < head.Profile.Count ? head.Profile[pick.Idx].Body : "", tips.Count);
+        return new Result(pick.W, pick.At, pick.Idx >= 0 && pick.Idx < head.Profile.Count ? head.Profile[pick.Idx].Source : "", tips.Count);
     }
 
     /// <summary>Worst violation (mm, > 0 = digs up to that far) and its place.</summary>

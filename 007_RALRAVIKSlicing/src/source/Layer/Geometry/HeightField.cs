@@ -45,6 +45,19 @@ public sealed class HeightField
         ty = fy - j;
     }
     private double Ctl(int i, int j) => C[Math.Clamp(j, 0, Ny - 1) * Nx + Math.Clamp(i, 0, Nx - 1)];
+    /// The field value; outside the grid the nearest edge value.
+    public double Value(double x, double y)
+    {
+        Locate(x, y, out int i, out int j, out double tx, out double ty, out _, out _);
+        Span<double> bx = stackalloc double[4], dx = stackalloc double[4], by = stackalloc double[4], dy = stackalloc double[4];
+        Basis(tx, bx, dx);
+        Basis(ty, by, dy);
+        double v = 0;
+        for (int q = 0; q < 4; q++)
+        for (int p = 0; p < 4; p++)
+            v += bx[p] * by[q] * Ctl(i - 1 + p, j - 1 + q);
+        return v;
+    }
     /// Analytic gradient in mm; each component is zero where the point lies outside the grid along that axis.
     public Vec2 Gradient(double x, double y)
     {
