@@ -222,7 +222,7 @@ public sealed class SupportGenerator : ISupportGenerator
         {
             // normal: grown areas (closed by the closing radius for the
             // rounded-gap style), then the column areas.
-            var areas0 = stack.Grown(cfg.Style == SupportStyle.RoundedGap ? cfg.ClosingRadius : 0, cfg.Expansion);
+            var areas0 = stack.Grown(cfg.Style == NormalStyle.Snug ? cfg.ClosingRadius : 0, cfg.Expansion);
             var normal = stack.NormalAreas(areas0, token);
             stack.Split(normal, areas0, null, raw.Layers);
         }

@@ -199,7 +199,7 @@ internal sealed class TreeSupport
             active = plated;
             if (disks.Count > 0)
             {
-                var area = PolyOps.Union(disks, simplify: false);
+                var area = PolyOps.Union(disks, evenOdd: false);
                 if (_st.Block[k].Count > 0) area = PolyOps.Difference(area, _st.Block[k]);
                 areas[k] = Geo2.DropSmall(area, 0.25 * _cfg.SupportLineWidth * _cfg.SupportLineWidth);
             }
@@ -239,12 +239,12 @@ internal sealed class TreeSupport
                     // Anchor = up/down midpoint weighted 50/50 with current.
                     var anchor = p * 0.5 + (n[i - 1].P.XY + n[i + 1].P.XY) * 0.25;
                     if ((anchor - p).Length < 1e-4) continue;
-                    var coll = _coll[Bucket(n[i].R)][zi[i]];
+                    var coll = _coll[Bucket(n[i].Radius)][zi[i]];
                     // If target is inside the coll, pull back halfway toward p
                     // up to 3 times until it's outside or we give up.
                     for (int tries = 0; tries < 3 && Geo2.InsideFast(coll, anchor); tries++)
                         anchor = (p + anchor) * 0.5;
-                    if (!Geo2.InsideFast(coll, anchor)) { n[i] = (new Vec3(anchor.X, anchor.Y, n[i].P.Z), n[i].R); m++; }
+                    if (!Geo2.InsideFast(coll, anchor)) { n[i] = (new Vec3(anchor.X, anchor.Y, n[i].P.Z), n[i].Radius); m++; }
                 }
                 moved += m;
                 if (m == 0) break;
@@ -272,7 +272,7 @@ internal sealed class TreeSupport
         Parallel.For(0, K, k =>
         {
             if (circles[k].Count == 0) { areas[k] = new(); return; }
-            var area = PolyOps.Union(circles[k], simplify: false);
+            var area = PolyOps.Union(circles[k], evenOdd: false);
             if (_st.Block[k].Count > 0) area = PolyOps.Difference(area, _st.Block[k]);
             areas[k] = Geo2.DropSmall(area, 0.25 * _cfg.SupportLineWidth * _cfg.SupportLineWidth);
         });

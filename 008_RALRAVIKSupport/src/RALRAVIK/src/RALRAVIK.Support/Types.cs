@@ -3,8 +3,6 @@ using RALRAVIK.Core.Polygons;
 
 namespace RALRAVIK.Support;
 
-public enum SupportKind { Normal, Tree }
-
 /// <summary>Synthesized structure for one Z height.</summary>
 public sealed class SupportLayer
 {

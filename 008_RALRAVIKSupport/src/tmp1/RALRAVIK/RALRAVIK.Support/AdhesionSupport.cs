@@ -137,7 +137,7 @@ internal static class AdhesionBuilder
             var target = brim;
             int loops = (int)Math.Floor(c.BrimWidth / w + 1e-9);
             foreach (var pts in Fill.Concentric(target, w / 2.0, w, Math.Max(1, loops)))
-                if (pts.Count >= 3) paths.Add(Fill.Path(pts, z, true, PathRole.BrimAdhesion,
+                if (pts.Points.Count >= 3) paths.Add(Fill.Path(pts.Points, z, true, PathRole.BrimAdhesion,
                     w, H, c.FirstLayerSpeed));
             rep.BrimAreaMm2 = PolyOps.Area(target);
             rep.BrimArea.AddRange(target);
@@ -165,7 +165,7 @@ internal static class AdhesionBuilder
             var treeArea = PolyOps.Difference(PolyOps.Union(tree),
                 Geo2.Grow(raw.Concat(brimmed), c.BrimGap + w / 2.0, JoinStyle.Miter));
             foreach (var pts in Fill.Concentric(treeArea, w / 2.0, w, int.MaxValue))
-                if (pts.Count >= 3) paths.Add(Fill.Path(pts, z, true, PathRole.BrimAdhesion,
+                if (pts.Points.Count >= 3) paths.Add(Fill.Path(pts.Points, z, true, PathRole.BrimAdhesion,
                     w, H, c.FirstLayerSpeed));
             rep.TreeBrimAreaMm2 = PolyOps.Area(treeArea);
             brimmed = PolyOps.Union(brimmed, treeArea);
@@ -262,7 +262,7 @@ internal static class AdhesionBuilder
             else if (solid)
             {
                 Fill.Emit(paths, bed, FillPattern.Rectilinear, c.AngleDeg + (l % 2 == 0 ? 0 : 90),
-                    c.InterfacePitch, z, PathRole.RaftBase, w, h, c.InterfaceSpeed, l);
+                    c.InterfacePitch, z, PathRole.SupportInterface, w, h, c.InterfaceSpeed, l);
             }
             else
             {
