@@ -85,7 +85,7 @@ internal static class Arachne
     public static bool AllThick(ExPolygon island, WallParams p, BeadParams bp)
     {
         double half = 0.5 * (bp.C + bp.Opt(2 * bp.N) + bp.MinFill);
-        var core = p.Ops.Offset(new() { island }, -half, Core.Polygons.JoinStyle.Miter);
+        var core = p.Ops.Offset([island], -half, Core.Polygons.JoinStyle.Miter);
         if (core.Count == 0) return false;
         if (core.Sum(e => e.Holes.Count) < island.Holes.Count) return false; // a hole closes up before the walls fit
         var lines = SegmentGrid.FromExPolygons(core, 0); double accept = 1.5 * half * Math.Max(p.PerpMax, 1);
@@ -388,7 +388,7 @@ internal static class Arachne
         }
         // Fill boundary: the walls' inner edge (inset by half the outermost bead + the spacing to the next line).
         double rf = 0.5 * C0 + bp.SpE + (bp.N - 1) * bp.SpI; // distance from the outline to the fill boundary
-        r.FillBoundary = ops.Offset2(new() { island }, -(rf + bp.MinFill / 2), bp.MinFill / 2);
+        r.FillBoundary = ops.Offset2([island], -(rf + bp.MinFill / 2), bp.MinFill / 2);
         return r;
 
         void ChainAxis(int from, int first)

@@ -80,7 +80,7 @@ internal static class Bridges
         };
         var lines = new List<List<Vec2>>();
         RALRAVIK.Toolpath.Infill.Patterns.Family(lines, Geo.Bounds(area).Expand(1), angleDeg,
-            probe, probe / 2, ctx);
+            probe, probe / 2, ctx, 0);
         var clipped = PolyOps.ClipLines(lines, area);
         double covered = 0, totalLen = 0, longest = 0;
         foreach (var l in clipped)

@@ -47,7 +47,7 @@ internal static class PathGen
                 foreach (var ex in prevI)
                     foreach (var ring in Geo.Rings(ex))
                     {
-                        var dv = Geo.Densify(ring, 0.5);
+                        var dv = Geo.Densify(ring, 0.5, true);
                         for (int i = 0; i < dv.Count; i++)
                         {
                             var a = dv[i]; var b = dv[(i + 1) % dv.Count];
@@ -323,7 +323,7 @@ internal static class PathGen
                 foreach (var e in ring) foreach (var rr in Geo.Rings(e))
                     if (rr.Count >= 3)
                         iw.FillChunks.Add(new LoopChunk(new Path2 { Role = PathRole.InternalInfill,
-                            Pts = Geo.Simplify(rr, So.Resolution), Closed = true, Width = w, Height = height,
+                            Pts = Geo.Simplify(rr, So.Resolution, true), Closed = true, Width = w, Height = height,
                             Speed = speed, Flow = flow, Island = iw.Index }) { Island = iw.Index });
                 ring = L.Ops.Offset(ring, -step);
             }
@@ -381,7 +381,7 @@ internal static class PathGen
                 foreach (var e in inset) foreach (var rr in Geo.Rings(e))
                     if (rr.Count >= 3)
                         iw.FillChunks.Add(new LoopChunk(new Path2 { Role = role,
-                            Pts = Geo.Simplify(rr, S.Resolution), Closed = true, Width = w, Height = L.H,
+                            Pts = Geo.Simplify(rr, S.Resolution, true), Closed = true, Width = w, Height = L.H,
                             Speed = speed, Flow = flow, Island = iw.Index }) { Island = iw.Index });
                 inset = L.Ops.Offset(inset, -step);
             }

@@ -209,11 +209,11 @@ public sealed class ToolpathGenerator : IToolpathGenerator
                 case "supportcubic":
                     double d0 = 3 * ToolpathSettings.FlowSpacing(o.S.InfillWidth, o.Layers.Count > 0 ? o.Layers.Average(l => l.H) : 0.2) / Math.Max(o.S.Density, 0.001);
                     var ks = Enumerable.Range(1, 4).Select(k => d0 * Math.Pow(2, k - 1)).ToArray();
-                    CrossLayer.Zones(o, adaptive: o.S.Pattern == "adaptivecubic", ks, support: o.S.Pattern == "supportcubic");
+                    CrossLayer.Zones(o, adaptive: o.S.Pattern == "adaptivecubic", ks, aboveOnly: o.S.Pattern == "supportcubic");
                     break;
                 default:      // Gradual infill steps, when configured.
                     if (o.S.GradualSteps > 0)
-                        CrossLayer.Zones(o, adaptive: false, Enumerable.Range(1, o.S.GradualSteps).Select(k => k * o.S.GradualStepHeight).ToArray(), support: true);
+                        CrossLayer.Zones(o, adaptive: false, Enumerable.Range(1, o.S.GradualSteps).Select(k => k * o.S.GradualStepHeight).ToArray(), aboveOnly: true);
                     break;
             }
             CrossLayer.LightningTrees(o, ct);
@@ -270,7 +270,7 @@ public sealed class ToolpathGenerator : IToolpathGenerator
                 }
             }
             // Hold the C yaw when every member layer of the group asks for it.
-            if (G.Members.Count > 0 && G.Members.All(m => m.L.CHold)) HoldC(lt);
+            if (G.Members.Count > 0 && G.Members.All(m => m.Layer.CHold)) HoldC(lt);
             outLayers[gi] = lt;
         });
         model.Layers.AddRange(outLayers);
@@ -323,6 +323,6 @@ public sealed class ToolpathGenerator : IToolpathGenerator
                 }
                 g.Members.Add((o, L));
             }
-        return groups.OrderBy(g => g.Surface.Index).ThenBy(g => g.Members[0].L.Z).ToList();
+        return groups.OrderBy(g => g.Surface.Index).ThenBy(g => g.Members[0].Layer.Z).ToList();
     }
 }

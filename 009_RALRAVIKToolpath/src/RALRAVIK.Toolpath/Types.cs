@@ -6,6 +6,6 @@ namespace RALRAVIK.Toolpath;
 internal sealed class LayerGroup
 {
     public required ILayerSurface Surface;
-    public List<(ObjectJob Job, LayerJob L)> Members = [];
+    public List<(ObjectJob Obj, LayerJob Layer)> Members = [];
     public List<Path2> Paths = [];
 }

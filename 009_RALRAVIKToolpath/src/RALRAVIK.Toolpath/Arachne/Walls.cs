@@ -16,7 +16,7 @@ internal sealed class WallParams
     public double TransitionAngle = 10, TransitionLength = 0.4;
 }
 
-public static class Walls
+internal static class Walls
 {
     private const double InsetOverlapTolerance = 0.2;
     private const double AxisTol = 0.005; // mm: толеранс на опростяване на медиалната ос

@@ -209,7 +209,7 @@ internal sealed class Delaunay
                 int hbl = Halfedges[b1], har = Halfedges[a2], hal = Halfedges[a1], hbr = Halfedges[b2];
                 Triangles[a0] = p0; Triangles[a0 + 1] = p1; Triangles[a0 + 2] = pl;
                 Triangles[b0] = p1; Triangles[b0 + 1] = pr; Triangles[b0 + 2] = pl;
-                Link(a0, hbl); Link(a0 + 2, har); Link(b0, hal); Link(b0 + 1, hbr); Link(a0 + 1, b0 + 2);
+                Link(a0, hbl); Link(a0 + 2, har); Link(b0, hbr); Link(b0 + 1, hal); Link(a0 + 1, b0 + 2);
                 FixHull(a0); FixHull(a0 + 2); FixHull(b0); FixHull(b0 + 1);
                 _stack.Push(a0); _stack.Push(b0);
             }

@@ -142,7 +142,7 @@ internal static class Geo
     /// <summary>Like <see cref="Simplify(List{Vec2},double,bool)"/> but also keeps vertices whose width value
     /// deviates from the straight connection by more than <paramref name="wtol"/>, so a linearly ramping-width
     /// contour keeps one vertex per change of slope (e.g. the crossing of two flanks) instead of being flattened.</summary>
-    public static (List<Vec2> p, List<double> w) SimplifyThick(List<Vec2> pts, List<double> w, double tol, double wtol)
+    public static (List<Vec2> pts, List<double> ws) SimplifyThick(List<Vec2> pts, List<double> w, double tol, double wtol)
     {
         int n = pts.Count;
         if (n < 3) return (new List<Vec2>(pts), new List<double>(w));

@@ -10,7 +10,7 @@ namespace RALRAVIK.Toolpath.Infill;
 /// laid out in the world frame and clipped to the fill area.</summary>
 internal static class Patterns
 {
-    public static string Canonical(string p, List<string>? warnings)
+    public static string Canonical(string p, List<string>? warnings = null)
     {
         p = Cfg.Norm(p);
         switch (p)

@@ -1,17 +1,13 @@
 using RALRAVIK.Contracts;
-using RALRAVIK.Core.Geometry2D;
-using RALRAVIK.Core.Machines;
 using RALRAVIK.Core.Polygons;
-using RALRAVIK.Toolpath.Fill;
 using RALRAVIK.Toolpath.Geometry;
-using RALRAVIK.Toolpath.Paths;
 
 namespace RALRAVIK.Toolpath;
 
 internal enum SeamMode { Aligned, Nearest, Rear, Back, Random, SharpestCorner, User }
-internal enum InternalBridgeMode { Disabled, Limited, NoFilter }
+internal enum InternalBridgeMode { Disabled, Limited, NoFilter, Off = Disabled }
 internal enum WallOrder { InnerOuter, OuterInner, InnerOuterInner }
-internal enum IroningType { None, Top, Topmost, Solid }
+internal enum IroningType { None, Top, Topmost, Solid, No = None }
 internal enum CornerPref { None, Hide, Expose, HideOrExpose, Smart }
 internal enum CombMode { Off, All, NotInSkin, InfillOnly }
 internal enum FuzzyMode { None, External, All, AllWalls }

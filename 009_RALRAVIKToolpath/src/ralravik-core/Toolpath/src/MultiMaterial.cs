@@ -151,14 +151,14 @@ internal static class MultiMaterial {
       return;
     }
     int lastLayer = ch.Max(c => c.Group);
-    if (groups.Take(lastLayer + 1).Any(g => g.Surface.Kind != SurfaceKind.Plane || g.Members.Any(m => m.job.Tilted))) {
+    if (groups.Take(lastLayer + 1).Any(g => g.Surface.Kind != SurfaceKind.Plane || g.Members.Any(m => m.Layer.Tilted))) {
       warnings.Add("wipe tower impossible: tool changes on tilted (5-axis) layers - the table turns under a tower. Print with a single extruder and colour changes (pause / M600 at layer heights) instead, or keep the multi-material layers planar.");
       return;
     }
-    LayerJob first = groups[0].Members[0].job;
+    LayerJob first = groups[0].Members[0].Layer;
     double w = s.SolidWidth, spH = ToolpathSettings.FlowSpacing(w, first.H) * s.TowerSpacing, W = s.TowerWidth, innerW = Math.Max(W - 3 * w, w), depth = 0;
     for (int l = 0; l <= lastLayer; l++) {
-      double h = groups[l].Members[0].job.H;
+      double h = groups[l].Members[0].Layer.H;
       double d = Math.Ceiling(ch.Where(c => c.Group == l).Sum(c => c.Volume) / (innerW * ToolpathSettings.FlowSpacing(w, h) * h)) + ch.Count(c => c.Group == l);
       depth = Math.Max(depth, d * spH + 3 * w);
     }
@@ -188,8 +188,8 @@ internal static class MultiMaterial {
     double purge = 0;
     for (int l = 0; l <= lastLayer; l++) {
       LayerGroup g = groups[l];
-      LayerJob L = g.Members[0].job;
-      ToolpathSettings S = g.Members[0].obj.S;
+      LayerJob L = g.Members[0].Layer;
+      ToolpathSettings S = g.Members[0].Obj.S;
       double h = L.H, sp2 = ToolpathSettings.FlowSpacing(w, h);
       double speed = L.First ? S.FirstLayerSpeed : S.SolidSpeed;
       List<(int Index, List<Path2> blk)> placed2 = new();
