@@ -88,7 +88,11 @@ public static class GCodeFormat
     }
 
     public static string RoleName(PathRole r)
-        => r == PathRole.WipeTower ? "Wipe tower" : r.ToString();
+        => r == PathRole.WipeTower ? "Wipe tower" : Names[r];
+
+    // the first declared name of each role: its other spellings are aliases of the same value
+    private static readonly Dictionary<PathRole, string> Names = typeof(PathRole).GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static)
+        .GroupBy(f => (PathRole)f.GetValue(null)!).ToDictionary(g => g.Key, g => g.First().Name);
 
     public static PathRole? ParseRole(string s)
     {

@@ -65,13 +65,13 @@ public sealed class Kinematics : IKinematics
     public double XMinForB(double b)
     {
         var curve = Machine.XMinByB;
-        if (b <= curve[0].b) return curve[0].xMin;
+        if (b <= curve[0].B) return curve[0].XMin;
         for (int i = 1; i < curve.Count; i++)
         {
             var (b0, x0) = curve[i - 1]; var (b1, x1) = curve[i];
             if (b <= b1) return x0 + (x1 - x0) * (b - b0) / (b1 - b0);
         }
-        return curve[^1].xMin;
+        return curve[^1].XMin;
     }
 
     /// <summary>Whether a pose is allowed: true, else false with the reason. Checks the B range, the X maximum, the B-dependent X minimum (head vs Z carriage) and the head cable loop.</summary>

@@ -62,9 +62,10 @@ public static class MachineModels
     public static Kinematics Kinematics(ConfigSet settings, MachineModel? baseModel = null, double verticalEpsDeg = 0.05)
     {
         var s = new Cfg(settings);
-        var k = new Kinematics(FromSettings(settings, baseModel), verticalEpsDeg);
-        k.CableLoopBMax = s.F("cable_loop_b_min", -15.0);
-        k.CableLoopXMin = s.F("cable_loop_x_min", -133.0);
-        return k;
+        return new Kinematics(FromSettings(settings, baseModel), verticalEpsDeg)
+        {
+            CableLoopBMax = s.F("cable_loop_b_min", -15.0),
+            CableLoopXMin = s.F("cable_loop_x_min", -133.0),
+        };
     }
 }

@@ -6,7 +6,7 @@ using RALRAVIK.Contracts;
 /// hull of its outline.</summary>
 public sealed record GCodeObject(int Index, string Name, string SafeName, Vec2 Center, IReadOnlyList<Vec2> Polygon)
 {
-    /// <summary>The plate objects of a sliced model. Each object's glue-line points give its convex
+    /// <summary>The plate objects of a sliced model. Each object's printed points give its convex
     /// hull, and the mean of the hull's vertices is its centre; the result is ordered by object
     /// index.</summary>
     public static List<GCodeObject> From(SlicedModel model)
@@ -16,7 +16,7 @@ public sealed record GCodeObject(int Index, string Name, string SafeName, Vec2 C
         {
             foreach (var p in lt.Paths)
             {
-                if (p.ObjectIndex >= 0 && p.Role is PathRole.GlueLine or PathRole.GlueLineMid)
+                if (p.ObjectIndex >= 0 && p.Role is not (PathRole.Travel or PathRole.Wipe))
                 {
                     if (!hulls.TryGetValue(p.ObjectIndex, out var pts))
                     {
