@@ -25,13 +25,15 @@ public enum PathRole
     BridgeInfill = Bridge, ExternalBridge = Bridge, InternalBridge = Bridge,
     SupportMaterial = Support, SupportBase = Support, Tree = Support,
     SupportMaterialInterface = SupportInterface,
-    BrimAdhesion = Brim, RaftBase = Raft, CustomGcode = Custom, InfillGap = GapFill
+    BrimAdhesion = Brim, RaftBase = Raft, CustomGcode = Custom, InfillGap = GapFill,
+    SlicerTravel = Travel, CustomGCode = Custom
 }
 
 public enum LayerEventKind
 {
     ColorChange, Pause, ToolChange, Custom,
-    FilamentChange = ColorChange, PauseWithUnload = Pause, GcodeEvent = Custom
+    FilamentChange = ColorChange, PauseWithUnload = Pause, GcodeEvent = Custom,
+    Color = ColorChange, Tool = ToolChange
 }
 
 public enum RegionKind
@@ -65,7 +67,7 @@ public enum SurfaceKind
 
 public enum VolumeKind
 {
-    Model, NegativeVolume, ModifierVolume, SupportEnforcer, SupportBlocker, Support,
+    Model, NegativeVolume, ModifierVolume, SupportEnforcer, SupportBlocker, Support, Holder, Seam,
     ModelPart = Model, Part = Model, Body = Model, NegativePart = NegativeVolume,
     Modifier = ModifierVolume, ModifierMesh = ModifierVolume, ParameterModifier = ModifierVolume
 }

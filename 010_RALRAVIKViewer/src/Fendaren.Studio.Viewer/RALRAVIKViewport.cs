@@ -132,7 +132,7 @@ public sealed partial class RALRAVIKViewport
     {
         var p = e.GetPosition(vp);
         if (drag != null) { UpdateDrag(p); e.Handled = true; return; }
-        if (cutDrag != null) { CutMove(p); e.Handled = true; return; }
+        if (cutDrag != null) { CutMove(p, false); e.Handled = true; return; }
         if (stroke != null) { PaintMove(p, Keyboard.Modifiers.HasFlag(ModifierKeys.Control)); e.Handled = true; return; }
         // 按下鼠标键时让 FPS 摄影机独占，不做 hover 高亮（否则镜头旋转途中会闪烁描边）
         if (e.LeftButton == MouseButtonState.Pressed || e.RightButton == MouseButtonState.Pressed || e.MiddleButton == MouseButtonState.Pressed) return;

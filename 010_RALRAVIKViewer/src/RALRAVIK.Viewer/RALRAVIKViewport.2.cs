@@ -6,6 +6,7 @@ using System.Windows.Media;
 using HelixToolkit.SharpDX.Core;
 using HelixToolkit.Wpf.SharpDX;
 using RALRAVIK.Contracts;
+using RALRAVIK.Engine;
 using RALRAVIK.Viewer.Internal;
 using RALRAVIK.Viewer.Rendering;
 using RALRAVIK.Viewer.Scene;
@@ -106,7 +107,7 @@ public sealed partial class RALRAVIKViewport
         {
             var mesh = new TriangleMesh();
             double hw = info.Width / 2, hd = info.Depth / 2;
-            foreach (double z in new[] { 0d, info.Height })
+            foreach (double z in new[] { 0d, info.MaxZ })
                 foreach (double y in new[] { -hd, hd })
                     foreach (double x in new[] { -hw, hw })
                         mesh.Vertices.Add(new Vec3(x, y, z));            // 0..7
@@ -118,8 +119,7 @@ public sealed partial class RALRAVIKViewport
             towerObj ??= new ModelObject { Name = "Wipe tower" };
             towerObj.Volumes.Clear();
             towerObj.Volumes.Add(new ModelVolume { Name = "wipe tower", Mesh = mesh });
-            towerObj.Transform = Transform3.Translation(new Vec3(info.X, info.Y, 0))
-                               * Transform3.Rotation(Vec3.UnitZ, info.RotationDeg * Math.PI / 180.0);
+            towerObj.Transform = Transform3.Translation(new Vec3(info.CenterX, info.CenterY, 0));
         }
         RebuildModels();
     }
@@ -148,8 +148,7 @@ public sealed partial class RALRAVIKViewport
     {
         if (towerObj is null || tower is null) return;
         var p = towerObj.Transform.Apply(Vec3.Zero);
-        double rot = Math.Atan2(towerObj.Transform.M[4], towerObj.Transform.M[0]) * 180.0 / Math.PI;
-        tower = tower with { X = p.X, Y = p.Y, RotationDeg = rot };
+        tower = tower with { MinX = p.X - tower.Width / 2, MinY = p.Y - tower.Depth / 2 };
         WipeTowerChanged?.Invoke(this, tower);
     }
 }

@@ -55,7 +55,7 @@ public sealed partial class RALRAVIKViewport : UserControl
         nameof(SelectedObjects), typeof(IReadOnlyList<ModelObject>), typeof(RALRAVIKViewport), new PropertyMetadata(System.Array.Empty<ModelObject>()));
     public static readonly DependencyProperty SelectedObjectsProperty = SelectedObjectsKey.DependencyProperty;
 
-    public static readonly DependencyProperty CutGapProperty = Reg(nameof(CutGap), 4.0, (v, _) => v.UpdateCutVisuals());
+    public static readonly DependencyProperty CutGapProperty = Reg(nameof(CutGap), 4.0, (v, _) => v.UpdateCutVisuals(false));
 
     public static readonly DependencyProperty PaintToolProperty = Reg(nameof(PaintTool), PaintTool.None,
         (v, _) => v.OnPaintToolChanged(), true);
@@ -87,7 +87,7 @@ public sealed partial class RALRAVIKViewport : UserControl
     public static readonly DependencyProperty ShowPreviewProperty = Reg(nameof(ShowPreview), true, (v, x) => v.preview.Root.Visibility = x ? Visibility.Visible : Visibility.Collapsed);
     public static readonly DependencyProperty ShowLegendProperty = Reg(nameof(ShowLegend), true, (v, _) => v.UpdateOverlayVisibility());
     public static readonly DependencyProperty ShowSlidersProperty = Reg(nameof(ShowSliders), true, (v, _) => v.UpdateOverlayVisibility());
-    public static readonly DependencyProperty ShowStatsProperty = Reg(nameof(ShowStats), false, (v, _) => v.UpdateOverlayVisibility());
+    public static readonly DependencyProperty ShowStatsProperty = Reg(nameof(ShowStats), false, (v, _) => { v.UpdateOverlayVisibility(); v.UpdateStats(); });
     public static readonly DependencyProperty LineThicknessProperty = Reg(nameof(LineThickness), 1.5,
         (v, x) => v.preview.LineThickness = (float)x);
     public static readonly DependencyProperty ExtruderColorsProperty = Reg<IReadOnlyList<Color>>(nameof(ExtruderColors), Palette.DefaultExtruders,

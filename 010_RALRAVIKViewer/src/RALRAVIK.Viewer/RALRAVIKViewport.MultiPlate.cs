@@ -16,13 +16,6 @@ public partial class RALRAVIKViewport
 {
     public double PlatePitch { get; set; } = 180;
 
-    public static readonly DependencyProperty ActivePlateProperty =
-        DependencyProperty.Register(
-            nameof(ActivePlate),
-            typeof(int),
-            typeof(RALRAVIKViewport),
-            new PropertyMetadata(0, (d, e) => ((RALRAVIKViewport)d).OnActivePlate((int)e.NewValue)));
-
     public int ActivePlate { get => (int)GetValue(ActivePlateProperty); set => SetValue(ActivePlateProperty, value); }
 
     public Project? CurrentProject => project;

@@ -107,7 +107,7 @@ public sealed partial class RALRAVIKViewport
     {
         var sw = Stopwatch.StartNew();
         preview.Clear();
-        preview.SetColorMode(ColorMode, update: false);  // no full-buffer update per set — Attach writes once
+        preview.SetColorMode(ColorMode, apply: false);  // no full-buffer update per set — Attach writes once
         preview.Style = RenderStyle;
         if (prep != null) preview.Attach(prep);
         int layers = preview.Data?.LayerCount ?? 0;
@@ -123,7 +123,7 @@ public sealed partial class RALRAVIKViewport
         layerEvents.Clear();
         if (preview.Data != null) layerEvents.AddRange(preview.Data.Events);
         // Re-register the events BEFORE ApplyRange so its first pass sees the new ones.
-        ApplyLayerEvents(updatePalette: false);
+        ApplyLayerEvents(raise: false);
         ApplyRange(true);     // the preview always loads at the full range
         lastUploadMs = sw.Elapsed.TotalMilliseconds;
         ApplyAntiAliasing();

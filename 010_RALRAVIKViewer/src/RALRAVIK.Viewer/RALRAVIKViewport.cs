@@ -116,7 +116,7 @@ public sealed partial class RALRAVIKViewport : UserControl
         string kind = d.Handle.Op switch { GizmoMode.Rotate => "rotate", GizmoMode.Scale => "scale", _ => "move" };
         // Final state as an edit event (one undo per gesture, per object).
         foreach (var (o, start) in d.Objects) SetObjectTransform(o, o.Transform, kind, true, start);
-        if (AutoDropToBed && d.Handle.Op != GizmoMode.Move) DropToBed(d.Objects.Select(x => x.Obj));
+        if (AutoDropToBed && d.Handle.Op != GizmoMode.Move) DropToBed(d.Objects.Select(x => x.o));
         UpdateGizmoPlacement();
     }
     public ModelObject? LayerHeightObject => heightObject;

@@ -55,9 +55,9 @@ public sealed partial class RALRAVIKViewport : UserControl
       suppressRange = false;
       ApplyRange (upperMoved);
     };
-    layerSlider.AddRequested += (_, e) => AddLayerEvent (e.layer
-      , e.kind == 1 ? LayerEventKind.WaitDuringExtrusion
-      : e.kind == 2 ? LayerEventKind.DwellPath : LayerEventKind.WaitBeforeLayer);
+    layerSlider.AddRequested += (_, e) => AddLayerEvent (e.Layer
+      , e.Kind == 1 ? LayerEventKind.Pause
+      : e.Kind == 2 ? LayerEventKind.Custom : LayerEventKind.ColorChange);
     layerSlider.MarkerClicked += (_, layer) => RemoveLayerEvent (layer);
     layout.Children.Add (layerSlider);
 
@@ -161,7 +161,7 @@ public sealed partial class RALRAVIKViewport : UserControl
       dirs.Add (Path.Combine (d.FullName, "profiles"));
     }
 
-    string? Setting (string key) => printer[key];
+    string? Setting (string key) => printer.Raw (key);
 
     string? Resolve (string? profilePath, string fallbackName)
     {
@@ -304,7 +304,7 @@ public sealed partial class RALRAVIKViewport : UserControl
     if (simPoses is not null)
       foreach (int i in collisionSet.Where (i => (uint)i < simPoses.Count).OrderBy (i => i)) {
         var p = simPoses[i];
-        positions.Add (Conv.V (Kinematics.Forward (p.X, p.Y, p.Z, p.B, p.C).AbsolutePoint));
+        positions.Add (Conv.V (Kinematics.Forward (p.X, p.Y, p.Z, p.B, p.C).P));
       }
     collisionMarkers.Geometry = new PointGeometry3D { Positions = positions };
     collisionMarkers.Visibility = positions.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
@@ -358,7 +358,7 @@ public sealed partial class RALRAVIKViewport : UserControl
       bead.SetRange (0, upTo);
       if (upTo < segEnd.Length && simData.SegStartTime[upTo] < t && rig is not null) {
         var from = simData.Vertex (simData.SegStart[upTo]);
-        var to = Kinematics.Forward (x, y, z, b, c).AbsolutePoint;
+        var to = Kinematics.Forward (x, y, z, b, c).P;
         ((LineGeometry3D)beadHead.Geometry!).Positions = new() { Conv.V (from), Conv.V (to) };
         beadHead.Visibility = bead.Root.Visibility;
       }

@@ -41,6 +41,43 @@ public sealed class LayerHeightPanel : Border
     /// <summary>Fires once when a drag ends (pointer up).</summary>
     public event EventHandler? EditFinished;
 
+    /// <summary>Title on top, the canvas (swatch band and profile curve) in the middle, the readout and the
+    /// Smooth all / Reset buttons below.</summary>
+    public LayerHeightPanel()
+    {
+        title = new TextBlock { FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 4), TextTrimming = TextTrimming.CharacterEllipsis };
+        info = new TextBlock { FontSize = 11, Margin = new Thickness(0, 4, 0, 4) };
+        band = new Rectangle();
+        curve = new Polyline { StrokeThickness = 1.5 };
+        canvas = new Canvas { Background = Brushes.Transparent, ClipToBounds = true, Cursor = Cursors.Cross };
+        canvas.Children.Add(band);
+        canvas.Children.Add(curve);
+        canvas.SizeChanged += OnCanvasSizeChanged;
+        canvas.MouseLeftButtonDown += OnCanvasLeftButtonDown;
+        canvas.MouseRightButtonDown += OnCanvasRightButtonDown;
+        canvas.MouseMove += OnCanvasMouseMove;
+        canvas.MouseLeftButtonUp += OnCanvasButtonUp;
+        canvas.MouseRightButtonUp += OnCanvasButtonUp;
+        var smoothAll = new Button { Content = "Smooth all", Margin = new Thickness(0, 0, 4, 0) };
+        smoothAll.Click += OnSmoothAllClick;
+        var reset = new Button { Content = "Reset" };
+        reset.Click += OnResetClick;
+        var buttons = new StackPanel { Orientation = Orientation.Horizontal };
+        buttons.Children.Add(smoothAll);
+        buttons.Children.Add(reset);
+        var dock = new DockPanel();
+        DockPanel.SetDock(title, Dock.Top);
+        DockPanel.SetDock(buttons, Dock.Bottom);
+        DockPanel.SetDock(info, Dock.Bottom);
+        dock.Children.Add(title);
+        dock.Children.Add(buttons);
+        dock.Children.Add(info);
+        dock.Children.Add(canvas);
+        Child = dock;
+        Padding = new Thickness(8);
+        CornerRadius = new CornerRadius(4);
+    }
+
     public void SetTheme(System.Windows.Media.Brush bg, System.Windows.Media.Brush fg)
     {
         Background = bg;

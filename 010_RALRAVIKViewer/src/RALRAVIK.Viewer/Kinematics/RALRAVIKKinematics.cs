@@ -57,9 +57,9 @@ public sealed class RALRAVIKKinematics : IKinematics
     public double XMinForB(double b)
     {
         var pts = Machine.XMinByB;
-        if (b <= pts[0].b) return pts[0].x;
+        if (b <= pts[0].B) return pts[0].XMin;
         for (int i = 1; i < pts.Count; i++)
-            if (b <= pts[i].b) return pts[i - 1].x + (pts[i].x - pts[i - 1].x) * (b - pts[i - 1].b) / (pts[i].b - pts[i - 1].b);
-        return pts[^1].x;
+            if (b <= pts[i].B) return pts[i - 1].XMin + (pts[i].XMin - pts[i - 1].XMin) * (b - pts[i - 1].B) / (pts[i].B - pts[i - 1].B);
+        return pts[^1].XMin;
     }
 }

@@ -17,4 +17,5 @@ public enum PreviewColorMode
 	Tool,
 	ObjectIndex,
 	ColorPrint,
+	Role = FeatureRole,
 }

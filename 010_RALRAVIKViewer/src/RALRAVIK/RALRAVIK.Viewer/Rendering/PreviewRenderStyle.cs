@@ -8,4 +8,6 @@ public enum PreviewRenderStyle
 	Lines,
 	/// <summary>Extruded tubes.</summary>
 	Tubes,
+	FastLines = Lines,
+	Fast3D = Lines,
 }

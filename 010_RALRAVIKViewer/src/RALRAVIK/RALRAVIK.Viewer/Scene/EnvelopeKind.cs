@@ -6,4 +6,5 @@ public enum EnvelopeKind
 {
 	FiveAxisCylinder,
 	ThreeAxisBox,
+	Cylinder = FiveAxisCylinder,
 }

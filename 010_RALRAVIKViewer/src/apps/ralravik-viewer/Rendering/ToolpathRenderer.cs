@@ -61,6 +61,28 @@ internal sealed class ToolpathRenderer
     float lineThickness = 1.5f;
 
     public GroupModel3D Root { get; }
+
+    public ToolpathRenderer()
+    {
+        Array.Fill(roleVisible, true);
+        lineGroup = new GroupModel3D();
+        tubeGroup = new GroupModel3D();
+        travelGeo = new LineGeometry3D { Positions = new Vector3Collection(), Indices = new IntCollection() };
+        wipeGeo = new LineGeometry3D { Positions = new Vector3Collection(), Indices = new IntCollection() };
+        retractGeo = new PointGeometry3D { Positions = new Vector3Collection() };
+        travelModel = new LineGeometryModel3D { Geometry = travelGeo, Color = Palette.RoleColor(PathRole.Travel), Thickness = 1, IsHitTestVisible = false, Visibility = Visibility.Collapsed };
+        wipeModel = new LineGeometryModel3D { Geometry = wipeGeo, Color = Palette.RoleColor(PathRole.Wipe), Thickness = 1, IsHitTestVisible = false, Visibility = Visibility.Collapsed };
+        retractModel = new PointGeometryModel3D { Geometry = retractGeo, Color = Colors.Magenta, IsHitTestVisible = false, Visibility = Visibility.Collapsed };
+        var nozzle = new MeshAcc();   // a nozzle pointing down the tool axis onto the current point
+        MeshFactory.Arrow(nozzle, new SharpDX.Vector3(0, 0, 8), -SharpDX.Vector3.UnitZ, 8, 0.6f, 2f, 4f);
+        toolModel = new MeshGeometryModel3D
+        {
+            Geometry = nozzle.ToMesh(), IsHitTestVisible = false, Visibility = Visibility.Collapsed,
+            Material = new PhongMaterial { DiffuseColor = new Color4(1f, 0.39f, 0.06f, 1f), EmissiveColor = new Color4(0.4f, 0.15f, 0.02f, 1f) },
+        };
+        Root = new GroupModel3D { IsHitTestVisible = false };
+        foreach (Element3D e in new Element3D[] { lineGroup, tubeGroup, travelModel, wipeModel, retractModel, toolModel }) Root.Children.Add(e);
+    }
     public int TubeBudget { get; set; } = 60_000;
     public IReadOnlyList<System.Windows.Media.Color> ExtruderColors { get; set; } =
         new[] { System.Windows.Media.Colors.IndianRed, System.Windows.Media.Colors.SeaGreen, System.Windows.Media.Colors.CornflowerBlue };
@@ -506,7 +528,7 @@ internal sealed class ToolpathRenderer
         Vec3 p = d.Vertex(s);
         Vec3 dir = d.Axis(s).Normalized();
         ToolPose = (p, dir);
-        toolModel.Transform = (Transform3.Translation(p) * Conv.ZTo(dir)).ToWpf();
+        toolModel.Transform = Conv.ToWpf(Transform3.Translation(p) * Conv.ZTo(dir));
         toolModel.Visibility = showTool ? Visibility.Visible : Visibility.Collapsed;
     }
 
@@ -578,7 +600,7 @@ internal sealed class ToolpathRenderer
         bool known = vmin <= vmax;
         float span = known && vmax > vmin ? vmax - vmin : 1f;
         var grey = new Color4(0.55f, 0.55f, 0.55f, 1f);
-        var roleCol = Enum.GetValues<PathRole>().Select(Palette.RoleColor4).ToArray();
+        var roleCol = Enum.GetValues<PathRole>().Distinct().Select(Palette.RoleColor4).ToArray();   // aliases repeat values
 
         Parallel.ForEach(chunks, c =>
         {
@@ -642,7 +664,7 @@ internal sealed class ToolpathRenderer
                 present[r] = true;
             }
             var legend = new List<LegendEntry>();
-            foreach (PathRole r in Enum.GetValues<PathRole>())
+            foreach (PathRole r in Enum.GetValues<PathRole>().Distinct())
             {
                 if (present[(int)r] && r != PathRole.Wipe && r != PathRole.Travel)
                 {
