@@ -86,7 +86,7 @@ public class CliTests
     public void ConicalProcessTiltsTheHead()
     {
         var gcode = CoreTests.Temp(".gcode");
-        var (code, o, _) = Cli(Model(MeshPrimitives.Cylinder(8, 6, 32), "cyl"), "--process", "Conical", "-o", gcode);
+        var (code, o, _) = Cli(Model(MeshPrimitives.Cone(5, 12, 8, 32), "cup"), "--process", "Conical", "-o", gcode);
         Assert.Equal(0, code);
         Assert.Contains("(conical)", o);
         var moves = GCode.Extrusions(gcode);
@@ -101,9 +101,13 @@ public class CliTests
         Directory.CreateDirectory(Path.Combine(dir, "processes"));
         File.WriteAllText(Path.Combine(dir, "processes", "tower.json"),
             """{"name": "Tower", "inherits": "0.20mm Standard", "values": {"calibration_mode": "temperature_tower"}}""");
-        var (code, o, _) = Cli(Model(MeshPrimitives.Cube(10), "cube"), "--profiles", dir, "--process", "Tower", "-o", CoreTests.Temp(".gcode"));
+        var gcode = CoreTests.Temp(".gcode");
+        var (code, o, _) = Cli(Model(MeshPrimitives.Cube(10), "cube"), "--profiles", dir, "--process", "Tower", "-o", gcode);
         Assert.Equal(0, code);
         Assert.Contains("object 'temperature tower'", o);
+        var temps = File.ReadLines(gcode).Where(l => l.StartsWith("M104 S") && l.Contains("temperature tower")).ToList();
+        Assert.Equal(8, temps.Count);
+        Assert.EndsWith("S190 ; calibration: temperature tower block 9", temps[^1]);
     }
 
     [Fact]
