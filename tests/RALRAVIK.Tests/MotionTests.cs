@@ -2,23 +2,12 @@ using System.Text.RegularExpressions;
 using RALRAVIK.Contracts;
 using RALRAVIK.Motion;
 using Xunit;
+using Plane = RALRAVIK.Engine.Fallbacks.PlanarSurface;
 
 namespace RALRAVIK.Tests;
 
 public class MotionTests
 {
-    /// <summary>A flat layer at height Z; the nozzle stays vertical.</summary>
-    sealed class Plane(int index, double z, double thickness) : ILayerSurface
-    {
-        public SurfaceKind Kind => SurfaceKind.Planar;
-        public int Index => index;
-        public double Thickness => thickness;
-        public Vec3 To3D(Vec2 uv) => new(uv.X, uv.Y, z);
-        public Vec3 NozzleAxis(Vec2 uv) => Vec3.UnitZ;
-        public double SignedDistance(Vec3 p) => p.Z - z;
-        public string Describe() => $"plane z={z}";
-    }
-
     /// <summary>A 45 degree cone z = top - r around the Z axis; the nozzle stands normal to it.</summary>
     sealed class Cone(int index, double top) : ILayerSurface
     {

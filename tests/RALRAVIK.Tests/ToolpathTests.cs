@@ -1,23 +1,12 @@
 using RALRAVIK.Contracts;
 using RALRAVIK.Toolpath;
 using Xunit;
+using Plane = RALRAVIK.Engine.Fallbacks.PlanarSurface;
 
 namespace RALRAVIK.Tests;
 
 public class ToolpathTests
 {
-    /// <summary>A horizontal layer at height z.</summary>
-    sealed class Plane(int index, double z, double h) : ILayerSurface
-    {
-        public SurfaceKind Kind => SurfaceKind.Planar;
-        public int Index => index;
-        public double Thickness => h;
-        public Vec3 To3D(Vec2 uv) => new(uv.X, uv.Y, z);
-        public Vec3 NozzleAxis(Vec2 uv) => Vec3.UnitZ;
-        public double SignedDistance(Vec3 p) => p.Z - z;
-        public string Describe() => $"plane z={z}";
-    }
-
     static ExPolygon Rect(double x0, double y0, double x1, double y1) =>
         new() { Contour = new Polygon2([new(x0, y0), new(x1, y0), new(x1, y1), new(x0, y1)]) };
 
