@@ -85,9 +85,17 @@ public class CliTests
     [Fact]
     public void ConicalProcessTiltsTheHead()
     {
-        var gcode = CoreTests.Temp(".gcode");
-        var (code, o, _) = Cli(Model(MeshPrimitives.Cone(5, 12, 8, 32), "cup"), "--process", "Conical", "-o", gcode);
+        var dir = Path.Combine(Path.GetTempPath(), "ralravik-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(dir, "processes"));
+        File.WriteAllText(Path.Combine(dir, "processes", "warn.json"),
+            """{"name": "Conical, collisions reported", "inherits": "0.20mm Conical 5-axis", "values": {"collision_check": "warn"}}""");
+        var (gcode, cup) = (CoreTests.Temp(".gcode"), Model(MeshPrimitives.Cone(5, 12, 8, 32), "cup"));
+        var (code, _, err) = Cli(cup, "--process", "Conical", "-o", gcode);
+        Assert.Equal(1, code);   // collision_check = error, the default
+        Assert.Contains("into the bed", err);
+        (code, var o, _) = Cli(cup, "--profiles", dir, "--process", "collisions reported", "-o", gcode);
         Assert.Equal(0, code);
+        Assert.Contains("into the bed", o);
         Assert.Contains("(conical)", o);
         var moves = GCode.Extrusions(gcode);
         Assert.Contains(moves, m => Math.Abs(m.B) > 10);

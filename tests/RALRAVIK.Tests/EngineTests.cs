@@ -3,6 +3,7 @@ using RALRAVIK.Contracts;
 using RALRAVIK.Core;
 using RALRAVIK.Engine;
 using RALRAVIK.Engine.Fallbacks;
+using RALRAVIK.Engine.Samples;
 using Xunit;
 
 namespace RALRAVIK.Tests;
@@ -115,6 +116,37 @@ public class EngineTests
         Assert.Contains(r.Objects[0].Mesh.Fixes, f => f.StartsWith("filled"));
         Assert.True(r.Objects[0].Mesh.Manifold);
         Assert.Equal(3, r.Objects[0].Slices.Max(s => s.Surface.To3D(Vec2.Zero).Z), 0.3);
+    }
+
+    [Fact]
+    public void EveryPartIsSlicedWithItsExtruderAndPaint()
+    {
+        var registry = new ModuleRegistry();
+        var mods = registry.Create();
+        var ladder = SampleModels.OverhangTest();   // its flat ledge needs support, and support is off: only paint enforces it
+        var part = new ModelVolume { Name = "ladder", Mesh = ladder, Extruder = 2, Transform = Transform3.Translation(new Vec3(5, 0, 0)) };
+        part.Paint["support"] = Enumerable.Range(0, ladder.Triangles.Count).Select(t => (byte)(ladder.Normal(t).Z < -0.8 ? 1 : 0)).ToArray();
+        var obj = new ModelObject { Name = "two parts", Volumes = { new ModelVolume { Name = "box", Mesh = MeshPrimitives.Box(new Vec3(-20, -5, 0), new Vec3(-15, 5, 10)) }, part } };
+        var scene = Scene(mods);
+        scene.Objects.Add(obj);
+        var path = CoreTests.Temp(".gcode");
+        var r = new FilePipeline(mods, registry, new PipelineOptions { RunCollisionCheck = false, RunStrength = false }).Run(scene, path);
+
+        Assert.Equal(2, File.ReadLines(path).Where(l => l.StartsWith('T')).Select(l => l.Split(' ')[0]).Distinct().Count());
+        Assert.True(r.Objects[0].SupportAreaMm2 > 0);
+    }
+
+    [Fact]
+    public void PartIsSlicedAboveTheRaft()
+    {
+        var registry = new ModuleRegistry();
+        var mods = registry.Create();
+        var scene = Scene(mods, MeshPrimitives.Cube(5));
+        scene.Process = new ConfigSet("raft", scene.Process);
+        scene.Process.Set("raft_layers", 3);
+        var o = new FilePipeline(mods, registry, new PipelineOptions { RunCollisionCheck = false, RunStrength = false }).Run(scene, CoreTests.Temp(".gcode")).Objects[0];
+        Assert.True(o.PartLift > 0);
+        Assert.True(o.Slices.Min(s => s.Surface.To3D(Vec2.Zero).Z) > o.PartLift);
     }
 
     [Fact]

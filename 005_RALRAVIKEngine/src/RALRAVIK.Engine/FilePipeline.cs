@@ -15,7 +15,7 @@ public sealed class FilePipeline(ModuleSet mods, ModuleRegistry registry, Pipeli
     public PipelineOptions Options { get; } = options ?? new PipelineOptions();
 
     private sealed record ObjectWork(string Hash, IReadOnlySet<string> Keys, string Fingerprint, MeshReport Mesh, TriangleMesh World,
-        LayerPlan Plan, IReadOnlyList<LayerSlice> Slices, OverhangReport Overhangs, List<StageTiming> Timings);
+        LayerPlan Plan, IReadOnlyList<LayerSlice> Slices, OverhangReport Overhangs, List<StageTiming> Timings, ModelObject Sliced);
 
     private readonly Dictionary<Guid, ObjectWork> _cache = new();
 
@@ -30,6 +30,10 @@ public sealed class FilePipeline(ModuleSet mods, ModuleRegistry registry, Pipeli
         var work = new ObjectWork[objects.Count];
         Parallel.For(0, objects.Count, new ParallelOptions { MaxDegreeOfParallelism = Math.Max(1, Options.MaxParallelObjects), CancellationToken = progress.Token },
             i => work[i] = PrepareObject(scene, objects[i], progress));
+        // the support module's state of the object it ran last feeds the plate's adhesion: the objects run last to first,
+        // so that it is the first object's, which runs again when it was reused and a later one ran
+        for (int i = work.Length - 1, ran = 0; i >= 0; i--)
+            if (work[i].Overhangs is null || ran > 0 && i == 0) { work[i] = SupportObject(work[i], scene.Effective(objects[i]), progress); ran++; }
         foreach (var w in work) timings.AddRange(w.Timings);
 
         // the plate
@@ -47,6 +51,7 @@ public sealed class FilePipeline(ModuleSet mods, ModuleRegistry registry, Pipeli
                 var one = new SlicedModel();
                 one.Layers.Add(model.Layers[l]);
                 model.Layers[l] = PlateAssembly.Labelled(one, oi).Layers[0];
+                foreach (var p in model.Layers[l].Paths.Where(p => p.Role == PathRole.WipeTower && p.ObjectIndex == oi)) p.ObjectIndex = -1; // the plate's
             }
         model.Plan ??= work.Length == 1 ? work[0].Plan : null;
         var adhesion = mods.Support.Adhesion(slices, plate);
@@ -67,6 +72,8 @@ public sealed class FilePipeline(ModuleSet mods, ModuleRegistry registry, Pipeli
         var motion = Timed(timings, "motion", "", () => mods.Motion.Plan(model, plate, progress));
         LayerIndexer.EnsureLayers(model, motion, mods.Kinematics);
         var collisions = Options.RunCollisionCheck ? Timed(timings, "collision", "", () => mods.Collision.Check(model, motion, plate, progress)) : [];
+        if (collisions.Count > 0 && Cfg.S(plate, EngineKeys.CollisionCheck, "error") == "error")
+            throw new InvalidOperationException($"the collision check found {collisions.Count} collision(s) (collision_check = error):\n  " + string.Join("\n  ", collisions));
         var estimate = Timed(timings, "estimate", "", () => mods.Analysis.Estimate(model, motion, plate));
         Timed(timings, "gcode", "", () =>
         {
@@ -101,58 +108,65 @@ public sealed class FilePipeline(ModuleSet mods, ModuleRegistry registry, Pipeli
         };
     }
 
-    /// <summary>Repair, plan, slice, classify, overhangs and support of one object, or its results of the last run
-    /// when its geometry and the settings it read are unchanged.</summary>
+    /// <summary>Repair, plan, slice and classify one object, or its results of the last run when its geometry and the
+    /// settings it read are unchanged. The slicer gets a copy of the object lifted by the support module's part lift
+    /// (a raft), its volumes repaired one by one where the repair report lists fixes.</summary>
     private ObjectWork PrepareObject(Scene scene, ModelObject o, IProgressSink progress)
     {
         var eff = scene.Effective(o);
         var hash = Hashing.Object(o);
         lock (_cache)
-            if (_cache.TryGetValue(o.Id, out var last) && last.Hash == hash && SettingsTracker.Fingerprint(eff, last.Keys) == last.Fingerprint)
+            if (Options.Incremental && _cache.TryGetValue(o.Id, out var last) && last.Hash == hash && SettingsTracker.Fingerprint(eff, last.Keys) == last.Fingerprint)
                 return last with { Timings = last.Timings.Select(t => t with { Seconds = 0, Cached = true }).ToList() };
 
-        var timings = new List<StageTiming>();
-        var keys = new HashSet<string>(StringComparer.Ordinal);
-        T Stage<T>(string stage, Func<ConfigSet, T> body)
-        {
-            var sw = Stopwatch.StartNew();
-            var (result, read) = SettingsTracker.Track(eff, body);
-            keys.UnionWith(read);
-            timings.Add(new StageTiming(stage, o.Name, sw.Elapsed.TotalSeconds, false, read.Count));
-            return result;
-        }
-
-        var world = o.WorldMesh();
+        var w = new ObjectWork(hash, new HashSet<string>(StringComparer.Ordinal), "", null!, null!, null!, [], null!, [], o);
         MeshReport report = null!;
-        var repaired = Stage("repair", _ => mods.Repair.Repair(world, out report));
-        var sliced = o;
-        if (Hashing.Mesh(repaired) != Hashing.Mesh(world))
+        var sliced = Stage(w, eff, "repair", c =>
         {
-            // the slicer gets a repaired copy; the object itself stays as it is
-            sliced = new ModelObject { Id = o.Id, Name = o.Name, SourcePath = o.SourcePath, Extruder = o.Extruder, Printable = o.Printable };
-            foreach (var (k, v) in o.Overrides.Values) sliced.Overrides.Values[k] = v;
-            sliced.LayerRangeOverrides.AddRange(o.LayerRangeOverrides);
-            sliced.LayerEvents.AddRange(o.LayerEvents);
-            sliced.Volumes.Add(new ModelVolume { Name = o.Name, Mesh = repaired, Extruder = o.Volumes.FirstOrDefault()?.Extruder ?? 0 });
-            foreach (var v in o.Volumes.Where(v => v.Kind != VolumeKind.Model))
+            mods.Repair.Repair(o.WorldMesh(), out report);
+            bool fixes = report.Fixes.Any(f => f != "no problems found");
+            var copy = new ModelObject { Id = o.Id, Name = o.Name, SourcePath = o.SourcePath, Extruder = o.Extruder, Printable = o.Printable,
+                Transform = Transform3.Translation(new Vec3(0, 0, Call(mods.Support, "PartLift", c) as double? ?? 0)) * o.Transform };
+            foreach (var (k, v) in o.Overrides.Values) copy.Overrides.Values[k] = v;
+            copy.LayerRangeOverrides.AddRange(o.LayerRangeOverrides);
+            copy.LayerEvents.AddRange(o.LayerEvents);
+            foreach (var v in o.Volumes)
             {
-                var copy = new ModelVolume { Name = v.Name, Kind = v.Kind, Extruder = v.Extruder, Mesh = v.Mesh, Transform = o.Transform * v.Transform };
-                foreach (var (k, val) in v.Overrides.Values) copy.Overrides.Values[k] = val;
-                sliced.Volumes.Add(copy);
+                var vc = new ModelVolume { Name = v.Name, Kind = v.Kind, Extruder = v.Extruder, Mesh = v.Mesh, Transform = v.Transform };
+                foreach (var (k, val) in v.Overrides.Values) vc.Overrides.Values[k] = val;
+                foreach (var (k, paint) in v.Paint) vc.Paint[k] = paint;
+                // Core's repair rebases the paint onto the repaired volume
+                if (fixes && v.Kind == VolumeKind.Model && Call(mods.Repair, "RepairVolume", vc) is null) vc.Mesh = mods.Repair.Repair(vc.Mesh, out _);
+                copy.Volumes.Add(vc);
             }
-        }
-        var plan = Stage("plan", c => mods.Planner.Plan(repaired, c, progress));
-        var slices = Stage("slice", c => mods.Slicer.Slice(sliced, plan, c, progress));
-        Stage("classify", c => { mods.Classifier.Classify(slices, sliced, c, progress); return 0; });
-        OverhangReport overhangs;
-        lock (mods.Support)   // the support module keeps state from the overhang analysis to the generation
-        {
-            overhangs = Stage("overhangs", c => mods.Support.AnalyseOverhangs(repaired, plan, c, sliced));
-            Stage("support", c => { mods.Support.Generate(slices, repaired, c, progress, sliced); return 0; });
-        }
-        var w = new ObjectWork(hash, keys, SettingsTracker.Fingerprint(eff, keys), report, repaired, plan, slices, overhangs, timings);
-        lock (_cache) _cache[o.Id] = w;
+            return copy;
+        });
+        var world = sliced.WorldMesh();
+        var plan = Stage(w, eff, "plan", c => mods.Planner.Plan(world, c, progress));
+        var slices = Stage(w, eff, "slice", c => mods.Slicer.Slice(sliced, plan, c, progress));
+        Stage(w, eff, "classify", c => { mods.Classifier.Classify(slices, sliced, c, progress); return 0; });
+        return w with { Mesh = report, World = world, Plan = plan, Slices = slices, Sliced = sliced };
+    }
+
+    /// <summary>Overhangs and support of one object; the support module keeps state from the overhang analysis to
+    /// the generation and on to the plate's adhesion, so the objects come here one by one.</summary>
+    private ObjectWork SupportObject(ObjectWork w, ConfigSet eff, IProgressSink progress)
+    {
+        var overhangs = Stage(w, eff, "overhangs", c => mods.Support.AnalyseOverhangs(w.World, w.Plan, c, w.Sliced));
+        Stage(w, eff, "support", c => { mods.Support.Generate(w.Slices, w.World, c, progress, w.Sliced); return 0; });
+        w = w with { Overhangs = overhangs, Fingerprint = SettingsTracker.Fingerprint(eff, w.Keys) };
+        lock (_cache) _cache[w.Sliced.Id] = w;
         return w;
+    }
+
+    /// <summary>Runs one stage of an object, recording its time and the settings it read.</summary>
+    private static T Stage<T>(ObjectWork w, ConfigSet eff, string stage, Func<ConfigSet, T> body)
+    {
+        var sw = Stopwatch.StartNew();
+        var (result, read) = SettingsTracker.Track(eff, body);
+        ((HashSet<string>)w.Keys).UnionWith(read);
+        w.Timings.Add(new StageTiming(stage, w.Sliced.Name, sw.Elapsed.TotalSeconds, false, read.Count));
+        return result;
     }
 
     private static T Timed<T>(List<StageTiming> timings, string stage, string obj, Func<T> body)
