@@ -1,6 +1,7 @@
 using RALRAVIK.Cli;
 using RALRAVIK.Contracts;
 using RALRAVIK.Core;
+using RALRAVIK.Engine;
 using Xunit;
 
 namespace RALRAVIK.Tests;
@@ -39,7 +40,7 @@ public class CliTests
         var moves = GCode.Extrusions(gcode);
         Assert.Equal(20, moves.Max(m => m.Z), 0.3);
         Assert.True(moves.GroupBy(m => m.Layer).Count() >= 90);
-        Assert.Contains("IToolpathGenerator", o);
+        Assert.Matches(@"IToolpathGenerator +<- RALRAVIK\.Toolpath\.ToolpathGenerator", o);
         Assert.Matches(@"object 'box': 8 vertices, 12 triangles, closed", o);
         Assert.Matches(@"estimate: .*cost ₹\d+\.\d\d", o);
         Assert.Contains("timing: gcode", o);
@@ -61,14 +62,30 @@ public class CliTests
     [Theory]
     [InlineData(".stl")]
     [InlineData(".3mf")]
-    [InlineData(".ralravik")]
     public void StagedPlateIsWrittenAndLoadsBack(string ext)
     {
         var output = CoreTests.Temp(ext);
         Assert.Equal(0, Cli(Model(MeshPrimitives.Cube(10), "cube"), Model(MeshPrimitives.Cube(6), "small"), "-o", output).Code);
         var (code, o, _) = Cli(output, "-o", CoreTests.Temp(".gcode"));
         Assert.Equal(0, code);
-        Assert.Matches(@"volume 1216 mm3|volume 1000 mm3", o);
+        Assert.Contains("volume 1216 mm3", o);
+    }
+
+    [Fact]
+    public void ProjectKeepsItsPlacementAndTheNamedProcess()
+    {
+        var output = CoreTests.Temp(".ralravik");
+        Assert.Equal(0, Cli(Model(MeshPrimitives.Cube(10), "cube"), Model(MeshPrimitives.Cube(6), "small"), "-o", output).Code);
+        var project = ProjectIO.Load(output);
+        project.Plates[0].Objects.Single(x => x.Name == "small").Transform = Transform3.Translation(new Vec3(60, 40, 0));
+        ProjectIO.Save(output, project);
+        var (code, o, _) = Cli(output, "--process", "Conical", "-o", CoreTests.Temp(".gcode"));
+        Assert.Equal(0, code);
+        Assert.Contains("volume 1000 mm3", o);
+        Assert.Contains("volume 216 mm3", o);
+        Assert.Contains("bounds (57, 37, 0) .. (63, 43, 6)", o);
+        Assert.Contains("process '0.20mm Conical 5-axis'", o);
+        Assert.Contains("(conical)", o);
     }
 
     [Fact]

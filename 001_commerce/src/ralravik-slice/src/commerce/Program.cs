@@ -60,14 +60,17 @@ public static class Program
         foreach (var project in models.Where(IsProject))
         {
             var plate = ProjectIO.Load(project).Plates[0];
-            (scene.Printer, scene.Filament, scene.Process) = (plate.Printer, plate.Filament, plate.Process);
+            (scene.Printer, scene.Filament, scene.Process) = (printerName == null ? plate.Printer : scene.Printer,
+                filamentName == null ? plate.Filament : scene.Filament, processName == null ? plate.Process : scene.Process);
             scene.ExtruderFilaments.AddRange(plate.ExtruderFilaments);
             scene.Objects.AddRange(plate.Objects);
         }
         var mods = registry.Create(scene.Printer);
-        scene.Objects.AddRange(SceneTools.Load(mods, models.Where(m => !IsProject(m))));
+        var loaded = new Scene();
+        loaded.Objects.AddRange(SceneTools.Load(mods, models.Where(m => !IsProject(m))));
+        scene.Objects.AddRange(loaded.Objects);
         if (orient) SceneTools.AutoOrient(mods, scene);
-        SceneTools.Arrange(scene);
+        SceneTools.Arrange(loaded); // a project's objects stay where the project placed them
 
         foreach (var line in registry.Report()) o.WriteLine(line);
         o.WriteLine($"profiles: printer '{scene.Printer.Name}', filament '{scene.Filament.Name}', process '{scene.Process.Name}'");
