@@ -157,7 +157,7 @@ public sealed class FallbackSettingsSchema : ISettingsSchema
         ["first_layer_height"]     = ("Quality", SettingScope.Process, 0.04, 0.8, "First layer height"),
         ["slicing_mode"]           = ("5-axis", SettingScope.Process, null, null, "Slicing strategy"),
         ["conical_angle"]          = ("5-axis", SettingScope.Process, 5, 60, "Cone angle"),
-        ["conical_core_radius"]    = ("5-axis", SettingScope.Process, 0, 125, "Cone core radius (0 = auto)"),
+        ["conical_core_radius"]    = ("5-axis", SettingScope.Process, null, 125, "Cone core radius (0 = auto)"),
         ["perimeters"]             = ("Strength", SettingScope.Process, 0, 20, "Wall loops"),
         ["top_solid_layers"]       = ("Strength", SettingScope.Process, 0, 50, "Top shell layers"),
         ["bottom_solid_layers"]    = ("Strength", SettingScope.Process, 0, 50, "Bottom shell layers"),
@@ -184,7 +184,7 @@ public sealed class FallbackSettingsSchema : ISettingsSchema
                      : kv.Key.Contains("gcode") ? SettingType.MultiLine
                      : double.TryParse(kv.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out _) ? SettingType.Float
                      : SettingType.String;
-            var enumVals = kv.Key == "slicing_mode" ? new[] { "planar", "conical", "auto_5axis" }
+            var enumVals = kv.Key == "slicing_mode" ? new[] { "planar", "conical", "cylindrical", "curved", "auto_5axis" }
                          : kv.Key == "print_sequence" ? new[] { "by_layer", "by_object" } : null;
             var scope = m.Group != null ? m.Scope
                 : kv.Key.StartsWith("machine_") || kv.Key is "nozzle_diameter" or "printer_model" ? SettingScope.Machine

@@ -131,6 +131,38 @@ public class EngineTests
     }
 
     [Fact]
+    public void CalibrationScheduleSetsTheTowerTemperatures()
+    {
+        var s = new ConfigSet("tower");
+        s.Set("calibration_mode", "temperature_tower");
+        s.Set("calibration_schedule", "temperature: 0=230, 5=220, 10=210");
+        var job = RALRAVIK.Engine.Calibration.CalibrationGenerator.FromSettings(s)!;
+        var temps = job.Objects[0].LayerEvents.Where(e => e.Text.StartsWith("M104")).Select(e => (e.Z, e.Text));
+        Assert.Equal(new[] { (5.0, "M104 S220 ; calibration: schedule"), (10.0, "M104 S210 ; calibration: schedule") }, temps);
+    }
+
+    [Fact]
+    public void UserProfileFindsItsParentWhateverTheFileOrder()
+    {
+        // The same two file names in two folders: whichever order a folder lists them in, one child comes before its parent.
+        var dir = Path.Combine(Path.GetTempPath(), "ralravik-" + Guid.NewGuid().ToString("N"));
+        foreach (var (folder, a, b) in new[]
+        {
+            ("processes", """{"name": "Fine child", "inherits": "Fine", "values": {}}""", """{"name": "Fine", "values": {"layer_height": "0.1"}}"""),
+            ("filaments", """{"name": "Hot", "values": {"temperature": "230"}}""", """{"name": "Hot child", "inherits": "Hot", "values": {}}"""),
+        })
+        {
+            Directory.CreateDirectory(Path.Combine(dir, folder));
+            File.WriteAllText(Path.Combine(dir, folder, "a.json"), a);
+            File.WriteAllText(Path.Combine(dir, folder, "b.json"), b);
+        }
+
+        var store = new ModuleRegistry(new RegistryOptions { ProfilesDirectory = dir }).Create().Profiles;
+        Assert.Equal(0.1, SceneTools.FindProfile(store.Processes, "Fine child", "process").Float("layer_height"));
+        Assert.Equal(230, SceneTools.FindProfile(store.Filaments, "Hot child", "filament").Float("temperature"));
+    }
+
+    [Fact]
     public void SavedProfileKeepsItsParentWhenReadBack()
     {
         var dir = Path.Combine(Path.GetTempPath(), "ralravik-" + Guid.NewGuid().ToString("N"));

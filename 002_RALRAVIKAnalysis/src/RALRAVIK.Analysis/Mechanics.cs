@@ -155,7 +155,7 @@ public static class Infill
         {
             // planar square lattice
             "rectilinear" or "alignedrectilinear" or "line" or "grid" or "lines" or "cross"
-                or "zigzag" or "monotonic" or "monotoniclines" or "octagramspiral"
+                or "zigzag" or "monotonic" or "monotoniclines" or "monotonicline" or "octagramspiral"
                 or "concentric" or "hilbertcurve" or "archimedeanchords"
                 => Lines with { Name = key },
 

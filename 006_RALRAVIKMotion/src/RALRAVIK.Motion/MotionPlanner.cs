@@ -931,8 +931,8 @@ public sealed class MotionPlanner : IMotionPlanner
                 }
 
                 var dist = PyMath.Dist(prevP.X, prevP.Y, prevP.Z, pt.P.X, pt.P.Y, pt.P.Z);
-                var rot = Math.Max(Math.Abs(bDeg - prev.B), Math.Abs(c - prev.C));
-                var dt = Math.Max(Math.Max(dist / speed, rot / S.MaxRotarySpeed), AxisTime(prev, x, y, z, bDeg, c));
+                var rot = Math.Max(Math.Abs(bDeg - prev.B) / S.MaxBSpeed, Math.Abs(c - prev.C) / S.MaxCSpeed);
+                var dt = Math.Max(Math.Max(dist / speed, rot), AxisTime(prev, x, y, z, bDeg, c));
                 if (extruding)
                 {
                     E += dist * eRate;
@@ -1298,7 +1298,7 @@ public sealed class MotionPlanner : IMotionPlanner
             {
                 var ci = i == steps ? cTo : c0 + dc * i / steps;
                 var (x, y, z, bDeg, c) = K.Inverse(Cur.P, Vec3.UnitZ, ci);
-                var dt = Math.Max(Math.Abs(c - prev.C) / S.MaxRotarySpeed, AxisTime(prev, x, y, z, bDeg, c));
+                var dt = Math.Max(Math.Abs(c - prev.C) / S.MaxCSpeed, AxisTime(prev, x, y, z, bDeg, c));
                 var raw = new Raw
                 {
                     X = x, Y = y, Z = z, B = bDeg, C = c, E = E, Dt = dt, Dist = 0, Role = PathRole.Travel,

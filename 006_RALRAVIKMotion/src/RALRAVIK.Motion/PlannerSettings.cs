@@ -51,7 +51,8 @@ public sealed class PlannerSettings
             MaxSegmentLength = c.F("max_segment_length", 0.5),
             MaxSegmentAngle = c.F("max_segment_angle", 1),
             SphericalAxis = c.B("spherical_axis_interpolation", false),
-            MaxRotarySpeed = c.F("max_rotary_speed", 90),
+            MaxBSpeed = c.F("b_axis_max_speed", 300),
+            MaxCSpeed = c.F("c_axis_max_speed", 90),
             VerticalEpsDeg = c.F("vertical_eps_deg", 0.05),
             AxisSpeedMargin = c.F("axis_speed_margin", 0.98),
             AccelMargin = c.F("accel_margin", 0.98),
@@ -66,7 +67,7 @@ public sealed class PlannerSettings
             DetuneHigh = c.F("detune_band_high", 1.5),
             DetuneMargin = c.F("detune_margin", 0.03),
             // cooling
-            Cooling = c.B("cooling", true),
+            Cooling = c.B("cooling", true) && c.B("slowdown_for_layer_cooling", true),
             SlowDownLayerTime = c.F("slow_down_layer_time", 8),
             MinLayerTime = c.F("min_layer_time", 0),
             // events and objects
@@ -119,7 +120,8 @@ public sealed class PlannerSettings
     public double MaxSegmentLength { get; private init; }
     public double MaxSegmentAngle { get; private init; }
     public bool SphericalAxis { get; private init; }
-    public double MaxRotarySpeed { get; private init; }
+    public double MaxBSpeed { get; private init; }
+    public double MaxCSpeed { get; private init; }
     public double VerticalEpsDeg { get; private init; }
     public double AxisSpeedMargin { get; private init; }
     public double AccelMargin { get; private init; }

@@ -46,6 +46,7 @@ public sealed class FallbackProfileStore : IProfileStore
         {
             var d = Path.Combine(dir, f);
             if (!Directory.Exists(d)) continue;
+            var parents = new List<(ConfigSet Profile, string Parent)>();
             foreach (var file in Directory.GetFiles(d, "*.json"))
             {
                 try
@@ -54,13 +55,14 @@ public sealed class FallbackProfileStore : IProfileStore
                     var name = j.RootElement.TryGetProperty("name", out var n) ? n.GetString() ?? Path.GetFileNameWithoutExtension(file) : Path.GetFileNameWithoutExtension(file);
                     var cs = new ConfigSet(name, null);
                     if ((j.RootElement.TryGetProperty("inherits", out var inh) || j.RootElement.TryGetProperty("parent", out inh)) && inh.ValueKind == JsonValueKind.String)
-                        cs.Parent = l.FirstOrDefault(x => x.Name == inh.GetString());
+                        parents.Add((cs, inh.GetString()!));
                     if (j.RootElement.TryGetProperty("values", out var vals))
                         foreach (var p in vals.EnumerateObject()) cs.Values[p.Name] = p.Value.ValueKind == JsonValueKind.String ? p.Value.GetString()! : p.Value.GetRawText();
                     l.RemoveAll(x => x.Name == name); l.Add(cs);
                 }
                 catch { /* ignore */ }
             }
+            foreach (var (cs, parent) in parents) cs.Parent = l.FirstOrDefault(x => x.Name == parent);
         }
     }
 
