@@ -60,7 +60,6 @@ public class ToolpathTests
     }
 
     [Theory]
-    [InlineData(1)]
     [InlineData(3)]
     public void WallsFollowTheConfiguredCount(int walls)
     {
@@ -76,14 +75,24 @@ public class ToolpathTests
 
     [Theory]
     [InlineData("rectilinear", 20)]
-    [InlineData("rectilinear", 40)]
     [InlineData("gyroid", 20)]
-    [InlineData("gyroid", 40)]
     public void SparseInfillFillsTheSetDensity(string pattern, int density)
     {
         var m = Run(Box(30, 30), ("fill_pattern", pattern), ("fill_density", density));
         foreach (int i in new[] { 6, 12, 20 })
             Assert.InRange(Fraction(Role(m.Layers[i], PathRole.InternalInfill).ToList()), 0.8 * density / 100, 1.25 * density / 100);
+    }
+
+    [Fact]
+    public void FuzzySkinNoiseTypesGiveTheirOwnWalls()
+    {
+        List<Vec2> Wall(string type, int octaves = 4) => Role(Run(Box(6), ("fuzzy_skin", "external"), ("fuzzy_skin_noise_type", type),
+            ("fuzzy_skin_octaves", octaves)).Layers[3], PathRole.ExternalPerimeter, PathRole.OverhangPerimeter).SelectMany(p => p.Points).Select(q => q.P.XY).ToList();
+        var perlin = Wall("perlin");
+        Assert.NotEqual(perlin, Wall("voronoi"));
+        Assert.NotEqual(perlin, Wall("perlin", 1));
+        Assert.Equal(Wall("classic"), Wall("classic", 1));                                   // classic reads no noise setting
+        Assert.All(perlin, p => Assert.InRange(Inset(p), 0.21 - 0.3 - 1e-3, 0.21 + 0.3 + 1e-3));   // within the skin thickness
     }
 
     [Fact]

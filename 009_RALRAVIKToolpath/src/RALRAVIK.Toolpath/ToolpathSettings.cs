@@ -215,6 +215,11 @@ internal sealed class ToolpathSettings(Cfg c, List<string> warn)
     public double FuzzyThickness { get; } = c.F("fuzzy_skin_thickness");
     public double FuzzyPointDist { get; } = c.F("fuzzy_skin_point_distance");
     public bool FuzzyFirstLayer { get; } = c.B("fuzzy_skin_first_layer");
+    public FuzzyNoise FuzzyNoise { get; } = Pick(c, warn, "fuzzy_skin_noise_type", ("classic", FuzzyNoise.Classic), ("perlin", FuzzyNoise.Perlin),
+        ("billow", FuzzyNoise.Billow), ("ridgedmulti", FuzzyNoise.RidgedMulti), ("voronoi", FuzzyNoise.Voronoi));
+    public double FuzzyScale { get; } = c.F("fuzzy_skin_scale");
+    public int FuzzyOctaves { get; } = c.I("fuzzy_skin_octaves");
+    public double FuzzyPersistence { get; } = c.F("fuzzy_skin_persistence");
     public bool Spiral { get; } = c.B("spiral_mode");
     public bool SpiralSmooth { get; } = c.B("spiral_mode_smooth");
     public double SpiralMaxSmoothing { get; } = c.Abs("spiral_mode_max_xy_smoothing", Noz(c));

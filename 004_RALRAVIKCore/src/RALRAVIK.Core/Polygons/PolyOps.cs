@@ -175,6 +175,12 @@ public static class PolyOps
         EndCap ends = EndCap.Round, JoinStyle join = JoinStyle.Round, double miterLimit = 3.0)
     {
         if (radius <= 0) return [];
+        if (ends == EndCap.OneSideLeft) // each path a closed ring: the band between it and its offset to the left
+            return Union(polylines.SelectMany(p =>
+            {
+                var ring = new ExPolygon { Contour = new Polygon2(p) };
+                return Xor([ring], Offset([ring], ring.Area() > 0 ? -radius : radius, join, miterLimit));
+            }));
         var co = new ClipperOffset(miterLimit, 50.0, false, false);
         var paths = ToOpenPaths(polylines);
         var jt = join switch

@@ -11,6 +11,7 @@ internal enum IroningType { None, Top, Topmost, Solid, No = None }
 internal enum CornerPref { None, Hide, Expose, HideOrExpose, Smart }
 internal enum CombMode { Off, All, NotInSkin, InfillOnly }
 internal enum FuzzyMode { None, External, All, AllWalls }
+internal enum FuzzyNoise { Classic, Perlin, Billow, RidgedMulti, Voronoi }
 internal enum FillKind { Sparse, Solid, Top, Bottom, Bridge, InternalBridge }
 
 /// <summary>On-slice / placeholder surface when no <see cref="ILayerSurface"/> is supplied.</summary>
