@@ -66,7 +66,7 @@ internal sealed class VolumePaint(ModelObject o, int volumeIndex)
     /// along the view direction <paramref name="dir"/> over the faces turned to the viewer (Circle). Triangles the stamp only
     /// partly covers are split up to <paramref name="depth"/> levels; a leaf at the limit takes the value when its centre is
     /// covered. Returns the number of triangles changed.</summary>
-    public int Brush(string key, byte value, Vec3 at, double radius, BrushShape shape, Vec3 dir, int depth = 0)
+    public int Brush(string key, byte value, Vec3 at, double radius, BrushShape shape, Vec3 dir, int depth = 6)
     {
         var ch = Channel(key);
         var w = World();
