@@ -46,7 +46,7 @@ public sealed class FallbackProfileStore : IProfileStore
         {
             var d = Path.Combine(dir, f);
             if (!Directory.Exists(d)) continue;
-            var parents = new List<(ConfigSet Profile, string Parent)>();
+            var parents = new List<(ConfigSet Profile, string Parent, ConfigSet? Replaced)>();
             foreach (var file in Directory.GetFiles(d, "*.json"))
             {
                 try
@@ -55,14 +55,15 @@ public sealed class FallbackProfileStore : IProfileStore
                     var name = j.RootElement.TryGetProperty("name", out var n) ? n.GetString() ?? Path.GetFileNameWithoutExtension(file) : Path.GetFileNameWithoutExtension(file);
                     var cs = new ConfigSet(name, null);
                     if ((j.RootElement.TryGetProperty("inherits", out var inh) || j.RootElement.TryGetProperty("parent", out inh)) && inh.ValueKind == JsonValueKind.String)
-                        parents.Add((cs, inh.GetString()!));
+                        parents.Add((cs, inh.GetString()!, l.FirstOrDefault(x => x.Name == name)));
                     if (j.RootElement.TryGetProperty("values", out var vals))
                         foreach (var p in vals.EnumerateObject()) cs.Values[p.Name] = p.Value.ValueKind == JsonValueKind.String ? p.Value.GetString()! : p.Value.GetRawText();
                     l.RemoveAll(x => x.Name == name); l.Add(cs);
                 }
                 catch { /* ignore */ }
             }
-            foreach (var (cs, parent) in parents) cs.Parent = l.FirstOrDefault(x => x.Name == parent);
+            // a profile that inherits its own name inherits the one it replaces
+            foreach (var (cs, parent, replaced) in parents) cs.Parent = parent == cs.Name ? replaced : l.FirstOrDefault(x => x.Name == parent);
         }
     }
 
