@@ -135,6 +135,22 @@ public class SlicingTests
     }
 
     [Fact]
+    public void AutoWithoutAConicalLayerIsPlanarAndCurvedLayersStayFlatOverTheFootprint()
+    {
+        var auto = new LayerPlanner().Plan(MeshPrimitives.Box(20, 20, 20),
+            Config(("slicing_mode", "auto_5axis"), ("conical_transition_height", 100)), NullProgress.Instance);
+        Assert.Equal("planar", auto.Strategy);
+        // A mushroom: nothing overhangs over the stem's footprint (r 2), so the nozzle stays upright there.
+        var o = Parts(MeshPrimitives.Cylinder(2, 14), MeshPrimitives.Cylinder(6, 2));
+        o.Volumes[1].Transform = Transform3.Translation(new Vec3(0, 0, 14));
+        var (_, layers) = Run(o, Config(("slicing_mode", "curved")), classify: false);
+        var stem = layers.SelectMany(l => l.Islands.SelectMany(e => e.Contour.Points).Where(p => p.Length <= 2.001)
+            .Select(p => Tilt(l.Surface, p))).ToList();
+        Assert.NotEmpty(stem);
+        Assert.All(stem, t => Assert.InRange(t, 0, 0.05));
+    }
+
+    [Fact]
     public void ModifierVolumeGetsItsRegionOverride()
     {
         var o = Parts(MeshPrimitives.Box(20, 20, 4));

@@ -13,8 +13,9 @@ namespace RALRAVIK.Slicing;
 /// profile, precise z). conical: a ConeField family (flat core, inward cones), over a planar base up to
 /// conical_transition_height when set. cylindrical: CylinderField shells round a planar core of
 /// cylindrical_core_radius. curved: a height field growing by tan(curved_angle) with the distance from the
-/// footprint (or the section at curved_transition_height, over a planar base). auto_5axis picks conical over
-/// planar when the cone cuts the overhang area by more than 20% and the tilted head clears the bed.
+/// footprint (or the section at curved_transition_height, over a planar base), flat over it. auto_5axis picks conical
+/// over planar when the cone cuts the overhang area by more than auto_5axis_min_cure_fraction (20%) and the tilted
+/// head clears the bed.
 /// Cone and cylinder axes default to the footprint centre, their core radius to the footprint radius.
 /// </summary>
 public sealed class LayerPlanner : ILayerPlanner
@@ -35,13 +36,14 @@ public sealed class LayerPlanner : ILayerPlanner
             var (planar, cone) = (Planar(md, s, []), Conical(mesh, md, s, c, []));
             double areaP = OverhangAnalysis.Analyse(mesh, planar, thr).ResidualAreaMm2;
             double areaC = OverhangAnalysis.Analyse(mesh, cone, thr).ResidualAreaMm2;
-            var field = cone.Surfaces.OfType<ConicalSurface>().First().Cone;
-            double low = md.Z.Where((z, i) => (new Vec2(md.X[i], md.Y[i]) - field.Axis).Length > field.R0 + 0.05)
+            var field = cone.Surfaces.OfType<ConicalSurface>().FirstOrDefault()?.Cone;
+            double low = field is null ? 0 : md.Z.Where((z, i) => (new Vec2(md.X[i], md.Y[i]) - field.Axis).Length > field.R0 + 0.05)
                 .DefaultIfEmpty(double.PositiveInfinity).Min() - md.Z.Min();
-            double need = MachineReach.From(c).ClearanceNeeded(field.AlphaDeg);
-            bool cures = areaP > 1.0 && areaC < 0.8 * areaP, fits = low >= need;
+            double need = field is null ? 0 : MachineReach.From(c).ClearanceNeeded(field.AlphaDeg);
+            bool cures = field is not null && Cfg.Str(c, K.Auto5AxisStrategies, "planar,conical").Contains("conical")
+                && areaP > Cfg.F(c, K.Auto5AxisMinCureArea, 1.0) && areaC < (1 - Cfg.F(c, K.Auto5AxisMinCureFraction, 0.2)) * areaP, fits = low >= need;
             plan = cures && fits ? cone : planar;
-            notes.Add($"auto_5axis: planar leaves {areaP:0} mm2 of overhang, conical {field.AlphaDeg:0}deg {areaC:0} mm2; lowest cone point {low:0.0} mm up (head needs {need:0.0})");
+            notes.Add(field is null ? "auto_5axis: no conical layer in the cone plan" : $"auto_5axis: planar leaves {areaP:0} mm2 of overhang, conical {field.AlphaDeg:0}deg {areaC:0} mm2; lowest cone point {low:0.0} mm up (head needs {need:0.0})");
             notes.Add($"auto_5axis -> {plan.Strategy}{(cures && !fits ? " (the tilted head would hit the bed)" : "")}");
             plan = plan with { Notes = [.. notes, .. plan.Notes] };
         }
@@ -108,7 +110,7 @@ public sealed class LayerPlanner : ILayerPlanner
 
     private static LayerPlan Conical(TriangleMesh mesh, MeshData md, SlicingSettings s, ConfigSet c, List<string> notes)
     {
-        double angle = Math.Clamp(Cfg.F(c, K.ConicalAngle, 45), 5, 60);
+        double angle = Math.Min(Math.Max(Cfg.F(c, K.ConicalAngle, 45), 5), Cfg.F(c, K.MaxTiltAngle, Cfg.F(c, K.HeadMaxTilt, 60)));
         var (center, foot) = Foot(mesh, s.FirstLayerHeight, new Vec2(Cfg.F(c, K.ConicalAxisX, 0), Cfg.F(c, K.ConicalAxisY, 0)));
         double r0 = Cfg.F(c, K.ConicalCoreRadius, Cfg.F(c, K.ConeCoreRadius, 0));
         bool inward = Cfg.Str(c, K.ConicalDirection, "outward").Trim() == "inward";
@@ -150,7 +152,9 @@ public sealed class LayerPlanner : ILayerPlanner
         var foot = PolyOps.Union(loops.Where(l => l.Points.Count >= 3).Select(l => new Polygon2(l.Points)));
         var box = Box2.Empty;
         for (int i = 0; i < md.NV; i++) box = box.Include(new Vec2(md.X[i], md.Y[i]));
-        var field = new HeightFieldField(HeightField.DistanceTo(foot, box.Expand(2 * cell), cell)
+        // The B-spline blends control values up to 2 cells away along each grid axis: the distance from the footprint
+        // grown by 2 cells keeps the field flat over it (to some 0.03 degrees where its edge runs diagonal to the grid).
+        var field = new HeightFieldField(HeightField.DistanceTo(PolyOps.Offset(foot, 2 * cell), box.Expand(2 * cell), cell)
             .Scaled(Math.Tan(angle * Math.PI / 180)), $"distance from the section at z {zf:0.###}");
         var list = Graph(md, s, field, zT, Cfg.F(c, K.CurvedLayerHeight, s.LayerHeight), notes,
             (i, level, h, dz) => new HeightFieldSurface(field, i, level, h) { DomainMinZ = dz });

@@ -56,6 +56,7 @@ public sealed record SlicingSettings
         if (use.HasFlag(SettingsUse.Plan))
         {
             double lh = Cfg.F(c, K.LayerHeight, s.LayerHeight);
+            if (lh <= 0) throw new ArgumentException($"{K.LayerHeight} must be above 0 (it is {lh})");
             var prof = Cfg.List(c, K.LayerHeightProfile);
             s = s with
             {
