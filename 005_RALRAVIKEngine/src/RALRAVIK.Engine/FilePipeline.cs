@@ -152,6 +152,7 @@ public sealed class FilePipeline(ModuleSet mods, ModuleRegistry registry, Pipeli
     /// the generation and on to the plate's adhesion, so the objects come here one by one.</summary>
     private ObjectWork SupportObject(ObjectWork w, ConfigSet eff, IProgressSink progress)
     {
+        w.Timings.RemoveAll(t => t.Cached && t.Stage is "overhangs" or "support");   // a reused object running again
         var overhangs = Stage(w, eff, "overhangs", c => mods.Support.AnalyseOverhangs(w.World, w.Plan, c, w.Sliced));
         Stage(w, eff, "support", c => { mods.Support.Generate(w.Slices, w.World, c, progress, w.Sliced); return 0; });
         w = w with { Overhangs = overhangs, Fingerprint = SettingsTracker.Fingerprint(eff, w.Keys) };
