@@ -18,7 +18,7 @@ public static class Program
     {
         try { return Run(args, Console.Out); }
         catch (UsageException e) { Console.Error.WriteLine("ralravik-slice: " + e.Message); Console.Error.WriteLine(Usage); return 2; }
-        catch (Exception e) { Console.Error.WriteLine("ralravik-slice: " + e.Message); return 1; }
+        catch (Exception e) { Console.Error.WriteLine("ralravik-slice: " + e.GetBaseException().Message); return 1; }
     }
 
     static int Run(string[] args, TextWriter o)
