@@ -81,7 +81,7 @@ public abstract class MeshImporterBase : IMeshImporter
         var welded = VertexWelder.Weld(raw, Options.WeldTolerance, out int nonManifold, out int degenerate);
         if (!Options.DropDegenerate && degenerate > 0)
         {
-            welded = raw; // keep geometry as authored; the repair stage reports it
+            return Finish(raw, result, what, out _); // keep degenerate triangles after welding; the repair stage reports them
         }
         else if (degenerate > 0)
         {
