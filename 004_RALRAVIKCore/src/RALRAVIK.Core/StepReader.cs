@@ -477,7 +477,31 @@ internal sealed class StepReader
     private double AngleRad(object? o)
     {
         double v = Num(o);
+        if (_angUnit == null) _angUnit = AngleUnit();
+        if (!double.IsNaN(_angUnit.Value)) return v * _angUnit.Value;
         return Math.Abs(v) > Math.PI ? v * Math.PI / 180 : v;
+    }
+
+    private double? _angUnit;          // file plane-angle unit → radians, NaN when undeclared
+
+    private double AngleUnit()
+    {
+        foreach (var e in _f.Entities.Values)
+        {
+            var pa = e.PartArgs("GLOBAL_UNIT_ASSIGNED_CONTEXT");
+            if (pa == null || pa.Count == 0 || pa[0] is not List<object> units) continue;
+            foreach (var u in units)
+            {
+                var entity = _f.Get(u);
+                if (entity == null || !entity.Is("PLANE_ANGLE_UNIT")) continue;
+                var cb = entity.PartArgs("CONVERSION_BASED_UNIT");
+                if (cb == null) return 1.0;
+                var mu = cb.Count > 1 ? _f.Get(cb[1]) : null;
+                double f = mu != null && mu.Args.Count > 0 ? Num(mu.Args[0]) : double.NaN;
+                return double.IsFinite(f) ? f : Math.PI / 180;
+            }
+        }
+        return double.NaN;
     }
 
     // ---- edge sampling --------------------------------------------------------
@@ -715,6 +739,7 @@ internal sealed class StepReader
             if (inner == null) return;
             int start = mesh.Triangles.Count;
             TessellateFace(inner, mesh);
+            if (_faceEdges.TryGetValue(inner.Id, out var innerEdges)) _faceEdges[face.Id] = innerEdges;
             if (!Bool(face.Args[3]))
                 for (int t = start; t < mesh.Triangles.Count; t++)
                 {
