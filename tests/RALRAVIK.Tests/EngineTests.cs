@@ -171,6 +171,12 @@ public class EngineTests
         var job = RALRAVIK.Engine.Calibration.CalibrationGenerator.FromSettings(s)!;
         var temps = job.Objects[0].LayerEvents.Where(e => e.Text.StartsWith("M104")).Select(e => (e.Z, e.Text));
         Assert.Equal(new[] { (5.0, "M104 S220 ; calibration: schedule"), (10.0, "M104 S210 ; calibration: schedule") }, temps);
+
+        // the first range's retraction is set at the start too
+        s.Set("calibration_mode", "retraction_tower");
+        s.Set("calibration_schedule", "retract_length: 0=0.5, 5=1");
+        job = RALRAVIK.Engine.Calibration.CalibrationGenerator.FromSettings(s)!;
+        Assert.Equal(new[] { 0.0, 5.0 }, job.Objects[0].LayerEvents.Where(e => e.Text.StartsWith("M207")).Select(e => e.Z));
     }
 
     [Fact]

@@ -120,8 +120,7 @@ public static class CalibrationGenerator
             foreach (var (z0, z1, sc) in ranges)
             {
                 obj.LayerRangeOverrides.Add((z0, z1, sc));
-                if (z0 <= 0) continue;
-                if (sc.Values.TryGetValue("temperature", out var t))
+                if (z0 > 0 && sc.Values.TryGetValue("temperature", out var t))
                     obj.LayerEvents.Add(new LayerEvent(z0, LayerEventKind.GcodeEvent, 0, "M104 S" + t + " ; calibration: schedule"));
                 if (sc.Values.TryGetValue("pressure_advance", out var pa) && double.TryParse(pa, NumberStyles.Float, Inv, out var pav))
                     obj.LayerEvents.Add(new LayerEvent(z0, LayerEventKind.GcodeEvent, 0, PaCommand(flavor, pav)));
