@@ -78,6 +78,7 @@ public class CliTests
         Assert.Equal(0, Cli(Model(MeshPrimitives.Cube(10), "cube"), Model(MeshPrimitives.Cube(6), "small"), "-o", output).Code);
         var project = ProjectIO.Load(output);
         project.Plates[0].Objects.Single(x => x.Name == "small").Transform = Transform3.Translation(new Vec3(60, 40, 0));
+        File.WriteAllText(output + ".saving", "");   // left by a save that failed
         ProjectIO.Save(output, project);
         var (code, o, _) = Cli(output, "--process", "Conical", "-o", CoreTests.Temp(".gcode"));
         Assert.Equal(0, code);

@@ -165,6 +165,7 @@ public static class ProjectIO
         };
 
         string tmp = path + ".saving";
+        File.Delete(tmp);
         using (ZipArchive zip = ZipFile.Open(tmp, ZipArchiveMode.Create))
         {
             using (Stream s = zip.CreateEntry("project.json", CompressionLevel.Optimal).Open())
