@@ -81,7 +81,7 @@ public static class MotionLimits
             foreach (int at in offenders)
             {
                 double adjust = Math.Sqrt(junction2[at]) * 1.001;
-                if (at - 1 >= 0 && (locked is null || !locked[at]) && adjust > factor[at - 1])
+                if (at - 1 >= 0 && (locked is null || !locked[at - 1]) && adjust > factor[at - 1])
                 {
                     if (factor[at - 1] == 1) scaled.Add(at - 1);
                     factor[at - 1] = adjust;
