@@ -47,6 +47,9 @@ public class SlicingTests
             Assert.Empty(island.Holes);
             Assert.Equal(200, island.Area(), 3);
         }
+        // a part no taller than the first layer is that one layer, with precise_z_height too
+        var thin = new LayerPlanner().Plan(MeshPrimitives.Box(20, 10, 0.2), Config(("first_layer_height", 0.25), ("precise_z_height", 1)), NullProgress.Instance);
+        Assert.Single(thin.Surfaces);
     }
 
     [Fact]

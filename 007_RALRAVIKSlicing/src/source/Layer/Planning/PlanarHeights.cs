@@ -36,7 +36,7 @@ internal static class PlanarHeights
             foreach (double sz in stars)
             {
                 double dz = sz - z;
-                if (dz >= s.MinLayerHeight - 1e-9 || sz >= zEnd)
+                if (dz > 1e-9 && (dz >= s.MinLayerHeight - 1e-9 || sz >= zEnd))
                 {
                     double want = Math.Clamp(step(z), s.MinLayerHeight, s.MaxLayerHeight);
                     int n = Math.Max(1, (int)Math.Round(dz / want));
