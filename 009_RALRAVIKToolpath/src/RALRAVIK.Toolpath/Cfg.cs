@@ -37,9 +37,9 @@ internal sealed class Cfg
     private static double Num(string s, double fallback)
     {
         s = s.Trim();
-        if (s.EndsWith('%')) s = s[..^1];
         int comma = s.IndexOf(',');
-        if (comma >= 0) s = s[..comma];                              // "0.45, 0.25" - the first head
+        if (comma >= 0) s = s[..comma].Trim();                       // "0.45, 0.25" - the first head
+        if (s.EndsWith('%')) s = s[..^1];
         return double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out double d) ? d : fallback;
     }
     /// <summary>First number in <paramref name="s"/>, else 0.</summary>
