@@ -75,7 +75,7 @@ internal static class LayerPrep
                pw = s.WidthFor(PathRole.PerimeterWall, first),
                iw = s.WidthFor(PathRole.InternalInfill, first),
                tw = s.WidthFor(PathRole.TopSolidInfill, first),
-               gw = s.WidthFor(PathRole.Support, first);
+               sw = s.WidthFor(PathRole.SolidInfill, first);
 
         List<ExPolygon> up = Islands(o, L.Idx + 1);
         List<ExPolygon> down = Islands(o, L.Idx - 1);
@@ -205,7 +205,7 @@ internal static class LayerPrep
             else
             {
                 SplitFill(o, L, iw2, isoL, topVis, topHid, botVis, botHid,
-                    bridgeAll, tw, iw, gw);
+                    bridgeAll, iw, sw, tw);
 
                 // ExtraPerimetersOnOverhangs [extra_perimeters_on_overhangs]
                 if (s.ExtraPerimetersOnOverhangs && L.Idx > 0 && !L.First
