@@ -179,7 +179,7 @@ public sealed class LayerHeightPanel : Border
     private (double z, double height) ToProfile(Point p)
     {
         double w = Math.Max(1, canvas.ActualWidth), ht = Math.Max(1, canvas.ActualHeight);
-        double t = 1 - p.Y / ht;
+        double t = Math.Clamp(1 - p.Y / ht, 0, 1);
         double zz = t * (z.Length > 0 ? z[^1] : 1);
         double hh = MinLayerHeight + (MaxLayerHeight - MinLayerHeight) * p.X / w;
         return (zz, hh);
