@@ -26,11 +26,11 @@ public sealed class LayerRangeSlider : Grid
     private IReadOnlyList<Marker> markers = Array.Empty<Marker>();
     public static readonly DependencyProperty MinimumProperty =
         DependencyProperty.Register(nameof(Minimum), typeof(int), typeof(LayerRangeSlider),
-            new PropertyMetadata(0, (d, _) => ((LayerRangeSlider)d).Layout()));
+            new PropertyMetadata(0, (d, _) => ((LayerRangeSlider)d).LimitsChanged()));
 
     public static readonly DependencyProperty MaximumProperty =
         DependencyProperty.Register(nameof(Maximum), typeof(int), typeof(LayerRangeSlider),
-            new PropertyMetadata(0, (d, _) => ((LayerRangeSlider)d).Layout()));
+            new PropertyMetadata(0, (d, _) => ((LayerRangeSlider)d).LimitsChanged()));
 
     public static readonly DependencyProperty LowerValueProperty =
         DependencyProperty.Register(nameof(LowerValue), typeof(int), typeof(LayerRangeSlider),
@@ -204,7 +204,7 @@ public sealed class LayerRangeSlider : Grid
         // Screen y grows downward, rail value grows upward — hence negation.
         var range = Math.Max(1, ActualHeight - Pad * 2);
         var layers = Math.Max(1, Maximum - Minimum);
-        acc += -dy / Math.Max(1, range) * layers;
+        acc = -dy / Math.Max(1, range) * layers;
         var whole = (int)Math.Truncate(acc);
         if (whole == 0) return;
         acc -= whole;
@@ -261,6 +261,14 @@ public sealed class LayerRangeSlider : Grid
         Foreground = Brushes.White,
         IsHitTestVisible = false,
     };
+
+    // A value that the new limits move raises RangeChanged through its own callback.
+    private void LimitsChanged()
+    {
+        CoerceValue(LowerValueProperty);
+        CoerceValue(UpperValueProperty);
+        Layout();
+    }
 
     private void Changed()
     {
