@@ -260,7 +260,7 @@ public sealed partial class RALRAVIKViewport : UserControl
     simScrub.Maximum = Math.Max (1e-6, SimulationDuration);
 
     SimulationMaxTipError = 0;
-    SetCollisionPoses (collisionSet);
+    SetCollisionPoses (Array.Empty<int> ());
     ApplyMachineVisibility ();
     SeekSimulation (0);
   }
