@@ -42,7 +42,7 @@ public static class MotionLimits
         double Junction(int at)
         {
             double junctionDt = (((at == 0) ? dt[0] : dt[at - 1]) + ((at == m) ? dt[m - 1] : dt[at])) / 2;
-            double raio = double.NegativeInfinity;
+            double ratio = double.NegativeInfinity;
 
             int leftBase = (at - 1) * 5;
             int rightBase = at * 5;
@@ -52,10 +52,10 @@ public static class MotionLimits
                 double leftVel = (at == 0) ? 0 : vel[leftBase + axis];
                 double rawAccel = Math.Abs(((at == m) ? 0 : vel[rightBase + axis]) - leftVel) / junctionDt;
                 double raw2 = rawAccel / lim[axis];
-                if (raw2 > raio || double.IsNaN(raw2)) raio = raw2;
+                if (raw2 > ratio || double.IsNaN(raw2)) ratio = raw2;
             }
 
-			return raio;
+			return ratio;
         }
 
         var junction2 = new double[m + 1];
