@@ -154,7 +154,7 @@ public static class MotionLimits
         var len = new double[points];
         var vorig = new double[points];
         var amaxCap = new double[points];
-        var sinit = new bool[points];
+        var atRest = new bool[points];
         var dir = new double[points * 5];	// unit direction of the segment ending at point t, all zero for a stationary pause segment
 
         for (int t = 1; t < points; t++)
@@ -163,8 +163,8 @@ public static class MotionLimits
                    da = axes[t * 5 + 3] - axes[t * 5 - 2], db = axes[t * 5 + 4] - axes[t * 5 - 1];
 
             bool hasMotion = dx != 0 || dy != 0 || dz != 0 || da != 0 || db != 0;
-            sinit[t] = ((fixedMove is not null && fixedMove[t]) || !hasMotion || !(dt0[t] > 0));
-            if (sinit[t]) continue;
+            atRest[t] = ((fixedMove is not null && fixedMove[t]) || !hasMotion || !(dt0[t] > 0));
+            if (atRest[t]) continue;
 
             double[] d = new[] { dx, dy, dz, da, db };
             double vq = 0;
@@ -187,7 +187,7 @@ public static class MotionLimits
         var mergeVel = new double[points];
         for (int t = 1; t < points - 1; t++)
         {
-            if (sinit[t] || sinit[t + 1]) { mergeVel[t] = 0; continue; }
+            if (atRest[t] || atRest[t + 1]) { mergeVel[t] = 0; continue; }
 
             double lim = Math.Min(vorig[t], vorig[t + 1]);
             for (int i = 0; i < 5; i++)
@@ -204,19 +204,19 @@ public static class MotionLimits
 
         for (int t = points - 2; t >= 1; t--)
         {
-            if (sinit[t + 1]) continue;
+            if (atRest[t + 1]) continue;
             mergeVel[t] = Math.Min(mergeVel[t], Math.Sqrt(mergeVel[t + 1] * mergeVel[t + 1] + 2 * amaxCap[t + 1] * len[t + 1]));
         }
 
         for (int t = 1; t <= points - 2; t++)
         {
-            if (sinit[t]) continue;
+            if (atRest[t]) continue;
             mergeVel[t] = Math.Min(mergeVel[t], Math.Sqrt(mergeVel[t - 1] * mergeVel[t - 1] + 2 * amaxCap[t] * len[t]));
         }
 
         for (int t = 1; t < points; t++)
         {
-            if (sinit[t])
+            if (atRest[t])
             {
                 result[t] = Math.Max(0, dt0[t]);	// point at rest
             }
