@@ -309,27 +309,27 @@ public static class MotionLimits
     public static List<double[]> MergedAccel(double[] axes, double[] t)
     {
         int points = t.Length;
-        var segAcc = new List<double[]>();			// 5 axis velocities per segment
+        var segVel = new List<double[]>();			// 5 axis velocities per segment
         var segSec = new List<double>();			// duration seconds
         for (int i = 0; i + 1 < points; i++)
         {
             double dt = t[i + 1] - t[i];
             if (!(dt > 1e-9)) continue;				// skip zero-length segments
-            var acc = new double[5];
+            var vel = new double[5];
 
-            for (int axis = 0; axis < 5; axis++) acc[axis] = (axes[(i + 1) * 5 + axis] - axes[i * 5 + axis]) / dt;
+            for (int axis = 0; axis < 5; axis++) vel[axis] = (axes[(i + 1) * 5 + axis] - axes[i * 5 + axis]) / dt;
 
-            segAcc.Add(acc);
+            segVel.Add(vel);
             segSec.Add(dt);
         }
 
         var result = new List<double[]>();                // acceleration magnitudes at each run boundary
-        if (segAcc.Count == 0) return result;
+        if (segVel.Count == 0) return result;
 
-        var bounds = new List<double[]> { segAcc[0] };    // velocities of each merged run
+        var bounds = new List<double[]> { segVel[0] };    // velocities of each merged run
         var winSec = new List<double> { segSec[0] };      // accumulated seconds per run
 
-        for (int i = 1; i < segAcc.Count; i++)
+        for (int i = 1; i < segVel.Count; i++)
         {
             var last = bounds[bounds.Count - 1];
             double dt = segSec[i];
@@ -337,11 +337,11 @@ public static class MotionLimits
             for (int axis = 0; axis < 5; axis++)
             {
                 double delta = 0.0025 / dt + 0.001 * Math.Abs(last[axis]);
-                if (!(Math.Abs(segAcc[i][axis] - last[axis]) <= delta)) { match = false; break; }
+                if (!(Math.Abs(segVel[i][axis] - last[axis]) <= delta)) { match = false; break; }
             }
 
 			if (match) winSec[winSec.Count - 1] += dt;
-            else { bounds.Add(segAcc[i]); winSec.Add(dt); }
+            else { bounds.Add(segVel[i]); winSec.Add(dt); }
         }
 
         int groups = bounds.Count;
