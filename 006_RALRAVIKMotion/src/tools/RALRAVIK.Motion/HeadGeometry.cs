@@ -303,9 +303,9 @@ public sealed class HullPrimitive : HeadPrimitive
     {
         Points = pts;
         int n = pts.Count;
-        double maxZ = 0;
-        foreach (var p in pts) maxZ = Math.Max(maxZ, p.Length);
-        double tol = 1e-7 * Math.Max(1, maxZ);
+        double maxNorm = 0;
+        foreach (var p in pts) maxNorm = Math.Max(maxNorm, p.Length);
+        double tol = 1e-7 * Math.Max(1, maxNorm);
         for (int i = 0; i < n; i++)
             for (int j = i + 1; j < n; j++)
                 for (int k = j + 1; k < n; k++)
