@@ -135,21 +135,21 @@ public sealed class Kinematics : IKinematics
         var pts = new PathPoint[n + 1];
         for (int i = 0; i <= n; i++) pts[i] = sph ? LerpSpherical(in a, in b, (double)i / n) : Lerp(in a, in b, (double)i / n);
         var (_, _, _, bFirst, c1) = Inverse(pts[0].P, pts[0].N, c);
-        double az = bFirst; c = c1;
+        double bPrev = bFirst; c = c1;
         for (int i = 1; i < pts.Length; i++)
         {
-            var (_, _, _, az1, c2) = Inverse(pts[i].P, pts[i].N, c);
+            var (_, _, _, bNext, c2) = Inverse(pts[i].P, pts[i].N, c);
             // B or C steps by more than maxDeg: halve the step and recurse.
-            if (depth != 0 && Math.Max(Math.Abs(az1 - az), Math.Abs(c2 - c)) > maxDeg)
+            if (depth != 0 && Math.Max(Math.Abs(bNext - bPrev), Math.Abs(c2 - c)) > maxDeg)
             {
                 var pm = sph ? LerpSpherical(in pts[i - 1], in pts[i], 0.5) : Lerp(in pts[i - 1], in pts[i], 0.5);
                 c = Split(pts[i - 1], pm, maxMm, maxDeg, c, depth - 1, output, sph);
                 c = Split(pm, pts[i], maxMm, maxDeg, c, depth - 1, output, sph);
-                az = Inverse(pts[i].P, pts[i].N, c).B;
+                bPrev = Inverse(pts[i].P, pts[i].N, c).B;
                 continue;
             }
             output.Add(pts[i]);
-            az = az1; c = c2;
+            bPrev = bNext; c = c2;
         }
         return c;
     }
