@@ -242,8 +242,8 @@ public sealed class MotionPlanner : IMotionPlanner
         var swapped = 0;
         var objC = s.ObjectCOffsets;
         // Per object with a C offset: paths printed with a tilted nozzle, and with a vertical one.
-        var flipObjects = new Dictionary<int, int>();
-        var turnWidths = new Dictionary<int, int>();
+        var tiltedPaths = new Dictionary<int, int>();
+        var verticalPaths = new Dictionary<int, int>();
         // Object blocks with exits at the safe height, only when the print holds at least two objects.
         var cancelSafe = s.CancelSafeExit && s.LabelObjects == "firmware" &&
             model.Layers.SelectMany(l => l.Paths)
@@ -316,7 +316,7 @@ public sealed class MotionPlanner : IMotionPlanner
                 // paths print at that table angle.
                 var target = path.Role == PathRole.Wipe ? null : ObjC(path.ObjectIndex);
                 var vert = target.HasValue && Vertical(path);
-                if (target.HasValue) (vert ? turnWidths : flipObjects)[path.ObjectIndex] = 1 + (vert ? turnWidths : flipObjects).GetValueOrDefault(path.ObjectIndex);
+                if (target.HasValue) (vert ? verticalPaths : tiltedPaths)[path.ObjectIndex] = 1 + (vert ? verticalPaths : tiltedPaths).GetValueOrDefault(path.ObjectIndex);
                 if (!achieved && vert) b.C = target!.Value + 360.0 * Math.Round((b.C - target.Value) / 360.0, MidpointRounding.ToEven);
                 if (!achieved)
                 {
@@ -491,13 +491,13 @@ public sealed class MotionPlanner : IMotionPlanner
 
         if (objC.Length > 0)
         {
-            var keys = turnWidths.Keys.Concat(flipObjects.Keys).Distinct().OrderBy(o => o).ToList();
+            var keys = verticalPaths.Keys.Concat(tiltedPaths.Keys).Distinct().OrderBy(o => o).ToList();
             notes.Add($"object table angles (object_c_offset): {string.Join(", ", keys.Select(o => $"object {o} C {ObjC(o):0.###}"))}; " +
                 $"{b.ObjectTurnCount} table turns at the safe height ({b.ObjectTurnDeg:F0} deg)");
-            foreach (var (o, half) in flipObjects.OrderBy(kv => kv.Key))
-                notes.Add($"object {o}: object_c_offset {ObjC(o)!.Value:0.###} requested, but {half} of its paths have a tilted nozzle " +
+            foreach (var (o, tiltedCount) in tiltedPaths.OrderBy(kv => kv.Key))
+                notes.Add($"object {o}: object_c_offset {ObjC(o)!.Value:0.###} requested, but {tiltedCount} of its paths have a tilted nozzle " +
                     "(non-planar layers): C follows their geometry there" +
-                    (turnWidths.TryGetValue(o, out var tq) ? $", held on its {tq} vertical-nozzle paths" : ""));
+                    (verticalPaths.TryGetValue(o, out var verticalCount) ? $", held on its {verticalCount} vertical-nozzle paths" : ""));
         }
 
         if (b.RerouteCount > 0) notes.Add($"pose_allowed: {b.RerouteCount} travels re-planned the vertical way at the safe height (their planned poses left the limits)");
@@ -648,7 +648,7 @@ public sealed class MotionPlanner : IMotionPlanner
             ObjectTurnTravels = b.ObjectTurnTravelIds.ToArray(),
             ObjectTurnDeg = b.ObjectTurnDeg,
             ObjectCOffsets = objC,
-            ObjectCTiltedPaths = flipObjects.Values.Sum(),
+            ObjectCTiltedPaths = tiltedPaths.Values.Sum(),
         };
         trace.Notes.AddRange(notes.Distinct().Take(50));
         MotionTrace.Attach(r, trace);
