@@ -418,10 +418,10 @@ public sealed class MotionPlanner : IMotionPlanner
 
                 b.ActivePath = pi;
                 b.CurObject = path.ObjectIndex;
-                var inf = path.Role == PathRole.Wipe;
+                var isWipe = path.Role == PathRole.Wipe;
                 var pathV = path.Speed > 0 ? path.Speed : s.RoleSpeed(path.Role);
                 var area = Math.Max(0.0, (path.Width - path.Height * (1 - Math.PI / 4)) * path.Height) * path.FlowFactor;
-                if (!inf)
+                if (!isWipe)
                 {
                     if (first) pathV = s.FirstLayerSpeed(pathV);
                     // The single volumetric cap, applied to the whole path.
@@ -433,19 +433,19 @@ public sealed class MotionPlanner : IMotionPlanner
                     pathV = s.PerimeterSpeed;
                 }
                 // Filament length per mm of path.
-                var eRate = inf ? 0.0 : area * s.ExtrusionMultiplier / fil;
-                if (!inf && area <= 0 && (path.PointWidths?.Count ?? 0) != path.Points.Count)
+                var eRate = isWipe ? 0.0 : area * s.ExtrusionMultiplier / fil;
+                if (!isWipe && area <= 0 && (path.PointWidths?.Count ?? 0) != path.Points.Count)
                     notes.Add($"layer {li}: {path.Role} path with width {path.Width} / height {path.Height}: no extrusion");
                 b.Trail.Clear();
                 b.Trail.Add(first0);
                 var np = path.Points.Count;
-                var pw = path.PointWidths is { Count: var ws } && ws == np && !inf ? path.PointWidths : null;
+                var pw = path.PointWidths is { Count: var ws } && ws == np && !isWipe ? path.PointWidths : null;
                 for (var i = 1; i <= (path.Closed ? np : np - 1); i++)
                 {
                     var to = path.Points[i % np];
                     if (pw is null)
                     {
-                        b.Move(to, path.Role, !inf && eRate > 0, pathV, eRate, path.Width, path.Height);
+                        b.Move(to, path.Role, !isWipe && eRate > 0, pathV, eRate, path.Width, path.Height);
                     }
                     else
                     {
