@@ -575,12 +575,12 @@ public sealed class MotionPlanner : IMotionPlanner
             newIdx[i] = r.Poses.Count - 1;
         }
 
-        var layerEnd = new int[layerCount];
+        var newLayerStart = new int[layerCount];
         var layerTime = new double[layerCount];
         for (var li = 0; li < layerCount; li++)
         {
             var ls = layerStart[li];
-            layerEnd[li] = ls < 0 ? -1 : ls == 0 ? 0 : newIdx[ls - 1] + 1;
+            newLayerStart[li] = ls < 0 ? -1 : ls == 0 ? 0 : newIdx[ls - 1] + 1;
         }
 
         var firstPose = Enumerable.Repeat(-1, layerCount).ToArray();
@@ -612,7 +612,7 @@ public sealed class MotionPlanner : IMotionPlanner
             PoseHeight = poseHeight.ToArray(),
             PosePath = posePath.ToArray(),
             PoseTravel = poseTravel.ToArray(),
-            LayerStart = layerEnd,
+            LayerStart = newLayerStart,
             PausePoses = b.PausePoints.Select(pp => (newIdx[pp.Pose], pp.Layer)).ToArray(),
             EventPoses = b.EventPoints.Select(ep => new PlannedEvent(newIdx[ep.Pose], ep.Layer, ep.Event, ep.FromExtruder)).ToArray(),
             FilamentByTool = PerTool(r.Poses, (a, c) => c.E - a.E),
