@@ -466,8 +466,8 @@ public sealed class MotionPlanner : IMotionPlanner
             // of the minimum layer time becomes a dwell before the next layer.
             if (layerStart[li] >= 0 && s.Cooling)
             {
-                var (lift, time) = SlowDown(b.P, layerStart[li], s);
-                layerSlow[li] = lift;
+                var (stretch, time) = SlowDown(b.P, layerStart[li], s);
+                layerSlow[li] = stretch;
                 if (s.MinLayerTime > 0 && time < s.MinLayerTime && li + 1 < layerCount)
                 {
                     b.PendingDwell = s.MinLayerTime - time;
@@ -683,7 +683,7 @@ public sealed class MotionPlanner : IMotionPlanner
     /// time, never below the minimum print speed. Returns the stretch factor and the layer
     /// time that results.
     /// </summary>
-    private static (double Lift, double Time) SlowDown(List<Raw> p, int from, PlannerSettings s)
+    private static (double Stretch, double Time) SlowDown(List<Raw> p, int from, PlannerSettings s)
     {
         // Slow-down tests the whole layer (perimeters after the infill, travels between).
         var i0 = Math.Max(1, from);
