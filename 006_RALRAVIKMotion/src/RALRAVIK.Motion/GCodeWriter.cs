@@ -551,7 +551,7 @@ public sealed class GCodeWriter : IGCodeWriter
             double[] target = { p.X, p.Y, p.Z, p.B, p.C };
             for (int k = 0; k < 5; k++)
             {
-                _last[k] = GCodeFormat.Num(target[k], 3);
+                _last[k] = GCodeFormat.Num(target[k], GCodeFormat.AxisDecimals);
                 _val[k] = GCodeFormat.Parse(_last[k]);
                 g.Append(' ').Append(_ax[k]).Append(_last[k]);
             }
@@ -581,7 +581,7 @@ public sealed class GCodeWriter : IGCodeWriter
             bool moves = false;
             for (int k = 0; k < 5; k++)
             {
-                text[k] = GCodeFormat.Num(target[k], 3);
+                text[k] = GCodeFormat.Num(target[k], GCodeFormat.AxisDecimals);
                 if (text[k] != _last[k])
                 {
                     moves = true;
@@ -603,12 +603,12 @@ public sealed class GCodeWriter : IGCodeWriter
             double eDelta;
             if (_rel)
             {
-                eText = GCodeFormat.Num(p.E - _eEmitted, 5);
+                eText = GCodeFormat.Num(p.E - _eEmitted, GCodeFormat.EDecimals);
                 eDelta = GCodeFormat.Parse(eText);
             }
             else
             {
-                eText = GCodeFormat.Num(p.E - _eOffset, 5);
+                eText = GCodeFormat.Num(p.E - _eOffset, GCodeFormat.EDecimals);
                 eDelta = GCodeFormat.Parse(eText) - _eLogical;
             }
             bool extrudes = eDelta != 0;
