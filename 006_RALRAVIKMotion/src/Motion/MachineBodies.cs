@@ -24,8 +24,7 @@ public sealed class MachineBodies
     /// <summary>Bodies from the file the machine_geometry_file setting names, resolved through <see cref="ProfileStore.ResolveFile"/> and cached by write time; else the embedded copy, with the reason added to its <see cref="Source"/>.</summary>
     public static (MachineBodies Bodies, string Where) Resolve(ConfigSet settings, string? profilesDir = null)
     {
-        var s = new Cfg(settings);
-        var name = s.Raw("machine_geometry_file") ?? "machine/geometry.json";
+        var name = new Cfg(settings).Raw("machine_geometry_file") ?? "machine/geometry.json";
         string? path;
         try { path = ProfileStore.ResolveFile(name, profilesDir, ProfileStore.DefaultUserDir); }
         catch (Exception ex) { return (Default, $"{Default.Source} (machine_geometry_file '{name}': {ex.Message})"); }
