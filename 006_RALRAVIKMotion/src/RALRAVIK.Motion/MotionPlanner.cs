@@ -748,8 +748,7 @@ public sealed class MotionPlanner : IMotionPlanner
         {
             if (runStart < 0) return;
             var span = runStart == end ? $"pose {runStart}" : $"poses {runStart}-{end}";
-            var layer = poseLayer[runStart];
-            r.Violations.Add($"{span} (layer {layer}, t {r.Poses[runStart].T:F2} s): {runWhy}");
+            r.Violations.Add($"{span} (layer {poseLayer[runStart]}, t {r.Poses[runStart].T:F2} s): {runWhy}");
             runStart = -1;
         }
 
