@@ -242,8 +242,8 @@ public sealed class MotionPlanner : IMotionPlanner
         var swapped = 0;
         var objC = s.ObjectCOffsets;
         // Per object with a C offset: paths printed with a tilted nozzle, and with a vertical one.
-        var flipObjects = new Dictionary<int, int>();
-        var turnWidths = new Dictionary<int, int>();
+        var tiltedPaths = new Dictionary<int, int>();
+        var verticalPaths = new Dictionary<int, int>();
         // Object blocks with exits at the safe height, only when the print holds at least two objects.
         var cancelSafe = s.CancelSafeExit && s.LabelObjects == "firmware" &&
             model.Layers.SelectMany(l => l.Paths)
@@ -316,7 +316,7 @@ public sealed class MotionPlanner : IMotionPlanner
                 // paths print at that table angle.
                 var target = path.Role == PathRole.Wipe ? null : ObjC(path.ObjectIndex);
                 var vert = target.HasValue && Vertical(path);
-                if (target.HasValue) (vert ? turnWidths : flipObjects)[path.ObjectIndex] = 1 + (vert ? turnWidths : flipObjects).GetValueOrDefault(path.ObjectIndex);
+                if (target.HasValue) (vert ? verticalPaths : tiltedPaths)[path.ObjectIndex] = 1 + (vert ? verticalPaths : tiltedPaths).GetValueOrDefault(path.ObjectIndex);
                 if (!achieved && vert) b.C = target!.Value + 360.0 * Math.Round((b.C - target.Value) / 360.0, MidpointRounding.ToEven);
                 if (!achieved)
                 {
@@ -418,10 +418,10 @@ public sealed class MotionPlanner : IMotionPlanner
 
                 b.ActivePath = pi;
                 b.CurObject = path.ObjectIndex;
-                var inf = path.Role == PathRole.Wipe;
+                var isWipe = path.Role == PathRole.Wipe;
                 var pathV = path.Speed > 0 ? path.Speed : s.RoleSpeed(path.Role);
                 var area = Math.Max(0.0, (path.Width - path.Height * (1 - Math.PI / 4)) * path.Height) * path.FlowFactor;
-                if (!inf)
+                if (!isWipe)
                 {
                     if (first) pathV = s.FirstLayerSpeed(pathV);
                     // The single volumetric cap, applied to the whole path.
@@ -433,19 +433,19 @@ public sealed class MotionPlanner : IMotionPlanner
                     pathV = s.PerimeterSpeed;
                 }
                 // Filament length per mm of path.
-                var eRate = inf ? 0.0 : area * s.ExtrusionMultiplier / fil;
-                if (!inf && area <= 0 && (path.PointWidths?.Count ?? 0) != path.Points.Count)
+                var eRate = isWipe ? 0.0 : area * s.ExtrusionMultiplier / fil;
+                if (!isWipe && area <= 0 && (path.PointWidths?.Count ?? 0) != path.Points.Count)
                     notes.Add($"layer {li}: {path.Role} path with width {path.Width} / height {path.Height}: no extrusion");
                 b.Trail.Clear();
                 b.Trail.Add(first0);
                 var np = path.Points.Count;
-                var pw = path.PointWidths is { Count: var ws } && ws == np && !inf ? path.PointWidths : null;
+                var pw = path.PointWidths is { Count: var ws } && ws == np && !isWipe ? path.PointWidths : null;
                 for (var i = 1; i <= (path.Closed ? np : np - 1); i++)
                 {
                     var to = path.Points[i % np];
                     if (pw is null)
                     {
-                        b.Move(to, path.Role, !inf && eRate > 0, pathV, eRate, path.Width, path.Height);
+                        b.Move(to, path.Role, !isWipe && eRate > 0, pathV, eRate, path.Width, path.Height);
                     }
                     else
                     {
@@ -466,8 +466,8 @@ public sealed class MotionPlanner : IMotionPlanner
             // of the minimum layer time becomes a dwell before the next layer.
             if (layerStart[li] >= 0 && s.Cooling)
             {
-                var (lift, time) = SlowDown(b.P, layerStart[li], s);
-                layerSlow[li] = lift;
+                var (stretch, time) = SlowDown(b.P, layerStart[li], s);
+                layerSlow[li] = stretch;
                 if (s.MinLayerTime > 0 && time < s.MinLayerTime && li + 1 < layerCount)
                 {
                     b.PendingDwell = s.MinLayerTime - time;
@@ -491,13 +491,13 @@ public sealed class MotionPlanner : IMotionPlanner
 
         if (objC.Length > 0)
         {
-            var keys = turnWidths.Keys.Concat(flipObjects.Keys).Distinct().OrderBy(o => o).ToList();
+            var keys = verticalPaths.Keys.Concat(tiltedPaths.Keys).Distinct().OrderBy(o => o).ToList();
             notes.Add($"object table angles (object_c_offset): {string.Join(", ", keys.Select(o => $"object {o} C {ObjC(o):0.###}"))}; " +
                 $"{b.ObjectTurnCount} table turns at the safe height ({b.ObjectTurnDeg:F0} deg)");
-            foreach (var (o, half) in flipObjects.OrderBy(kv => kv.Key))
-                notes.Add($"object {o}: object_c_offset {ObjC(o)!.Value:0.###} requested, but {half} of its paths have a tilted nozzle " +
+            foreach (var (o, tiltedCount) in tiltedPaths.OrderBy(kv => kv.Key))
+                notes.Add($"object {o}: object_c_offset {ObjC(o)!.Value:0.###} requested, but {tiltedCount} of its paths have a tilted nozzle " +
                     "(non-planar layers): C follows their geometry there" +
-                    (turnWidths.TryGetValue(o, out var tq) ? $", held on its {tq} vertical-nozzle paths" : ""));
+                    (verticalPaths.TryGetValue(o, out var verticalCount) ? $", held on its {verticalCount} vertical-nozzle paths" : ""));
         }
 
         if (b.RerouteCount > 0) notes.Add($"pose_allowed: {b.RerouteCount} travels re-planned the vertical way at the safe height (their planned poses left the limits)");
@@ -575,12 +575,12 @@ public sealed class MotionPlanner : IMotionPlanner
             newIdx[i] = r.Poses.Count - 1;
         }
 
-        var layerEnd = new int[layerCount];
+        var newLayerStart = new int[layerCount];
         var layerTime = new double[layerCount];
         for (var li = 0; li < layerCount; li++)
         {
             var ls = layerStart[li];
-            layerEnd[li] = ls < 0 ? -1 : ls == 0 ? 0 : newIdx[ls - 1] + 1;
+            newLayerStart[li] = ls < 0 ? -1 : ls == 0 ? 0 : newIdx[ls - 1] + 1;
         }
 
         var firstPose = Enumerable.Repeat(-1, layerCount).ToArray();
@@ -612,7 +612,7 @@ public sealed class MotionPlanner : IMotionPlanner
             PoseHeight = poseHeight.ToArray(),
             PosePath = posePath.ToArray(),
             PoseTravel = poseTravel.ToArray(),
-            LayerStart = layerEnd,
+            LayerStart = newLayerStart,
             PausePoses = b.PausePoints.Select(pp => (newIdx[pp.Pose], pp.Layer)).ToArray(),
             EventPoses = b.EventPoints.Select(ep => new PlannedEvent(newIdx[ep.Pose], ep.Layer, ep.Event, ep.FromExtruder)).ToArray(),
             FilamentByTool = PerTool(r.Poses, (a, c) => c.E - a.E),
@@ -648,7 +648,7 @@ public sealed class MotionPlanner : IMotionPlanner
             ObjectTurnTravels = b.ObjectTurnTravelIds.ToArray(),
             ObjectTurnDeg = b.ObjectTurnDeg,
             ObjectCOffsets = objC,
-            ObjectCTiltedPaths = flipObjects.Values.Sum(),
+            ObjectCTiltedPaths = tiltedPaths.Values.Sum(),
         };
         trace.Notes.AddRange(notes.Distinct().Take(50));
         MotionTrace.Attach(r, trace);
@@ -683,7 +683,7 @@ public sealed class MotionPlanner : IMotionPlanner
     /// time, never below the minimum print speed. Returns the stretch factor and the layer
     /// time that results.
     /// </summary>
-    private static (double Lift, double Time) SlowDown(List<Raw> p, int from, PlannerSettings s)
+    private static (double Stretch, double Time) SlowDown(List<Raw> p, int from, PlannerSettings s)
     {
         // Slow-down tests the whole layer (perimeters after the infill, travels between).
         var i0 = Math.Max(1, from);
@@ -748,8 +748,7 @@ public sealed class MotionPlanner : IMotionPlanner
         {
             if (runStart < 0) return;
             var span = runStart == end ? $"pose {runStart}" : $"poses {runStart}-{end}";
-            var layer = poseLayer[runStart];
-            r.Violations.Add($"{span} (layer {layer}, t {r.Poses[runStart].T:F2} s): {runWhy}");
+            r.Violations.Add($"{span} (layer {poseLayer[runStart]}, t {r.Poses[runStart].T:F2} s): {runWhy}");
             runStart = -1;
         }
 

@@ -42,7 +42,7 @@ public static class MotionLimits
         double Junction(int at)
         {
             double junctionDt = (((at == 0) ? dt[0] : dt[at - 1]) + ((at == m) ? dt[m - 1] : dt[at])) / 2;
-            double raio = double.NegativeInfinity;
+            double ratio = double.NegativeInfinity;
 
             int leftBase = (at - 1) * 5;
             int rightBase = at * 5;
@@ -52,10 +52,10 @@ public static class MotionLimits
                 double leftVel = (at == 0) ? 0 : vel[leftBase + axis];
                 double rawAccel = Math.Abs(((at == m) ? 0 : vel[rightBase + axis]) - leftVel) / junctionDt;
                 double raw2 = rawAccel / lim[axis];
-                if (raw2 > raio || double.IsNaN(raw2)) raio = raw2;
+                if (raw2 > ratio || double.IsNaN(raw2)) ratio = raw2;
             }
 
-			return raio;
+			return ratio;
         }
 
         var junction2 = new double[m + 1];
@@ -154,7 +154,7 @@ public static class MotionLimits
         var len = new double[points];
         var vorig = new double[points];
         var amaxCap = new double[points];
-        var sinit = new bool[points];
+        var atRest = new bool[points];
         var dir = new double[points * 5];	// unit direction of the segment ending at point t, all zero for a stationary pause segment
 
         for (int t = 1; t < points; t++)
@@ -163,8 +163,8 @@ public static class MotionLimits
                    da = axes[t * 5 + 3] - axes[t * 5 - 2], db = axes[t * 5 + 4] - axes[t * 5 - 1];
 
             bool hasMotion = dx != 0 || dy != 0 || dz != 0 || da != 0 || db != 0;
-            sinit[t] = ((fixedMove is not null && fixedMove[t]) || !hasMotion || !(dt0[t] > 0));
-            if (sinit[t]) continue;
+            atRest[t] = ((fixedMove is not null && fixedMove[t]) || !hasMotion || !(dt0[t] > 0));
+            if (atRest[t]) continue;
 
             double[] d = new[] { dx, dy, dz, da, db };
             double vq = 0;
@@ -187,7 +187,7 @@ public static class MotionLimits
         var mergeVel = new double[points];
         for (int t = 1; t < points - 1; t++)
         {
-            if (sinit[t] || sinit[t + 1]) { mergeVel[t] = 0; continue; }
+            if (atRest[t] || atRest[t + 1]) { mergeVel[t] = 0; continue; }
 
             double lim = Math.Min(vorig[t], vorig[t + 1]);
             for (int i = 0; i < 5; i++)
@@ -204,19 +204,19 @@ public static class MotionLimits
 
         for (int t = points - 2; t >= 1; t--)
         {
-            if (sinit[t + 1]) continue;
+            if (atRest[t + 1]) continue;
             mergeVel[t] = Math.Min(mergeVel[t], Math.Sqrt(mergeVel[t + 1] * mergeVel[t + 1] + 2 * amaxCap[t + 1] * len[t + 1]));
         }
 
         for (int t = 1; t <= points - 2; t++)
         {
-            if (sinit[t]) continue;
+            if (atRest[t]) continue;
             mergeVel[t] = Math.Min(mergeVel[t], Math.Sqrt(mergeVel[t - 1] * mergeVel[t - 1] + 2 * amaxCap[t] * len[t]));
         }
 
         for (int t = 1; t < points; t++)
         {
-            if (sinit[t])
+            if (atRest[t])
             {
                 result[t] = Math.Max(0, dt0[t]);	// point at rest
             }
@@ -309,27 +309,27 @@ public static class MotionLimits
     public static List<double[]> MergedAccel(double[] axes, double[] t)
     {
         int points = t.Length;
-        var segAcc = new List<double[]>();			// 5 axis velocities per segment
+        var segVel = new List<double[]>();			// 5 axis velocities per segment
         var segSec = new List<double>();			// duration seconds
         for (int i = 0; i + 1 < points; i++)
         {
             double dt = t[i + 1] - t[i];
             if (!(dt > 1e-9)) continue;				// skip zero-length segments
-            var acc = new double[5];
+            var vel = new double[5];
 
-            for (int axis = 0; axis < 5; axis++) acc[axis] = (axes[(i + 1) * 5 + axis] - axes[i * 5 + axis]) / dt;
+            for (int axis = 0; axis < 5; axis++) vel[axis] = (axes[(i + 1) * 5 + axis] - axes[i * 5 + axis]) / dt;
 
-            segAcc.Add(acc);
+            segVel.Add(vel);
             segSec.Add(dt);
         }
 
         var result = new List<double[]>();                // acceleration magnitudes at each run boundary
-        if (segAcc.Count == 0) return result;
+        if (segVel.Count == 0) return result;
 
-        var bounds = new List<double[]> { segAcc[0] };    // velocities of each merged run
+        var bounds = new List<double[]> { segVel[0] };    // velocities of each merged run
         var winSec = new List<double> { segSec[0] };      // accumulated seconds per run
 
-        for (int i = 1; i < segAcc.Count; i++)
+        for (int i = 1; i < segVel.Count; i++)
         {
             var last = bounds[bounds.Count - 1];
             double dt = segSec[i];
@@ -337,11 +337,11 @@ public static class MotionLimits
             for (int axis = 0; axis < 5; axis++)
             {
                 double delta = 0.0025 / dt + 0.001 * Math.Abs(last[axis]);
-                if (!(Math.Abs(segAcc[i][axis] - last[axis]) <= delta)) { match = false; break; }
+                if (!(Math.Abs(segVel[i][axis] - last[axis]) <= delta)) { match = false; break; }
             }
 
 			if (match) winSec[winSec.Count - 1] += dt;
-            else { bounds.Add(segAcc[i]); winSec.Add(dt); }
+            else { bounds.Add(segVel[i]); winSec.Add(dt); }
         }
 
         int groups = bounds.Count;
