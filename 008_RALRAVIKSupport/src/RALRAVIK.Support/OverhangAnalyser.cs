@@ -81,9 +81,9 @@ internal sealed partial class OverhangAnalyser
         // The ring one line width around the footprint that the cross-section just below it holds:
         List<ExPolygon> cur = Slicer.Slice(gz - Math.Min(0.1, _cfg.LayerHeight / 2));
         List<ExPolygon> gap = PolyOps.Intersection(PolyOps.Difference(Geo2.Grow(fp, w), fp), cur);
-        double gapArea = PolyOps.Area(gap) / w;
+        double heldLength = PolyOps.Area(gap) / w;
         double perim = fp.Sum(e => Perimeter(e.Contour) + e.Holes.Sum(Perimeter));
-        if (perim <= 0 || gapArea < 0.4 * perim) return false;      // held along less than 0.4 of its perimeter
+        if (perim <= 0 || heldLength < 0.4 * perim) return false;      // held along less than 0.4 of its perimeter
         if (_cfg.MaxBridgeLength <= 0) return true;
         return Geo2.Empty(PolyOps.Difference(fp, Geo2.Grow(gap, _cfg.MaxBridgeLength / 2)));
     }

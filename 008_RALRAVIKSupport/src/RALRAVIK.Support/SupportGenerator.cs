@@ -342,7 +342,7 @@ public sealed class SupportGenerator : ISupportGenerator
             while (j < N && j - i < chain && Pure(Ls[j])) j++;
             if (j - i >= 2)
             {
-                var first = Ls[j - 1];
+                var top = Ls[j - 1];
                 var baseU = PolyOps.Union(Enumerable.Range(i, j - i).SelectMany(k => Ls[k].Base));
                 var cut = PolyOps.Union(Enumerable.Range(i, j - i).Where(k => k < st.K).SelectMany(k => st.Block[Ls[k].Index]));
                 var keep = cut.Count > 0 ? PolyOps.Difference(baseU, cut) : baseU;
@@ -353,10 +353,10 @@ public sealed class SupportGenerator : ISupportGenerator
                     Ls[k].LightningLines.Clear();
                     Ls[k].Merged = 0;
                 }
-                first.Base.Clear();
-                first.Base.AddRange(keep);
-                first.Height = h;
-                first.Merged = j - i;
+                top.Base.Clear();
+                top.Base.AddRange(keep);
+                top.Height = h;
+                top.Merged = j - i;
                 merged += j - i - 1;
                 groups++;
             }

@@ -66,7 +66,7 @@ internal sealed class TreeSupport
     /// <summary>Roof + shadow geometry — the step BEFORE tree growth.</summary>
     public List<ExPolygon>[] Roofs(List<ExPolygon>[] g)
     {
-        int K = _st.K, btm = _cfg.InterfaceTop;
+        int K = _st.K, interfaceTop = _cfg.InterfaceTop;
         var roof = new List<ExPolygon>[K];
         var shadow = new List<ExPolygon>[K];
         if (_cfg.BuildPlateOnly)
@@ -80,8 +80,8 @@ internal sealed class TreeSupport
         }
         Parallel.For(0, K, k =>
         {
-            if (btm <= 0 || g[k].Count == 0) { roof[k] = new List<ExPolygon>(); return; }
-            var roofed = k + btm < K && g[k + btm].Count > 0 ? PolyOps.Difference(g[k], g[k + btm]) : g[k];
+            if (interfaceTop <= 0 || g[k].Count == 0) { roof[k] = new List<ExPolygon>(); return; }
+            var roofed = k + interfaceTop < K && g[k + interfaceTop].Count > 0 ? PolyOps.Difference(g[k], g[k + interfaceTop]) : g[k];
             if (_st.Block[k].Count > 0) roofed = PolyOps.Difference(roofed, _st.Block[k]);
             // BuildPlateOnly keeps roofs off the shadow of the model's top
             // surfaces above, grown by the XY gap.
@@ -188,15 +188,15 @@ internal sealed class TreeSupport
 
             // Serialise, drop at the plate, bed the survivors
             var disks = new List<Polygon2>();
-            var plated = new List<Node>(active.Count);
+            var survivors = new List<Node>(active.Count);
             foreach (var n in active)
             {
                 Branches[n.Branch].Nodes.Add((new Vec3(n.P.X, n.P.Y, _st.Z[k]), n.R));
                 disks.Add(Geo2.Circle(n.P, n.R, n.R > 1.5 ? 24 : 12));
                 if (k == 0) Branches[n.Branch].End = BranchEnd.Plate;
-                else plated.Add(n);
+                else survivors.Add(n);
             }
-            active = plated;
+            active = survivors;
             if (disks.Count > 0)
             {
                 var area = PolyOps.Union(disks, evenOdd: false);
@@ -329,22 +329,22 @@ internal sealed class TreeSupport
                     // Merge: cross-section area preserving — two trunks keep
                     // their combined reach instead of averaging.
                     double aA = a.R * a.R, bA = b.R * b.R;
-                    var mege = new Node
+                    var merged = new Node
                     {
                         P = (a.P * aA + b.P * bA) / (aA + bA),
                         R = Math.Min(_maxR, Math.Sqrt(aA + bA)),
                         Branch = Branches.Count,
                         PlateBound = a.PlateBound && b.PlateBound,
                     };
-                    if (!Place(mege, Vec2.Zero, k, maxStep)) continue;
+                    if (!Place(merged, Vec2.Zero, k, maxStep)) continue;
                     Branches.Add(new TreeBranch());
                     foreach (var n in new[] { a, b })
                     {
                         Branches[n.Branch].Nodes.Add((new Vec3(n.P.X, n.P.Y, _st.Z[k]), n.R));
                         Branches[n.Branch].End = BranchEnd.Merged;
-                        Branches[n.Branch].MergedInto = mege.Branch;
+                        Branches[n.Branch].MergedInto = merged.Branch;
                     }
-                    active.RemoveAt(j); active.RemoveAt(i); active.Add(mege);
+                    active.RemoveAt(j); active.RemoveAt(i); active.Add(merged);
                     m = true;
                 }
         }
