@@ -138,7 +138,7 @@ public sealed partial class Slicer : ISlicer
                 // Cylindrical families are not painted.
                 if (gi == 0 && grp.Name == "model" && f.Map is not CylinderField)
                 {
-                    void Zero(byte[]? ts, List<(byte, Vec2, Vec2)>[] into, bool zero)
+                    void SectionTags(byte[]? ts, List<(byte, Vec2, Vec2)>[] into, bool zero)
                     {
                         if (ts == null) return;
                         var t = Sectioner.Tagged(mm, lv,
@@ -148,8 +148,8 @@ public sealed partial class Slicer : ISlicer
                                 bases[ord[li]].UVFromMapped(x.Item2.X, x.Item2.Y),
                                 bases[ord[li]].UVFromMapped(x.Item3.X, x.Item3.Y))).ToList();
                     }
-                    Zero(mmuTags, mmuSegs, true);
-                    Zero(seamTags, seamSegs, false);
+                    SectionTags(mmuTags, mmuSegs, true);
+                    SectionTags(seamTags, seamSegs, false);
                 }
             }
         }
@@ -341,27 +341,27 @@ public sealed partial class Slicer : ISlicer
     private static void MakeOverhangPrintable(LayerSurfaceBase[] bases,
         List<ExPolygon>[] islands, SlicingSettings s, LayerSlice[] result)
     {
-        var island = Enumerable.Range(0, bases.Length)
+        var planarLayers = Enumerable.Range(0, bases.Length)
             .Where(i => bases[i] is PlanarSurface && bases[i].Map == PlanarField.Instance)
             .OrderBy(i => bases[i].Level).ToList();
         double grow = Math.Tan(s.OverhangPrintableAngle * Math.PI / 180);
         double area = 0;
-        for (int k = island.Count - 1; k >= 1; k--)
+        for (int k = planarLayers.Count - 1; k >= 1; k--)
         {
-            int t = island[k], b = island[k - 1];
+            int t = planarLayers[k], b = planarLayers[k - 1];
             if (islands[t].Count == 0) continue;
-            var wide = PolyOpsX.Offset(islands[t], -bases[t].Thickness * grow);
-            if (wide.Count == 0) continue;
+            var shrunk = PolyOpsX.Offset(islands[t], -bases[t].Thickness * grow);
+            if (shrunk.Count == 0) continue;
             if (s.OverhangPrintableHoleSize > 0) // §13 cone exemption around big holes
             {
                 var holes = islands[b].SelectMany(e => e.Holes)
                     .Where(hh => -hh.SignedArea() > s.OverhangPrintableHoleSize)
                     .Select(hh => new ExPolygon { Contour = new Polygon2(hh.Points.AsEnumerable().Reverse()) })
                     .ToList();
-                if (holes.Count > 0) wide = PolyOpsX.Subtract(wide, holes);
+                if (holes.Count > 0) shrunk = PolyOpsX.Subtract(shrunk, holes);
             }
             double before = Poly2.Area(islands[b]);
-            islands[b] = PolyOpsX.Union(islands[b], wide);
+            islands[b] = PolyOpsX.Union(islands[b], shrunk);
             area += Poly2.Area(islands[b]) - before;
         }
         if (area > 1e-6 && result.Length > 0)

@@ -19,7 +19,7 @@ public sealed record MachineReach
     public double MaxB { get; init; } = 105.0;
     /// <summary>The minimum nozzle-tip height above the deck needed at any tilt beyond one degree.</summary>
     public double BedClearance { get; init; } = 6.0;
-    public IReadOnlyList<(double BDeg, double XMinDeg)> XMinByB { get; init; } = new MachineModel().XMinByB;
+    public IReadOnlyList<(double BDeg, double XMin)> XMinByB { get; init; } = new MachineModel().XMinByB;
     /// <summary>The body points (B = 0, bed-origin frame) from the head geometry file; null = no head model
     /// loaded.</summary>
     public IReadOnlyList<Vec3> HeadPoints { get; init; }
@@ -92,16 +92,16 @@ public sealed record MachineReach
     public double XMinForB(double b)
     {
         var pairs = XMinByB;
-        if (b <= pairs[0].BDeg) return pairs[0].XMinDeg;
+        if (b <= pairs[0].BDeg) return pairs[0].XMin;
         for (int k = 1; k < pairs.Count; k++)
         {
             if (b <= pairs[k].BDeg)
             {
                 double t = (b - pairs[k - 1].BDeg) / (pairs[k].BDeg - pairs[k - 1].BDeg);
-                return pairs[k - 1].XMinDeg + t * (pairs[k].XMinDeg - pairs[k - 1].XMinDeg);
+                return pairs[k - 1].XMin + t * (pairs[k].XMin - pairs[k - 1].XMin);
             }
         }
-        return pairs[^1].XMinDeg;
+        return pairs[^1].XMin;
     }
 
     public bool PoseAllowed(double x, double b)

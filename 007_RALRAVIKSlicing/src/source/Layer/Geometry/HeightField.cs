@@ -102,7 +102,7 @@ public sealed class HeightField
     /// Unsigned distance to a region sampled at grid resolution, 0 inside.
     public static HeightField DistanceTo(IReadOnlyList<ExPolygon> region, Box2 box, double cell)
     {
-        List<(Vec2 Min, Vec2 Max)> segs = [];
+        List<(Vec2 A, Vec2 B)> segs = [];
         foreach (ExPolygon e in region)
             foreach (Polygon2 ring in e.Holes.Prepend(e.Contour))
             {

@@ -42,10 +42,10 @@ public static class IsoRegion
         int below = 0, alone = -1;
         for (int k = 0; k < 3; k++) if (v[t[k]] < thr) below++;
         if (below == 0 || below == 3) return;
-        bool canUp = below == 1;
-        for (int k = 0; k < 3; k++) if ((v[t[k]] < thr) == canUp) { alone = k; break; }
+        bool loneBelow = below == 1;
+        for (int k = 0; k < 3; k++) if ((v[t[k]] < thr) == loneBelow) { alone = k; break; }
         int d = t[alone], e = t[(alone + 1) % 3], f = t[(alone + 2) % 3];
-        if (canUp) seg.Add(Key(d, e), Key(f, d), Pt(d, e, v, xs, ys, px, thr), Pt(f, d, v, xs, ys, px, thr));
+        if (loneBelow) seg.Add(Key(d, e), Key(f, d), Pt(d, e, v, xs, ys, px, thr), Pt(f, d, v, xs, ys, px, thr));
         else seg.Add(Key(f, d), Key(d, e), Pt(f, d, v, xs, ys, px, thr), Pt(d, e, v, xs, ys, px, thr));
     }
     private static long Key(int a, int b)
