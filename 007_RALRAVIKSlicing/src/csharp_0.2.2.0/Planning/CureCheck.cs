@@ -77,8 +77,7 @@ internal static class CureCheck
                 var band2 = PolyOpsX.Subtract(islN, PolyOpsX.Offset(sup, critical));
                 // opening - interior stair asperities are real material, but EDGE reentries are manufacturing noise
                 var need = Core.Polygons.PolyOps.Opening(band2, band);
-                double unsupported = need.Where(e => e.Area() >= minArea).Sum(e => e.Area());
-                unsup += unsupported;
+                unsup += need.Where(e => e.Area() >= minArea).Sum(e => e.Area());
                 next.Add(isl);                                           // supported islands are printed on this layer
             }
             printed = next;

@@ -84,8 +84,7 @@ public sealed record MachineReach
     /// and the head file's body.</summary>
     public double ClearanceNeeded(double tiltDeg)
     {
-        double a = Math.Abs(tiltDeg);
-        if (a <= 1.0) return 0.0;
+        if (Math.Abs(tiltDeg) <= 1.0) return 0.0;
         return Math.Max(Math.Max(ToolpathHeadClearance(tiltDeg), BedClearance), HeadFileClearance(tiltDeg));
     }
 
