@@ -164,7 +164,7 @@ internal static class Fill
             {
                 if (used[i]) continue;
                 double d1 = (lines[i][0] - end).Length;
-                var l2 = lines[i]; double d2 = (l2[^1] - end).Length;
+                double d2 = (lines[i][^1] - end).Length;
                 if (d1 < bd) { bd = d1; best = i; rev = false; }
                 if (d2 < bd) { bd = d2; best = i; rev = true; }
             }

@@ -181,7 +181,7 @@ internal sealed class TreeSupport
                 var s = new Node { P = p, R = _tipR, Branch = Branches.Count };
                 Branches.Add(new TreeBranch());
                 if (Place(s, Vec2.Zero, k, Math.Max(maxStep, 0.5 * dist))) active.Add(s);
-                else { var br = Branches[^1]; Drop(br, p, k); }
+                else Drop(Branches[^1], p, k);
             }
 
             Dedup(active, k, maxStep);
