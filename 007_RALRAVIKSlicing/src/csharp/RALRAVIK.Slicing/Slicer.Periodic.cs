@@ -7,7 +7,7 @@ namespace RALRAVIK.Slicing;
 
 public sealed partial class Slicer
 {
-    /// <summary>§7.8a: a cylindrical surface's loops, unwrapped in (angle, z), folded onto one period
+    /// <summary>A cylindrical surface's loops, unwrapped in (angle, z), folded onto one period
     /// [−πR, πR] of the unrolled wall. A loop that winds round the axis is closed down to a common
     /// baseline, so two such loops bound the band between them by their winding. Every polygon is
     /// repeated at whole periods over the strip, the copies are united by winding and clipped to it.</summary>

@@ -65,7 +65,7 @@ public sealed partial class Slicer : ISlicer
         }
         var modelVols = obj.Volumes.Where(v => v.Kind == VolumeKind.ModelPart).ToList();
         int Ext(ModelVolume v) => v.Extruder > 0 ? v.Extruder : obj.Extruder;
-        byte[]? Paint(string ch)    // §6.12: this slicer's own channel layout
+        byte[]? Paint(string ch)    // this slicer's own channel layout
         {
             if (!modelVols.Any(v => v.Paint.TryGetValue(ch, out var x) && x.Any(b => b != 0))) return null;
             var one = new byte[modelVols.Sum(v => v.Mesh.Triangles.Count)];
@@ -133,7 +133,7 @@ public sealed partial class Slicer : ISlicer
                 if (opened > 0 && grp.Kind == VolumeKind.ModelPart)
                     lock (nonManifoldScans) nonManifoldScans.Add(
                         $"{opened} open contour(s) dropped in family {f.Map.Describe()}");
-                // §4.4 paintable patches: sectioned ONLY in the model's own walk so a
+                // Paintable patches: sectioned ONLY in the model's own walk so a
                 // slab boundary and the contour that grew it see identical floats.
                 // Cylindrical families are not painted.
                 if (gi == 0 && grp.Name == "model" && f.Map is not CylinderField)
@@ -201,7 +201,7 @@ public sealed partial class Slicer : ISlicer
         if (s.OverhangPrintable)
             MakeOverhangPrintable(bases, islandsOf, s, result);
 
-        // §6.11: direct per-facet paint (its own channel layout) pushed to its slab.
+        // Direct per-facet paint (its own channel layout) pushed to its slab.
         var modelMesh = groups.Count > 0 && groups[0].Name == "model" ? groups[0].Mesh : null;
         Parallel.For(0, n, new ParallelOptions { CancellationToken = ct }, i =>
         {
@@ -238,7 +238,7 @@ public sealed partial class Slicer : ISlicer
                 ls.SupportEnforcers.AddRange(en);
                 ls.SupportBlockers.AddRange(bl);
             }
-            // §5.6: this slicer's own tagged channel, pushed to its layer's slab.
+            // This slicer's own tagged channel, pushed to its layer's slab.
             var seam = seamSegs[i];
             if (seam != null)
                 foreach (var (v, a, c) in seam)
@@ -257,7 +257,7 @@ public sealed partial class Slicer : ISlicer
         List<ChainedLoop>[][] loops, int i, LayerSurfaceBase b, int objectExtruder,
         List<(byte Color, Vec2 A, Vec2 B)>? mmu, SlicingSettings s)
     {
-        // §5.3: model parts with their own extruder claim their area, the last
+        // Model parts with their own extruder claim their area, the last
         // group first; overlapping claims of one extruder are merged and the
         // remainder is left to the object's extruder.
         var byExt = new Dictionary<int, List<ExPolygon>>();
@@ -279,7 +279,7 @@ public sealed partial class Slicer : ISlicer
         }
         Put(objectExtruder, PolyOpsX.Subtract(islands, painted));
 
-        // §5.4: brush strokes overlay the extruder *underneath* and subtract from it.
+        // Brush strokes overlay the extruder *underneath* and subtract from it.
         if (mmu != null && mmu.Count > 0)
             foreach (var (color, area) in Segmentation.PaintRegions(islands, mmu, s.MmuMaxWidth))
             {
@@ -290,7 +290,7 @@ public sealed partial class Slicer : ISlicer
 
         var slices = byExt.Where(kv => kv.Value.Count > 0).OrderBy(kv => kv.Key)
             .Select(kv => new ExtruderArea(kv.Key, kv.Value)).ToList();
-        // §6.9: optional interlocking, then the overlap between extruder areas.
+        // Optional interlocking, then the overlap between extruder areas.
         if (s.Interlocking)
             Segmentation.Interlock(slices, islands, b.Index, s.InterlockWidth, s.InterlockDepth,
                 s.InterlockLayers, s.InterlockAvoid);
@@ -299,7 +299,7 @@ public sealed partial class Slicer : ISlicer
         return slices;
     }
 
-    /// <summary>§13 polyholes: a hole with at least six points whose every vertex lies
+    /// <summary>Polyholes: a hole with at least six points whose every vertex lies
     /// within `threshold` of its mean radius around the centroid becomes a regular
     /// polygon with `round(4r)` sides (at least 3) circumscribing that radius; with
     /// `twisted` the polygon is turned by π/n on odd layers. If any hole changed,
@@ -334,7 +334,7 @@ public sealed partial class Slicer : ISlicer
         return modified <= 0 ? islands : PolyOps.Union(islands);
     }
 
-    /// <summary>§7.4: planar layers on the plain planar field, walked from the highest
+    /// <summary>Planar layers on the plain planar field, walked from the highest
     /// down: each layer's islands, shrunk by `w = t·tan(θ)`, are added to the layer
     /// below, except where that layer has holes larger than the hole size limit.
     /// The added area is reported as a warning on the first layer.</summary>
@@ -352,7 +352,7 @@ public sealed partial class Slicer : ISlicer
             if (islands[t].Count == 0) continue;
             var shrunk = PolyOpsX.Offset(islands[t], -bases[t].Thickness * grow);
             if (shrunk.Count == 0) continue;
-            if (s.OverhangPrintableHoleSize > 0) // §13 cone exemption around big holes
+            if (s.OverhangPrintableHoleSize > 0) // cone exemption around big holes
             {
                 var holes = islands[b].SelectMany(e => e.Holes)
                     .Where(hh => -hh.SignedArea() > s.OverhangPrintableHoleSize)
@@ -368,11 +368,11 @@ public sealed partial class Slicer : ISlicer
             result[0].Warnings.Add($"make_overhang_printable: {area:0.#} mm2 (summed over layers) of cone fill added under overhangs");
     }
 
-    /// <summary>§6.2: chained loops → union of their polygons (even-odd when asked);
+    /// <summary>Chained loops → union of their polygons (even-odd when asked);
     /// CloseHoles drops every hole and re-unions.</summary>
     internal static List<ExPolygon> ToRegion(List<ChainedLoop> loops, LayerSurfaceBase b, FillMode fill)
     {
-        // §7.8a: a cylindrical surface's loops are folded back onto one period.
+        // A cylindrical surface's loops are folded back onto one period.
         List<ExPolygon> region;
         if (b is CylindricalSurface cyl)
             region = FoldPeriodic(loops, cyl, fill);
@@ -428,7 +428,7 @@ public sealed partial class Slicer : ISlicer
         return grown.Count > 1 ? PolyOps.Union(grown) : grown;
     }
 
-    /// <summary>§13.1: offsets solid outlines by `d`; on surfaces that are not
+    /// <summary>Offsets solid outlines by `d`; on surfaces that are not
     /// isometric the offset follows the surface's own metric.</summary>
     private static List<ExPolygon> OffsetSolids(List<Polygon2> solids, double d,
         LayerSurfaceBase? b)
