@@ -116,7 +116,7 @@ public static class HeadClearance
         FootGrid part, FootGrid floor, double clearance, CancellationToken ct)
     {
         // TIPS: a uniform grid over the part. Step = finer on SMALL parts, coarser on large ones - the site count is
-        // the time controller (0.2.1 point 4: the bisection must not drag), the envelope check is tens of ops per tip.
+        // the time controller (the bisection must not drag), the envelope check is tens of ops per tip.
         var step = Math.Clamp(Math.Sqrt(Math.Max(1, part.Area)) / 40.0, 0.75, 3.0);
         var tips = part.Points(step);
         if (tips.Count == 0) return new Result(double.NegativeInfinity, Vec2.Zero, "", 0);
@@ -152,6 +152,6 @@ public static class HeadClearance
     }
 
     /// <summary>Worst violation (mm, > 0 = digs up to that far) and its place.</summary>
-    /// <param name="Tips">The number of tip sites tested - the bisection's cost monitor (0.2.1 point 4).</param>
+    /// <param name="Tips">The number of tip sites tested - the bisection's cost monitor.</param>
     public sealed record Result(double Worst, Vec2 At, string Body, int Tips);
 }
