@@ -63,7 +63,7 @@ public sealed class MeshBvh
         var nodes  = new List<Node>(Math.Max(1, 2 * n / Math.Max(1, maxLeafSize)));
         nodes.Add(default);     // root placeholder, filled below
         _depth     = 0;
-        int rt     = 0;             // deepest level reached so far
+        int deepest     = 0;             // deepest level reached so far
 
         if (n > 0)
         {
@@ -100,7 +100,7 @@ public sealed class MeshBvh
             while (stk.Count > 0)
             {
                 var (nodeIdx, s, c, level) = stk.Pop();
-                rt = Math.Max(rt, level);
+                deepest = Math.Max(deepest, level);
 
                 // Union AABB + centroid AABB over this contiguous _order range.
                 double bxmn = double.MaxValue, bymn = double.MaxValue, bzmn = double.MaxValue;
@@ -132,7 +132,7 @@ public sealed class MeshBvh
 
                 // SAH binned split over every axis with centroid spread.
                 int axis   = -1, bestK = -1;
-                double span = double.MaxValue;
+                double bestCost = double.MaxValue;
                 var cmin = new[] { cxmn, cymn, czmn };
                 var cmax = new[] { cxmx, cymx, czmx };
                 for (int d = 0; d < 3; d++)
@@ -189,7 +189,7 @@ public sealed class MeshBvh
                         if (running == 0 || rr == 0) continue;
                         double costK = running * HalfArea(_v0 - _u0, _v1 - _u1, _v2 - _u2)
                                      + rr      * cumRArea[kk + 1];
-                        if (costK < span) { span = costK; axis = d; bestK = kk; }
+                        if (costK < bestCost) { bestCost = costK; axis = d; bestK = kk; }
                     }
                 }
                 // Fallback to median split if no SAH split is possible.
@@ -229,7 +229,7 @@ public sealed class MeshBvh
         }
 
         _nodes = nodes.ToArray();
-        _depth = rt;
+        _depth = deepest;
 
         // Permuted SoA vertex cache for the hot raycast loop — no Vec3 allocs per triangle used.
         _v = new double[n * 9];
@@ -687,7 +687,7 @@ public sealed class MeshBvh
 
     public bool Intersects(MeshBvh other) => FindIntersections(other, 1).Count > 0;
 
-    public List<(int ContourIndex, int HoleIndex)> FindIntersections(MeshBvh other, int max = int.MaxValue)
+    public List<(int Triangle, int OtherTriangle)> FindIntersections(MeshBvh other, int max = int.MaxValue)
     {
         var hits = new List<(int, int)>();
         if (_order.Length == 0 || other._order.Length == 0) return hits;
