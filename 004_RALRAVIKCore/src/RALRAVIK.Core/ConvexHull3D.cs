@@ -124,16 +124,16 @@ public sealed class ConvexHull3D
             stamp++;
             while (stamped.Count < faces.Count) stamped.Add(0);
             worklist.Clear();
-            var bfsq = new Stack<int>(); bfsq.Push(fi); stamped[fi] = stamp;
-            while (bfsq.Count > 0)
+            var flood = new Stack<int>(); flood.Push(fi); stamped[fi] = stamp;
+            while (flood.Count > 0)
             {
-                int c = bfsq.Pop(); worklist.Add(c);
+                int c = flood.Pop(); worklist.Add(c);
                 for (int k = 0; k < 3; k++)
                 {
                     int nb = faces[c].Nb(k);
                     if (nb >= 0 && stamped[nb] != stamp && faces[nb].Dist(V) > eps)
                     {
-                        stamped[nb] = stamp; bfsq.Push(nb);
+                        stamped[nb] = stamp; flood.Push(nb);
                     }
                 }
             }
