@@ -69,11 +69,11 @@ public sealed class VertexWelder
         int dz0 = oz < tf ? -1 : 0, dz1 = oz > 1 - tf ? 1 : 0;
 
         int best = -1; double bestD = double.MaxValue;
-        for (int ox2 = dx0; ox2 <= dx1; ox2++)
+        for (int dx2 = dx0; dx2 <= dx1; dx2++)
         for (int dy2 = dy0; dy2 <= dy1; dy2++)
         for (int dz2 = dz0; dz2 <= dz1; dz2++)
         {
-            if (!_head!.TryGetValue(new CellKey(cx + ox2, cy + dy2, cz + dz2), out int idx)) continue;
+            if (!_head!.TryGetValue(new CellKey(cx + dx2, cy + dy2, cz + dz2), out int idx)) continue;
             while (idx >= 0)
             {
                 var v = Vertices[idx];
