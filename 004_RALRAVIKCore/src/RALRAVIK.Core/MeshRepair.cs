@@ -55,9 +55,9 @@ public sealed class MeshRepair : IMeshRepair
 
         var bb = MeshMath.Bounds(clean);
         double diag = bb.IsEmpty ? 0 : (bb.Max - bb.Min).Length;
-        double zZ = 1e-14 * diag * diag;
+        double degenerateTol = 1e-14 * diag * diag;
         foreach (var (a, b, c) in clean.Triangles)
-            if (((verts[b] - verts[a]).Cross(verts[c] - verts[a])).Length <= zZ) degenerate++;
+            if (((verts[b] - verts[a]).Cross(verts[c] - verts[a])).Length <= degenerateTol) degenerate++;
 
         var topo = known != null && clean.Triangles.Count == m.Triangles.Count ? known : new MeshTopology(clean);
         int shells;
