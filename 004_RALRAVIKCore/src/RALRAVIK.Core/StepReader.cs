@@ -93,13 +93,13 @@ internal sealed class StepReader
         // the same shape: they form one group, and each group is emitted once.
         // A relationship with a transformation, or a MAPPED_ITEM, places a child
         // representation in its parent's frame.
-        var uf = new Dictionary<int, List<int>>();   // same-shape adjacency
+        var sameShape = new Dictionary<int, List<int>>();   // same-shape adjacency
         var groupOf = new Dictionary<int, HashSet<int>>();
         void Same(int a, int b)
         {
-            if (!uf.TryGetValue(a, out var sa)) uf[a] = sa = new();
+            if (!sameShape.TryGetValue(a, out var sa)) sameShape[a] = sa = new();
             sa.Add(b);
-            if (!uf.TryGetValue(b, out var sb)) uf[b] = sb = new();
+            if (!sameShape.TryGetValue(b, out var sb)) sameShape[b] = sb = new();
             sb.Add(a);
         }
 
@@ -111,7 +111,7 @@ internal sealed class StepReader
             while (q.Count > 0)
             {
                 int x = q.Dequeue();
-                if (uf.TryGetValue(x, out var ns))
+                if (sameShape.TryGetValue(x, out var ns))
                     foreach (int n in ns) if (g.Add(n)) q.Enqueue(n);
             }
             foreach (int x in g) groupOf[x] = g;
@@ -215,8 +215,8 @@ internal sealed class StepReader
     // the instance name wins; the solid's own name is the fallback
     private string SolidName(StepEntity s, string fallback)
     {
-        var shapeDef = s.Args.Count > 0 ? s.Args[0] as string : null;
-        return string.IsNullOrWhiteSpace(fallback) ? shapeDef ?? "" : fallback;
+        var ownName = s.Args.Count > 0 ? s.Args[0] as string : null;
+        return string.IsNullOrWhiteSpace(fallback) ? ownName ?? "" : fallback;
     }
 
     // SHAPE_DEFINITION_REPRESENTATION → PRODUCT_DEFINITION_SHAPE → ... → named
