@@ -230,8 +230,8 @@ public static class CutTool
         {
             var a = pts[i];
             var edge = pts[(i + 1) % n] - a;
-            double len = edge.Dot(edge);
-            double tt = len > 0 ? Math.Clamp((q - a).Dot(edge) / len, 0, 1) : 0;
+            double len2 = edge.Dot(edge);
+            double tt = len2 > 0 ? Math.Clamp((q - a).Dot(edge) / len2, 0, 1) : 0;
             best = Math.Min(best, (q - (a + edge * tt)).Length);
         }
         return best;
