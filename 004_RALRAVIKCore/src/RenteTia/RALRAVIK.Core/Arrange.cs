@@ -24,7 +24,7 @@ public static class Arrange
     {
         int n = footprints.Count;
         var hulls = new List<Vec2>[n];
-        var cents = new Vec2[n];
+        var centroids = new Vec2[n];
         for (int i = 0; i < n; i++) {
             var hull = ConvexHull2D.Hull(footprints[i]);
             // The true centroid (zero for empty, p0 for degenerate single points).
@@ -33,17 +33,17 @@ public static class Arrange
                 : hull.Count > 0 ? hull.Aggregate(Vec2.Zero, (s, p) => s + p) / hull.Count
                     : Vec2.Zero;
             hulls[i] = hull.Select(p => p - c).ToList();
-            cents[i] = c;          // footprint true centroid for exact placement math
+            centroids[i] = c;          // footprint true centroid for exact placement math
         }
 
         Vec2 defTarget = opt.Shape == BedShape.Circle ? opt.CircleCenter : (opt.BedMin + opt.BedMax) * 0.5;
-        var results = Greedy(hulls, cents, opt, opt.Target ?? defTarget, fixedObstacles);
+        var results = Greedy(hulls, centroids, opt, opt.Target ?? defTarget, fixedObstacles);
 
         int placedCount = results.Count(r => r.Placed);
         if (placedCount < n && opt.Shape == BedShape.Rectangle) {
             // "Lower-left first": try the bin-front/origin start; keep the better result.
             if (opt.Target == null) {
-                var alt = Greedy(hulls, cents, opt, opt.BedMin + new Vec2(opt.EdgeMargin, opt.EdgeMargin), fixedObstacles);
+                var alt = Greedy(hulls, centroids, opt, opt.BedMin + new Vec2(opt.EdgeMargin, opt.EdgeMargin), fixedObstacles);
                 int altCount = alt.Count(r => r.Placed);
                 if (altCount > placedCount) {
                     // Normalise every placed piece onto the bed centre (translation-invariant —
@@ -79,7 +79,7 @@ public static class Arrange
     /// are inflated by half the configured spacing so the visual gap is at least Spacing; edge
     /// margins clip the usable bed, so no runtime checks ever inspect margins.</summary>
     private static List<ArrangeResult> Greedy(
-        List<Vec2>[] hulls, Vec2[] cents, NestOptions opt, Vec2 target,
+        List<Vec2>[] hulls, Vec2[] centroids, NestOptions opt, Vec2 target,
         IReadOnlyList<IReadOnlyList<Vec2>>? fixedObstacles)
     {
         int n = hulls.Length;
@@ -146,9 +146,9 @@ public static class Arrange
             }
 
             if (!hasBest) {
-                results[i] = new ArrangeResult(Placed: false, Position: cents[i], Rotation: 0.0, Centroid: cents[i]);
+                results[i] = new ArrangeResult(Placed: false, Position: centroids[i], Rotation: 0.0, Centroid: centroids[i]);
             } else {
-                results[i] = new ArrangeResult(Placed: true, Position: bestPos, Rotation: bestRot, Centroid: cents[i]);
+                results[i] = new ArrangeResult(Placed: true, Position: bestPos, Rotation: bestRot, Centroid: centroids[i]);
                 fixedSpace.Add(bestHull!.Select(p => p + bestPos).ToList());           // treat placed part as collision space immediately
             }
         }
