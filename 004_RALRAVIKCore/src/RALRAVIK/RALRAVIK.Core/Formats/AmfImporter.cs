@@ -70,7 +70,7 @@ public sealed class AmfImporter : MeshImporterBase
         AmfVolume? curVol = null;
         Instance? curInst = null;
         double x = double.NaN, y = double.NaN, z = double.NaN;
-        int cn = -1, ca = -1, cp = -1;
+        int v1 = -1, v2 = -1, v3 = -1;
         bool inVertex = false, inTri = false, inCoords = false;
 
         while (!xr.EOF)
@@ -97,12 +97,12 @@ public sealed class AmfImporter : MeshImporterBase
                             if (n == "x") x = c; else if (n == "y") y = c; else z = c;
                         }
                         continue;
-                    case "triangle": inTri = true; cn = ca = cp = -1; break;
+                    case "triangle": inTri = true; v1 = v2 = v3 = -1; break;
                     case "v1": case "v2": case "v3":
                         if (!inTri) break;
                         {
                             int v = I(xr.ReadElementContentAsString());
-                            if (n == "v1") cn = v; else if (n == "v2") ca = v; else cp = v;
+                            if (n == "v1") v1 = v; else if (n == "v2") v2 = v; else v3 = v;
                         }
                         continue;
                     case "instance": curInst = new Instance { ObjectId = xr.GetAttribute("objectid") ?? "" }; instances.Add(curInst); break;
@@ -143,7 +143,7 @@ public sealed class AmfImporter : MeshImporterBase
                         inVertex = false; break;
                     case "coordinates": inCoords = false; break;
                     case "triangle":
-                        if (curVol is not null) curVol.Tris.Add((cn, ca, cp));
+                        if (curVol is not null) curVol.Tris.Add((v1, v2, v3));
                         inTri = false; break;
                     case "volume": curVol = null; break;
                     case "object": curObj = null; break;
