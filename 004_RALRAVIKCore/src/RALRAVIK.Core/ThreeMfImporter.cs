@@ -181,14 +181,14 @@ public sealed class ThreeMfImporter : MeshImporterBase
                 if (d.Paint != null)
                     foreach (var (ch, codes) in d.Paint)
                     {
-                        var input = new byte[kept.Length]; var any = false;
+                        var volumeCodes = new byte[kept.Length]; var any = false;
                         for (int i = 0; i < kept.Length; i++)
                         {
                             int src = lo + kept[i];
-                            input[i] = src < codes.Count ? codes[src] : (byte)0;
-                            any |= input[i] != 0;
+                            volumeCodes[i] = src < codes.Count ? codes[src] : (byte)0;
+                            any |= volumeCodes[i] != 0;
                         }
-                        if (any) paint[ch] = input;
+                        if (any) paint[ch] = volumeCodes;
                     }
                 d.Volumes.Add(new VolumeData(mesh, s.Kind, s.Name, s.Extruder, s.Meta, paint));
             }
@@ -749,8 +749,8 @@ public sealed class ThreeMfImporter : MeshImporterBase
             if (ch == null || r.Value.Length == 0) continue;
             var code = PaintCodec.Decode(r.Value);
             if (code == 0) continue;                 // unpainted faces are implied by absence
-            var list = (cur.Paint ??= new(StringComparer.Ordinal));
-            if (!list.TryGetValue(ch, out var codes)) list[ch] = codes = [];
+            var paint = (cur.Paint ??= new(StringComparer.Ordinal));
+            if (!paint.TryGetValue(ch, out var codes)) paint[ch] = codes = [];
             // gaps (paint-less triangles) default to unpainted
             while (codes.Count < t) codes.Add(0);
             if (codes.Count == t) codes.Add(code); else codes[t] = code;
