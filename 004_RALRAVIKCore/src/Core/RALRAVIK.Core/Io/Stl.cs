@@ -244,14 +244,14 @@ public sealed class StlExporter : MeshExporterBase
         {
             var sp = buf.AsSpan(n * 50, 50);
             var nn = MeshMath.RawNormal(V[a], V[b], V[c]).Normalized();
-            fs(sp, 0, nn); fs(sp, 12, V[a]); fs(sp, 24, V[b]); fs(sp, 36, V[c]);
+            WriteVec3(sp, 0, nn); WriteVec3(sp, 12, V[a]); WriteVec3(sp, 24, V[b]); WriteVec3(sp, 36, V[c]);
             sp[48] = 0; sp[49] = 0;
             if (++n == per) { s.Write(buf, 0, n * 50); n = 0; }
         }
         if (n > 0) s.Write(buf, 0, n * 50);
     }
 
-    internal static void fs(Span<byte> sp, int o, Vec3 p)
+    internal static void WriteVec3(Span<byte> sp, int o, Vec3 p)
     {
         System.Buffers.Binary.BinaryPrimitives.WriteSingleLittleEndian(sp[o..], (float)p.X);
         System.Buffers.Binary.BinaryPrimitives.WriteSingleLittleEndian(sp[(o + 4)..], (float)p.Y);
