@@ -44,8 +44,7 @@ public sealed class StepImporter : MeshImporterBase
             Format = "STEP" + (file.Schema.Length > 0 ? $" ({file.Schema.Split(' ')[0]})" : ""),
         };
 
-        var reader2 = new StepReader(file, Step, result);
-        var solids = reader2.Read();
+        var solids = new StepReader(file, Step, result).Read();
         if (solids.Count == 0)
             throw new InvalidDataException("STEP: no solid or surface geometry found");
 

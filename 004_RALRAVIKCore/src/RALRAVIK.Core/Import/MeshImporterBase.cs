@@ -46,8 +46,7 @@ public abstract class MeshImporterBase : IMeshImporter
 
     public bool CanRead(string path)
     {
-        string e = Path.GetExtension(path).ToLowerInvariant();
-        return Extensions.Contains(e);
+        return Extensions.Contains(Path.GetExtension(path).ToLowerInvariant());
     }
 
     public ModelObject Read(string path)

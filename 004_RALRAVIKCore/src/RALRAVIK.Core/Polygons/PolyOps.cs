@@ -73,8 +73,7 @@ public static class PolyOps
 
     static Path64 Orient(Path64 p, bool ccw)
     {
-        bool isPos = Clipper.IsPositive(p);
-        if (isPos != ccw)
+        if (Clipper.IsPositive(p) != ccw)
         {
             var r = new Path64(p);
             r.Reverse();

@@ -61,8 +61,7 @@ public sealed class StlImporter : MeshImporterBase
         long avail = (len - 84) / 50;
         if (84 + 50L * n == len) { count = n; return true; }
 
-        bool ascii = LooksAscii(head);
-        if (ascii) return false;
+        if (LooksAscii(head)) return false;
 
         // Binary but the count disagrees with the length: read the declared triangles when
         // they fit, otherwise read the triangles that are actually there.
