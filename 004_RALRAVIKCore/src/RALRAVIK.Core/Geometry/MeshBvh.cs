@@ -63,7 +63,7 @@ public sealed class MeshBvh
         var nodes  = new List<Node>(Math.Max(1, 2 * n / Math.Max(1, maxLeafSize)));
         nodes.Add(default);     // root placeholder, filled below
         _depth     = 0;
-        int deepest     = 0;             // deepest level reached so far
+        int deepest = 0;         // deepest level reached so far
 
         if (n > 0)
         {
