@@ -246,9 +246,9 @@ internal static class Patterns
         var output = new List<List<Vec2>>();
         for (int c = cLo; c <= cHi; c++)
         {
-            bool odd = (c & 1) == 0;
+            bool even = (c & 1) == 0;
             double alongLo = c * colStep + xHalf, alongHi = (c + 1) * colStep - xHalf;
-            double x0 = odd ? alongHi : alongLo, x1 = odd ? alongLo : alongHi; // zigzag
+            double x0 = even ? alongHi : alongLo, x1 = even ? alongLo : alongHi; // zigzag
             var line = new List<Vec2>();
             for (int r = rLo; r <= rHi; r++)
             {
