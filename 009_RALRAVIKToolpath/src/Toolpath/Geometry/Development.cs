@@ -139,27 +139,27 @@ internal sealed class Development
     /// <summary>Best θ_cut: a direction far from the footprint (continuous region), sampling interior.</summary>
     public static double ChooseCut(Vec2 axis, IEnumerable<ExPolygon> footprint)
     {
-        var free = new bool[360];
+        var occupied = new bool[360];
         var fpList = footprint.ToList();
         if (fpList.Count == 0) return Math.PI / 2;
         var b = Geo.Bounds(fpList);
         var grid = SegmentGrid.FromExPolygons(fpList, 0);
-        double stepp = Math.Max(Math.Max(b.Width, b.Height) / 120, 0.2);
-        for (double y = b.MinY; y <= b.MaxY; y += stepp)
-            for (double x = b.MinX; x <= b.MaxX; x += stepp)
+        double step = Math.Max(Math.Max(b.Width, b.Height) / 120, 0.2);
+        for (double y = b.MinY; y <= b.MaxY; y += step)
+            for (double x = b.MinX; x <= b.MaxX; x += step)
             {
                 var pp = new Vec2(x, y);
                 if (!grid.Inside(pp)) continue;
                 double ang = Math.Atan2(y - axis.Y, x - axis.X) * 180 / Math.PI;
                 int bin = ((int)Math.Floor(ang) % 360 + 360) % 360;
-                free[bin] = true;
+                occupied[bin] = true;
             }
         int bestLen = 0, bestCenter = -1;
         for (int start = 0; start < 360; start++)
         {
-            if (free[start]) continue;
+            if (occupied[start]) continue;
             int runLen = 0;
-            while (runLen < 360 && !free[(start + runLen) % 360]) runLen++;
+            while (runLen < 360 && !occupied[(start + runLen) % 360]) runLen++;
             if (runLen > bestLen) { bestLen = runLen; bestCenter = start; }
         }
         return bestLen >= 3 ? ((bestCenter + bestLen / 2.0) * Math.PI / 180) : Math.PI / 2;
