@@ -68,9 +68,9 @@ internal sealed class SurfaceMetric
         var axis = new Vec2((syy * bx - sxy * by) / det, (sxx * by - sxy * bx) / det);
         double alpha = tilt / n;
         // core radius: where the lean starts along the ray through the nearest leaning sample
-        var far = leaning.MinBy(q => Geo.Dist(q, axis));
-        var dir = (far - axis).Normalized();
-        double lo = 0, hi = Geo.Dist(far, axis);
+        var nearest = leaning.MinBy(q => Geo.Dist(q, axis));
+        var dir = (nearest - axis).Normalized();
+        double lo = 0, hi = Geo.Dist(nearest, axis);
         double Lean(double r) { var a = s.NozzleAxis(axis + dir * r); return Math.Sqrt(a.X * a.X + a.Y * a.Y); }
         if (Lean(1e-3) > 1e-3) hi = 0;
         for (int it = 0; it < 30 && hi - lo > 1e-4; it++) { double m = (lo + hi) / 2; if (Lean(m) > 1e-3) hi = m; else lo = m; }
