@@ -234,12 +234,12 @@ public sealed class ToolpathGenerator : IToolpathGenerator
         // Ordering & assembly (serial, global state).
         var groups = BuildGroups(objects, S.ByObject);
         Vec2? cur = null;
-        double curZ = 0;
-        int carry = 0;
+        double netTurn = 0;
+        int tool = 0;
         for (int gi = 0; gi < groups.Count; gi++)
         {
             ct.ThrowIfCancellationRequested();
-            new Emitter(groups[gi], NaiveIslandOrder).Run(ref cur, ref curZ, ref carry);
+            new Emitter(groups[gi], NaiveIslandOrder).Run(ref cur, ref netTurn, ref tool);
             if (gi % 32 == 0) progress.Report("toolpath", 0.8 + 0.1 * gi / Math.Max(groups.Count, 1), "ordering");
         }
 
