@@ -582,7 +582,7 @@ internal sealed class Emitter
         var loops = iw.Loops;
         if (loops.Count == 0) return;
         bool nearest = s.Seam == SeamMode.Nearest;
-        var gap = new Dictionary<int, Vec2>();
+        var outerSeams = new Dictionary<int, Vec2>();
         for (int k = 0; k < loops.Count; k++)
         {
             var l = loops[k];
@@ -599,7 +599,7 @@ internal sealed class Emitter
             if (l.Angles != null && l.Angles.Length != l.Pts.Count)
                 l.Angles = Seams.CornerAngles(l.Pts, l.MaterialLeft, System.Math.Max(s.Nozzle * 1.5, .3));
             l.SeamIndex = si;
-            gap[k] = l.Pts[si];
+            outerSeams[k] = l.Pts[si];
             L.SeamsOut.Add(l.Pts[si]);   // next layer aligns with the outer walls
         }
         if (!nearest)                                            // inner walls follow the outer seam
@@ -607,7 +607,7 @@ internal sealed class Emitter
             foreach (var l in loops)
             {
                 if (l.Depth == 0) continue;
-                var outer = l.Group >= 0 && gap.TryGetValue(l.Group, out var p) ? p : l.Pts[0];
+                var outer = l.Group >= 0 && outerSeams.TryGetValue(l.Group, out var p) ? p : l.Pts[0];
                 var eb = l.EdgeBin;
                 var pw = l.W is not null ? new List<Vec2>(l.Pts) : null;
                 double clearance = s.StaggeredInnerSeams ? l.Depth * 2 * s.Nozzle : 0;
@@ -892,7 +892,7 @@ internal sealed class Emitter
         }
         double width = s.WidthFor(PathRole.ExternalPerimeter, L.First);
         double speed = s.SpeedFor(PathRole.ExternalPerimeter, L.Surface.Index);
-        double ironing = L.First ? s.FirstLayerFlow : 1.0;
+        double flow = L.First ? s.FirstLayerFlow : 1.0;
         if (!o.SpiralStarted)
         {
             var cumC = new double[rot.Count];
@@ -905,14 +905,14 @@ internal sealed class Emitter
                 for (int i = 0; i < rot.Count; i++) if (cumC[i] > a + 1e-9 && cumC[i] < b - 1e-9) p.Add(rot[i]);
                 p.Add(PointAt(rot, cumC, b));
                 seq.Add(new Path2 { Role = PathRole.ExternalPerimeter, Pts = p, Width = width,
-                    Height = L.H, Speed = speed, Flow = ironing * (k + .5) / 10, SpiralRamp = true,
+                    Height = L.H, Speed = speed, Flow = flow * (k + .5) / 10, SpiralRamp = true,
                     RampStart = k / 10d, RampEnd = (k + 1) / 10d });
             }
         }
         else
         {
             seq.Add(new Path2 { Role = PathRole.ExternalPerimeter, Pts = rot, Width = width,
-                Height = L.H, Speed = speed, Flow = ironing, SpiralRamp = true });
+                Height = L.H, Speed = speed, Flow = flow, SpiralRamp = true });
         }
         cur = rot[^1];
         o.SpiralPrevEnd = rot[^1];
@@ -1045,8 +1045,8 @@ internal sealed class Emitter
         var s = o.S;
         double w = s.WidthFor(PathRole.ExternalPerimeter, L.First);
         var src = new List<ExPolygon> { island.Island };
-        double pe23Margin = Math.Max(s.TravelAvoid, w * .5);
-        var shrunk = Offset(src, -pe23Margin);
+        double margin = Math.Max(s.TravelAvoid, w * .5);
+        var shrunk = Offset(src, -margin);
         if (shrunk.Count == 0) shrunk = Offset(src, -w * .25);
         if (s.Combing == CombMode.NotInSkin && island.SkinAreas.Count > 0)
             shrunk = PolyOps.Difference(shrunk, Offset(island.SkinAreas, w / 2));
