@@ -293,10 +293,10 @@ internal static class LayerPrep
         // covered top + bottom: internal solid
         List<ExPolygon> hidden = new(topHid);
         hidden.AddRange(botHid);
-        List<ExPolygon> soliV = hidden.Count > 0
+        List<ExPolygon> solidV = hidden.Count > 0
             ? Sub(PolyOps.Intersection(PolyOps.Intersection(PolyOps.Union(hidden), isl), fillBoundary), done)
             : [];
-        done.AddRange(soliV);
+        done.AddRange(solidV);
 
         // leftover infill
         List<ExPolygon> sparse = done.Count > 0
@@ -311,7 +311,7 @@ internal static class LayerPrep
                 || (rs.SolidEveryLayers > 0 && L.Surface.Index % rs.SolidEveryLayers == rs.SolidEveryLayers - 1))
             {
                 // every rs.SolidEveryLayers-th surface layer counts as solid
-                soliV = PolyOps.Union(soliV, sparse);
+                solidV = PolyOps.Union(solidV, sparse);
                 sparse = [];
             }
             else if (rs.SolidBelowArea > 0)
@@ -320,7 +320,7 @@ internal static class LayerPrep
                 List<ExPolygon> below = [.. sparse.Where(e => Math.Abs(e.Area()) < rs.SolidBelowArea)];
                 if (below.Count > 0)
                 {
-                    soliV = PolyOps.Union(soliV, below);
+                    solidV = PolyOps.Union(solidV, below);
                     sparse = [.. sparse.Where(e => Math.Abs(e.Area()) >= rs.SolidBelowArea)];
                 }
             }
@@ -342,7 +342,7 @@ internal static class LayerPrep
             List<ExPolygon> skinNarrow = [];
             skinNarrow.AddRange(TooNarrow(ref topVisV));
             skinNarrow.AddRange(TooNarrow(ref botVisV));
-            skinNarrow.AddRange(TooNarrow(ref soliV));
+            skinNarrow.AddRange(TooNarrow(ref solidV));
             if (skinNarrow.Count > 0) sparse = PolyOps.Union(sparse, skinNarrow);
         }
 
@@ -353,7 +353,7 @@ internal static class LayerPrep
         allPatches.AddRange(bridge);
         allPatches.AddRange(botVisV);
         allPatches.AddRange(topVisV);
-        allPatches.AddRange(soliV);
+        allPatches.AddRange(solidV);
         MOps ops = L.Ops;
         List<ExPolygon> md(List<ExPolygon> a, double ov) => a.Count == 0 || ov <= 0 ? a
             : PolyOps.Intersection(ops.Offset(a, ov), ops.Offset(fillBoundary, ov));
@@ -362,7 +362,7 @@ internal static class LayerPrep
         // Top = topVisV ∖ (bridge ∪ botVisV)
         iw.Fill[FillKind.Top] = Sub(md(topVisV, s.SkinOverlapFrac * topW),
             PolyOps.Union(bridge, botVisV));
-        iw.Fill[FillKind.Solid] = Sub(md(soliV, skinOv), PolyOps.Union([.. bridge, .. botVisV, .. topVisV]));
+        iw.Fill[FillKind.Solid] = Sub(md(solidV, skinOv), PolyOps.Union([.. bridge, .. botVisV, .. topVisV]));
         iw.Fill[FillKind.Sparse] = sparse.Count > 0 ? Sub(md(sparse, infillOv), allPatches) : sparse;
     }
 
