@@ -72,7 +72,7 @@ internal static class Connector
         int[] parent = [.. Enumerable.Range(0, lines.Count)];
         int Find(int x) { while (parent[x] != x) x = parent[x] = parent[parent[x]]; return x; }
         var conns = new List<Conn>();
-        var liv = new HashSet<(int, int)>();
+        var linked = new HashSet<(int, int)>();
         foreach (var c in cand)
         {
             var ea = ends[c.A]; var eb = ends[c.B];
@@ -82,7 +82,7 @@ internal static class Connector
             parent[ra] = rb;
             int idx = conns.Count; conns.Add(c);
             ea.Link = c.B; eb.Link = c.A; ea.LinkConn = idx; eb.LinkConn = idx;
-            liv.Add((c.A, c.B));
+            linked.Add((c.A, c.B));
         }
         // Held-back endpoints get a material anchor: a short contour piece from the crossing along
         // its ring (so a shape's first/last line follows its outline instead of ending in mid-air),
@@ -97,8 +97,8 @@ internal static class Connector
             bool ownF = ep.Next >= 0 && ep.Next != e, ownP = ep.Prev >= 0 && ep.Prev != e;
             double fwd = ownF ? bi.Forward(ep.Ring, ep.S, ends[ep.Next].S) : L;
             double back = ownP ? bi.Forward(ep.Ring, ends[ep.Prev].S, ep.S) : L;
-            bool nextFree = ep.Next < 0 || !liv.Contains((e, ep.Next));
-            bool prevFree = ep.Prev < 0 || !liv.Contains((ep.Prev, e));
+            bool nextFree = ep.Next < 0 || !linked.Contains((e, ep.Next));
+            bool prevFree = ep.Prev < 0 || !linked.Contains((ep.Prev, e));
             // Prefer the direction with at least as much room up to the neighbouring crossing;
             // the chosen side must not already carry a connector.
             bool fwdStarts;
