@@ -431,11 +431,11 @@ internal static class PathGen
     /// when no internal-bridge region with anchor data covers at least half of it.</summary>
     private static bool? OneSided(LayerJob L, ExPolygon comp)
     {
-        double comp_ = Math.Abs(comp.Area());
+        double compArea = Math.Abs(comp.Area());
         foreach (var r in L.Slice.Regions)
             if (r.Metrics != null && r.Kind is RegionKind.InternalBridge or RegionKind.InternalBridgeSolid
                 && r.Metrics.TryGetValue("anchors", out double code)
-                && PolyOps.Area(PolyOps.Intersection(new[] { comp }, r.Areas)) >= 0.5 * comp_)
+                && PolyOps.Area(PolyOps.Intersection(new[] { comp }, r.Areas)) >= 0.5 * compArea)
                 return code < 1.5;
         return null;
     }
@@ -692,9 +692,9 @@ internal static class PathGen
         if (multiplier > 1) lines = Connector.Multiply(lines, multiplier, width, area);
         if (r.Monotonic)
         {
-            double flk = connect && anchorMax > 0 ? Math.Min(2.5 * r.LineDistance, Math.Max(anchorMax, 2.5 * r.LineDistance)) : 0;
+            double maxLink = connect && anchorMax > 0 ? Math.Min(2.5 * r.LineDistance, Math.Max(anchorMax, 2.5 * r.LineDistance)) : 0;
             var ordered2 = Monotonic.Order(lines, r.LineAngle, r.LineDistance, r.Phase, area,
-                r.Unidirectional, flk, artificialCrossing);
+                r.Unidirectional, maxLink, artificialCrossing);
             var spec = new Spec { FlowScale = r.FlowScale };
             spec.Paths.AddRange(ordered2.Where(p => p.Count >= 2));
             if (spec.Paths.Count > 0) outp.Add(spec);
