@@ -102,12 +102,12 @@ internal static class Arachne
         double step = Math.Clamp(Math.Min(p.ExtWidth, p.PerimWidth) / 4, 0.04, 0.12) / Math.Max(p.PerpMax, 1);
         // Triangulation points (hash-jittered boundary) and per-ring bookkeeping.
         var px = new List<double>(); var py = new List<double>(); var ringOf = new List<int>(); var arcOf = new List<double>();
-        var rs = new List<int>(); var rn = new List<int>(); var ringLen = new List<double>(); var rho = new List<bool>();
+        var rs = new List<int>(); var rn = new List<int>(); var ringLen = new List<double>(); var ringIsHole = new List<bool>();
         int nr = 0;
         foreach (var ring in Geo.Rings(island))
         {
             if (ring.Count < 3) continue;
-            rs.Add(px.Count); rho.Add(nr++ > 0);
+            rs.Add(px.Count); ringIsHole.Add(nr++ > 0);
             int n = ring.Count; double L = 0;
             for (int k = 0; k < n; k++)
             {
@@ -295,8 +295,8 @@ internal static class Arachne
                 // join segment ends at the recorded pinch connectors
                 for (int si = 0; si < segs.Count; ++si) segs[si] = Corners(segs[si], segJoin[si], jumpTol);
                 if (segs.Count == 1 && segs[0].Count >= 3 && Geo.Dist(segs[0][^1].p, segs[0][0].p) <= jumpTol && Geo.Length(segs[0].Select(x => x.p).ToList(), false) > 3 * jumpTol)
-                { walls.Add((segs[0], k, true, rho[r2])); continue; } // closed + large enough to qualify for the seam check
-                foreach (var seg in segs) walls.Add((seg, k, false, rho[r2]));
+                { walls.Add((segs[0], k, true, ringIsHole[r2])); continue; } // closed + large enough to qualify for the seam check
+                foreach (var seg in segs) walls.Add((seg, k, false, ringIsHole[r2]));
             }
         }
         // Medial axis: nodes whose bead count is odd host a centre bead; they are linked along bijective edges, short
