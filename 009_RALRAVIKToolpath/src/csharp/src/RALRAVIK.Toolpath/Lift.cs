@@ -61,16 +61,16 @@ internal static class Lift
         // of the total UV length travelled.
         double totalLen = 0.0;
         double[]? cum = null;
-        var legacy = lf.Uv;
+        var uvPts = lf.Uv;
         if (p.SpiralRamp)
         {
-            cum = new double[legacy.Count];
-            for (int i = 1; i < legacy.Count; i++) cum[i] = cum[i - 1] + Dist(legacy[i - 1], legacy[i]);
+            cum = new double[uvPts.Count];
+            for (int i = 1; i < uvPts.Count; i++) cum[i] = cum[i - 1] + Dist(uvPts[i - 1], uvPts[i]);
             totalLen = cum[^1];
         }
-        for (int i = 0; i < legacy.Count; i++)
+        for (int i = 0; i < uvPts.Count; i++)
         {
-            var nz = s.NozzleAxis(legacy[i]);
+            var nz = s.NozzleAxis(uvPts[i]);
             var pt = lf.P[i];
             if (cum is not null)
             {
@@ -78,7 +78,7 @@ internal static class Lift
                 double rr = p.RampStart + (p.RampEnd - p.RampStart) * u;
                 // Sink by the point's own material thickness so the top stays
                 // level over a tapered body; a uniform body gives factor 1.
-                double scale = nominal > 0.0 ? s.ThicknessAt(legacy[i]) / nominal : 1.0;
+                double scale = nominal > 0.0 ? s.ThicknessAt(uvPts[i]) / nominal : 1.0;
                 pt -= nz * (p.Height * scale * (1.0 - rr));
             }
             path.Points.Add(new PathPoint(pt, nz));
