@@ -47,7 +47,7 @@ internal static class SeamPaint
     {
         if (o is null) return null;
         if (o is not System.Collections.IEnumerable items) return null;
-        var segs = new List<(Vec2 A, Vec2 B, int Mmax)>();
+        var segs = new List<(Vec2 A, Vec2 B, int Ring)>();
         foreach (object? it in items)
         {
             switch (it)
