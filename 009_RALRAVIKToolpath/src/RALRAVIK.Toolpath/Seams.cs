@@ -125,7 +125,7 @@ internal static class Seams
             case SeamMode.Random:
             {
                 double[] cum = Geo.Cumulative(pts, true);
-                double s = Geo.Hash01((int)c.Layer, c.LoopId, 77L) * cum[n];
+                double s = Geo.Hash01(c.Layer, c.LoopId, 77L) * cum[n];
                 return InsertAt(pts, ref bins, cum, s);
             }
             case SeamMode.SharpestCorner:
