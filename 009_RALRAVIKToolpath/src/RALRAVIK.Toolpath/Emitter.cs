@@ -523,8 +523,7 @@ internal sealed class Emitter
     /// link crosses no wall.</summary>
     private static bool Joinable(Vec2 a, Vec2 b, double width, SegmentGrid? walls)
     {
-        double g = Geo.Dist(a, b);
-        if (g > Math.Max(6 * width, 3)) return false;
+        if (Geo.Dist(a, b) > Math.Max(6 * width, 3)) return false;
         return walls == null || !walls.Intersects(a, b);
     }
 

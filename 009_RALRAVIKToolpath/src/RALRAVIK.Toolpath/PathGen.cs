@@ -274,8 +274,7 @@ internal static class PathGen
             FillSparse(o, L, iw, sparse, S, L.H);
         }
         if (iw.SparseCombined.Count > 0) FillSparse(o, L, iw, iw.SparseCombined, S, iw.CombinedHeight); // infill_every_layers stack
-        int effectiveLayerId = n;
-        double off = S.SolidAngle + effectiveLayerId * S.SolidRotate + o.AlignAngle;
+        double off = S.SolidAngle + n * S.SolidRotate + o.AlignAngle;
         FillSolid(o, L, iw, iw.Fill[FillKind.Solid], PathRole.SolidInfill, S.SolidPattern, off, 1.0);
         FillSolid(o, L, iw, iw.Fill[FillKind.Bottom], PathRole.BottomSurface, S.BottomPattern, off, S.BottomFlow);
         FillSolid(o, L, iw, iw.Fill[FillKind.Top], PathRole.TopSurface, S.TopPattern, off, S.TopFlow);

@@ -111,8 +111,7 @@ internal static class Monotonic
             curIdx = k;
             foreach (int d in seg.Succ)
             {
-                int pd = --segs[d].Pending;
-                if (pd == 0) roots.Add(d);
+                if (--segs[d].Pending == 0) roots.Add(d);
             }
         }
         if (cur != null) result.Add(cur);

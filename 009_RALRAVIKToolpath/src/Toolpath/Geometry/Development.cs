@@ -81,8 +81,7 @@ internal sealed class Development
             foreach (var ep in outerArea)
                 foreach (var ring in Geo.Rings(ep))
                 {
-                    var dense = DensifyPolar(ring);
-                    polys.Add(new Polygon2(dense.Select(ToDev)));
+                    polys.Add(new Polygon2(DensifyPolar(ring).Select(ToDev)));
                 }
             var unioned = PolyOps.Union(polys, true);
             pieces.Add(new Piece

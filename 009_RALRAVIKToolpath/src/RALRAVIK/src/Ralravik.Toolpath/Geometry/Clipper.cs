@@ -16,8 +16,7 @@ internal static class ClipperX
         foreach (var (p, d, taper) in items)
         {
             int minPts = taper ? 3 : 2; if (p.Count < minPts || d <= 0) continue;
-            var path = PolyOps.Buffer(p, d, taper ? EndCap.OneSideLeft : EndCap.Round, JoinStyle.Round, 3);
-            parts.AddRange(path);
+            parts.AddRange(PolyOps.Buffer(p, d, taper ? EndCap.OneSideLeft : EndCap.Round, JoinStyle.Round, 3));
         }
         return parts.Count == 0 ? parts : PolyOps.Union(parts);
     }
