@@ -78,7 +78,7 @@ internal static class Patterns
             case "adaptivecubic": case "cubic": case "supportcubic":
             {
                 double dd = 3 * D / dens * lvl;
-                double zc = 1.0 / Math.Sqrt(2.0); // d(coord)/dz of the wave
+                double zc = 1.0 / Sqrt2; // d(coord)/dz of the wave
                 Family(output, bb, ang, dd, 0, ctx, zc);
                 Family(output, bb, ang + 120, dd, 0, ctx, zc);
                 Family(output, bb, ang + 240, dd, 0, ctx, zc);
@@ -89,7 +89,7 @@ internal static class Patterns
             {
                 double dd = 4 * D / dens;
                 double shift = pattern == "octet" ? 0.5 : 0.0;
-                double v = ((ctx.Z + shift * dd * 2) / Math.Sqrt(2.0) % dd + dd) % dd;
+                double v = ((ctx.Z + shift * dd * 2) / Sqrt2 % dd + dd) % dd;
                 v = Math.Min(v, dd - v);
                 v = Math.Min(v, dd / 2 - ctx.Width / 2); // keeps the two members of a pair apart
                 v = Math.Max(v, ctx.Width / 2);
@@ -228,16 +228,16 @@ internal static class Patterns
     {
         double D = ctx.Spacing, dens = Math.Min(ctx.Density, 1.0);
         double xHalf = D / 2;
-        double Z = 8 * D / (3 * Math.Sqrt(3) * dens);
+        double Z = 8 * D / (3 * Sqrt3 * dens);
         for (int it = 0; it < 20; it++)
         {
-            double side = Math.Sqrt(3) / 2 * Z;
+            double side = Sqrt3 / 2 * Z;
             double d = Math.Max(side - 2 * xHalf, 0);
             double lenOct = Math.Sqrt(d * d + Z * Z / 4);
             double want = (2 * Z + 2 * lenOct) * D / (3 * Z * side);
             Z *= Math.Sqrt(want / dens);
         }
-        double colStep = Math.Sqrt(3) / 2 * Z, rowStep = 3 * Z;
+        double colStep = Sqrt3 / 2 * Z, rowStep = 3 * Z;
         double cs = Math.Cos(angleDeg * Math.PI / 180), sn = Math.Sin(angleDeg * Math.PI / 180);
         Box2 bbL = RotatedBox(bb, -angleDeg * Math.PI / 180);
         int cLo = (int)Math.Floor(bbL.MinX / colStep) - 1, cHi = (int)Math.Ceiling(bbL.MaxX / colStep) + 1;
@@ -277,7 +277,7 @@ internal static class Patterns
     {
         double dens = Math.Min(ctx.Density, 1.0);
         double D = ctx.Spacing * Honeycomb3DFactor / dens;
-        double steps = ctx.Z / D, L = Math.Sqrt(2.0);
+        double steps = ctx.Z / D, L = Sqrt2;
         double zOff = (Math.Abs(((steps % L + L) % L) - L / 2) / L * 4 - 1) * 0.5;
         double d = Math.Abs(zOff);
         bool horizontal = (ctx.Layer & 1) == 0;
@@ -530,11 +530,11 @@ internal static class Patterns
     private static List<Vec2> OctagramUnit(double rmax)
     {
         var pts = new List<Vec2> { new(0, 0) };
-        double r = 0; double step = Math.Sqrt(2);
+        double r = 0; double step = Sqrt2;
         while (r < rmax)
         {
             r += step;
-            double ri = r / Math.Sqrt(2), ro = r + ri;
+            double ri = r / Sqrt2, ro = r + ri;
             pts.Add(new Vec2(r, 0)); pts.Add(new Vec2(ro, ri)); pts.Add(new Vec2(ri, ri));
             pts.Add(new Vec2(ri, ro)); pts.Add(new Vec2(0, r)); pts.Add(new Vec2(-ri, ro));
             pts.Add(new Vec2(-ri, ri)); pts.Add(new Vec2(-ro, ri)); pts.Add(new Vec2(-r, 0));
