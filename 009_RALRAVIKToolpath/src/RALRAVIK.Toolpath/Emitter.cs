@@ -727,7 +727,7 @@ internal sealed class Emitter
         PathRole BinRole(int bin) => bin >= roleBin && bin > 0 ? PathRole.Overhang : baseRole;
         Path2 MakeBin(List<Vec2> pts, int raw)
         {
-            int bin = raw & 7; bool lim = (raw & 8) != 0;
+            int bin = raw & 7; bool lim = (raw & WallLoop.CurlFlag) != 0;
             var role = BinRole(bin);
             double sp = wl.Speed;
             if (bin > 0 && s.EnableOverhangSpeed) sp = Math.Min(sp, s.OverhangSpeed[bin]);
@@ -820,7 +820,7 @@ internal sealed class Emitter
             void Flush()
             {
                 if (cur.Count < 2) return;
-                int bin = Math.Max(curBin, 0) & 7; bool lim = (Math.Max(curBin, 0) & 8) != 0;
+                int bin = Math.Max(curBin, 0) & 7; bool lim = (Math.Max(curBin, 0) & WallLoop.CurlFlag) != 0;
                 var binRole = bin >= roleBin && bin > 0 ? PathRole.Overhang : role;
                 double sp = wl.Speed;
                 if (bin > 0 && s.EnableOverhangSpeed) sp = Math.Min(sp, s.OverhangSpeed[bin]);

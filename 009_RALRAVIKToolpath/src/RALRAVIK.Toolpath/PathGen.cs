@@ -134,7 +134,7 @@ internal static class PathGen
                     if (curl.Nearest(mid, span, out _, out _) <= span)
                     {
                         wl.EdgeBin ??= new int[zn];
-                        if (wl.EdgeBin.Length == zn) wl.EdgeBin[k] |= 8;
+                        if (wl.EdgeBin.Length == zn) wl.EdgeBin[k] |= WallLoop.CurlFlag;
                     }
                 }
             }
