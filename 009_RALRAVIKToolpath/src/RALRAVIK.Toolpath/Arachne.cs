@@ -4,7 +4,7 @@ using RALRAVIK.Toolpath.Geometry;
 
 namespace RALRAVIK.Toolpath;
 
-// Arachne — variable-width perimeters by medial axis (spec/05, spec/13 §5.7).
+// Arachne — variable-width perimeters by medial axis.
 // The island is triangulated and every inner triangle's circumcentre becomes a medial-axis node carrying its local
 // half-width. The thickness is distributed into beads, which are offset from the rings to form the wall lines; odd bead
 // counts leave a centre bead that is chained along the medial axis. Thin walls and gaps are just narrow thicknesses,
@@ -33,7 +33,7 @@ internal static class Arachne
         public bool HasCentre => !Limited && (N&1)==1; }
     sealed class Node { public Vec2 C; public double R; public bool Central, Ambiguous, SrcAmbiguous; public double SrcR = double.PositiveInfinity; }
 
-    // ---- beading strategy (spec/13 §5.7) -------------------------------------------------------------------------
+    // ---- beading strategy -------------------------------------------------------------------------
     // Distribute the island's local thickness T into the beads it hosts: the line count is the first one whose transition
     // thickness is not reached; the gap T − (n−1)·Sp_inner is spread over the `DistCount` beads nearest the centre line
     // (Cura's distribution), or over all inner beads when the remainder is pathological.
@@ -69,7 +69,7 @@ internal static class Arachne
         return b;
     }
 
-    // ---- all-thick test (spec/13 §5.1) ---------------------------------------------------------------------------
+    // ---- all-thick test ---------------------------------------------------------------------------
     // True when the classic walls found gap-fill or thin-wall strokes, produced no outer loop, or produced fewer loops at
     // some inner depth than outer ones. Arachne then redoes the region.
     public static bool ClassicFoundThin(WallResult wr, int perimeters)
@@ -146,7 +146,7 @@ internal static class Arachne
             var (cx, cy, rr) = tri.Circle(t); if (double.IsNaN(cx) || double.IsInfinity(cx)) continue;
             var C = new Vec2(cx, cy); double R = Math.Sqrt(rr);
             // R is the bead's claim on its locus: the gap to the wall itself, not to the ring step (coarser rings must not
-            // inflate narrow strands — spec/13 §5.7's point-shape endpoints are the same idea).
+            // inflate narrow strands — point-shape endpoints are the same idea).
             foreach (int q in (int[])[a, b, c])
             {
               int ring = ringOf[q]; int i = q - rs[ring], n = rn[ring];
@@ -164,7 +164,7 @@ internal static class Arachne
             }
             nd.Central = ce <= tcosM; nodes[t] = nd;
         }
-        // Transition-region guard (spec/13 §5.7): a central node whose thickness sits within half the transition filter of
+        // Transition-region guard: a central node whose thickness sits within half the transition filter of
         // a bead-count transition is marked ambiguous.
         if (p.TransitionFilter > 0)
             for (int t = 0; t < T; ++t)
@@ -366,7 +366,7 @@ internal static class Arachne
                     if (ring >= 0 && d < 0.25 * (pts[i].w + bandW[band.Ring(ring)] - 2 * C0)) keep[i] = false;
                 }
             }
-            // Drop wall points covered by the neighbouring centre band (spec/13 §5.7, Fig. 5); otherwise the wall bead
+            // Drop wall points covered by the neighbouring centre band; otherwise the wall bead
             // and the centre bead would double up.
             if (keep.All(x => x) && closed) AddLoop(r, pts.Select(x => x.p).ToList(), pts.Select(x => x.w).ToList(), depth, hole, p);
             else
@@ -425,7 +425,7 @@ internal static class Arachne
         var o = new List<(Vec2 p, double w)>(ch.Count + joins.Count);
         for (int i = 0; i < ch.Count; i++)
         {
-            // Join at the rotation seam and at pinch connectors (spec/13 §5.7 fig. 5): the incoming and outgoing
+            // Join at the rotation seam and at pinch connectors: the incoming and outgoing
             // directions are intersected and the overshooting points on both sides are replaced by the corner.
             if (joins.Contains(i) && i >= 2 && i + 1 < ch.Count && o.Count >= 2)
             {
