@@ -103,12 +103,12 @@ internal sealed class IslandWork
     public double CombinedHeight;
     public Box2 Bounds;
     public bool RandomStart;
-    // Step 4 — wall bundles.
+    // Wall bundles.
     public List<WallLoop> Loops = new();
     public List<ThickPolyline> ThinWalls = new();
     public List<ThickPolyline> GapFill = new();
     public List<ExPolygon> FillBoundary = new();
-    // Step 5 — fill bundles.
+    // Fill bundles.
     /// <summary>Overhang arc lines.</summary>
     public List<List<Vec2>> OverhangArcs = new();
     /// <summary>Finished beads for the wall printer.</summary>
