@@ -523,8 +523,7 @@ internal sealed class Emitter
     /// link crosses no wall.</summary>
     private static bool Joinable(Vec2 a, Vec2 b, double width, SegmentGrid? walls)
     {
-        double g = Geo.Dist(a, b);
-        if (g > Math.Max(6 * width, 3)) return false;
+        if (Geo.Dist(a, b) > Math.Max(6 * width, 3)) return false;
         return walls == null || !walls.Intersects(a, b);
     }
 
@@ -582,7 +581,7 @@ internal sealed class Emitter
         var loops = iw.Loops;
         if (loops.Count == 0) return;
         bool nearest = s.Seam == SeamMode.Nearest;
-        var gap = new Dictionary<int, Vec2>();
+        var outerSeams = new Dictionary<int, Vec2>();
         for (int k = 0; k < loops.Count; k++)
         {
             var l = loops[k];
@@ -599,7 +598,7 @@ internal sealed class Emitter
             if (l.Angles != null && l.Angles.Length != l.Pts.Count)
                 l.Angles = Seams.CornerAngles(l.Pts, l.MaterialLeft, System.Math.Max(s.Nozzle * 1.5, .3));
             l.SeamIndex = si;
-            gap[k] = l.Pts[si];
+            outerSeams[k] = l.Pts[si];
             L.SeamsOut.Add(l.Pts[si]);   // next layer aligns with the outer walls
         }
         if (!nearest)                                            // inner walls follow the outer seam
@@ -607,7 +606,7 @@ internal sealed class Emitter
             foreach (var l in loops)
             {
                 if (l.Depth == 0) continue;
-                var outer = l.Group >= 0 && gap.TryGetValue(l.Group, out var p) ? p : l.Pts[0];
+                var outer = l.Group >= 0 && outerSeams.TryGetValue(l.Group, out var p) ? p : l.Pts[0];
                 var eb = l.EdgeBin;
                 var pw = l.W is not null ? new List<Vec2>(l.Pts) : null;
                 double clearance = s.StaggeredInnerSeams ? l.Depth * 2 * s.Nozzle : 0;
@@ -728,7 +727,7 @@ internal sealed class Emitter
         PathRole BinRole(int bin) => bin >= roleBin && bin > 0 ? PathRole.Overhang : baseRole;
         Path2 MakeBin(List<Vec2> pts, int raw)
         {
-            int bin = raw & 7; bool lim = (raw & 8) != 0;
+            int bin = raw & 7; bool lim = (raw & WallLoop.CurlFlag) != 0;
             var role = BinRole(bin);
             double sp = wl.Speed;
             if (bin > 0 && s.EnableOverhangSpeed) sp = Math.Min(sp, s.OverhangSpeed[bin]);
@@ -821,7 +820,7 @@ internal sealed class Emitter
             void Flush()
             {
                 if (cur.Count < 2) return;
-                int bin = Math.Max(curBin, 0) & 7; bool lim = (Math.Max(curBin, 0) & 8) != 0;
+                int bin = Math.Max(curBin, 0) & 7; bool lim = (Math.Max(curBin, 0) & WallLoop.CurlFlag) != 0;
                 var binRole = bin >= roleBin && bin > 0 ? PathRole.Overhang : role;
                 double sp = wl.Speed;
                 if (bin > 0 && s.EnableOverhangSpeed) sp = Math.Min(sp, s.OverhangSpeed[bin]);
@@ -892,7 +891,7 @@ internal sealed class Emitter
         }
         double width = s.WidthFor(PathRole.ExternalPerimeter, L.First);
         double speed = s.SpeedFor(PathRole.ExternalPerimeter, L.Surface.Index);
-        double ironing = L.First ? s.FirstLayerFlow : 1.0;
+        double flow = L.First ? s.FirstLayerFlow : 1.0;
         if (!o.SpiralStarted)
         {
             var cumC = new double[rot.Count];
@@ -905,14 +904,14 @@ internal sealed class Emitter
                 for (int i = 0; i < rot.Count; i++) if (cumC[i] > a + 1e-9 && cumC[i] < b - 1e-9) p.Add(rot[i]);
                 p.Add(PointAt(rot, cumC, b));
                 seq.Add(new Path2 { Role = PathRole.ExternalPerimeter, Pts = p, Width = width,
-                    Height = L.H, Speed = speed, Flow = ironing * (k + .5) / 10, SpiralRamp = true,
+                    Height = L.H, Speed = speed, Flow = flow * (k + .5) / 10, SpiralRamp = true,
                     RampStart = k / 10d, RampEnd = (k + 1) / 10d });
             }
         }
         else
         {
             seq.Add(new Path2 { Role = PathRole.ExternalPerimeter, Pts = rot, Width = width,
-                Height = L.H, Speed = speed, Flow = ironing, SpiralRamp = true });
+                Height = L.H, Speed = speed, Flow = flow, SpiralRamp = true });
         }
         cur = rot[^1];
         o.SpiralPrevEnd = rot[^1];
@@ -1045,8 +1044,8 @@ internal sealed class Emitter
         var s = o.S;
         double w = s.WidthFor(PathRole.ExternalPerimeter, L.First);
         var src = new List<ExPolygon> { island.Island };
-        double pe23Margin = Math.Max(s.TravelAvoid, w * .5);
-        var shrunk = Offset(src, -pe23Margin);
+        double margin = Math.Max(s.TravelAvoid, w * .5);
+        var shrunk = Offset(src, -margin);
         if (shrunk.Count == 0) shrunk = Offset(src, -w * .25);
         if (s.Combing == CombMode.NotInSkin && island.SkinAreas.Count > 0)
             shrunk = PolyOps.Difference(shrunk, Offset(island.SkinAreas, w / 2));
