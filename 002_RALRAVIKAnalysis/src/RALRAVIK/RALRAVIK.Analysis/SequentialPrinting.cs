@@ -49,21 +49,21 @@ public static class SequentialPrinting
         bool hasTilted = objects.Any(o => o.MaxTiltDeg > 1.0);
 
         // Table angles C to try: 0, then +/- each step up to 180 degrees; at most 64 so each angle fits one bit.
-        var heights = new List<double> { 0.0 };
+        var angles = new List<double> { 0.0 };
         for (double c = cStep; c < 180.0 + 1e-9; c += cStep)
         {
-            heights.Add(c);
-            if (c < 180.0 - 1e-9) heights.Add(-c);
+            angles.Add(c);
+            if (c < 180.0 - 1e-9) angles.Add(-c);
         }
-        if (heights.Count > 64) heights = heights.Take(64).ToList();
+        if (angles.Count > 64) angles = angles.Take(64).ToList();
 
-        var (cycleRadius, footLagZ, radiusSource, lagSource) = env.ClassicEquivalent(mach.WorkDiameter / 2.0, mach.CX);
+        var (clearanceRadius, clearanceHeight, radiusSource, heightSource) = env.ClassicEquivalent(mach.WorkDiameter / 2.0, mach.CX);
         notes.Add(
             $"Envelope: {env.Source}; {env.Solids.Count} bodies (head, X carriage, X beam), margin {margin:F1} mm, first layer at {firstZ:F2} mm.");
         notes.Add(
-            $"Classic equivalents for this machine: extruder_clearance_height = {footLagZ:F1} mm ({lagSource}), extruder_clearance_radius = {cycleRadius:F1} mm ({radiusSource}) - conservative; the table rotation lets objects stand much closer on the head's slim side.");
+            $"Classic equivalents for this machine: extruder_clearance_height = {clearanceHeight:F1} mm ({heightSource}), extruder_clearance_radius = {clearanceRadius:F1} mm ({radiusSource}) - conservative; the table rotation lets objects stand much closer on the head's slim side.");
 
-        // conflict: bit i of conflict[v, u] set when object v, already printed, blocks object u at table angle heights[i].
+        // conflict: bit i of conflict[v, u] set when object v, already printed, blocks object u at table angle angles[i].
         // Objects sliced with a tilted nozzle are only checked at angle 0; the other angles take that result.
         // meta keeps the first blocking solid and its height for each blocked pair and angle.
         var conflict = new ulong[n, n];
@@ -71,7 +71,7 @@ public static class SequentialPrinting
         for (int u = 0; u < n; u++)
             for (int v = 0; v < n; v++)
                 if (v != u)
-                    for (int i = 0; i < heights.Count; i++)
+                    for (int i = 0; i < angles.Count; i++)
                     {
                         if (objects[u].MaxTiltDeg > 1.0 && i > 0)
                         {
@@ -79,7 +79,7 @@ public static class SequentialPrinting
                             continue;
                         }
 
-                        var hit = Hit(env, objects[v], hulls[v], objects[u], hulls[u], heights[i], margin, firstZ, mach);
+                        var hit = Hit(env, objects[v], hulls[v], objects[u], hulls[u], angles[i], margin, firstZ, mach);
                         if (hit != null)
                         {
                             conflict[v, u] |= 1UL << i;
@@ -87,7 +87,7 @@ public static class SequentialPrinting
                         }
                     }
 
-        ulong all = heights.Count >= 64 ? ulong.MaxValue : ((1UL << heights.Count) - 1UL);
+        ulong all = angles.Count >= 64 ? ulong.MaxValue : ((1UL << angles.Count) - 1UL);
 
         // Try lower objects first, so the depth-first search below meets a feasible order early
         var byHeight = Enumerable.Range(0, n).OrderBy(i => objects[i].HeightMm).ThenBy(i => i).ToArray();
@@ -132,8 +132,8 @@ public static class SequentialPrinting
             ulong mask = all;
             foreach (int j in order.Take(idx)) mask &= ~conflict[j, order[idx]];
             int h = 0;
-            while (h < heights.Count && (mask & (1UL << h)) == 0) h++;
-            cDeg[order[idx]] = h < heights.Count ? heights[h] : 0.0;
+            while (h < angles.Count && (mask & (1UL << h)) == 0) h++;
+            cDeg[order[idx]] = h < angles.Count ? angles[h] : 0.0;
         }
 
         var conflicts = new List<SequentialConflict>();
@@ -163,11 +163,11 @@ public static class SequentialPrinting
             notes.Add(
                 "Objects sliced with a tilted nozzle are checked with the head's full reach around the tip (C turns during their print) " +
                 "and the beam lowered by L (1 - cos B); by-object printing of 5-axis objects is otherwise unverified.");
-        return new SequentialPlan(found != null, order, cDeg, conflicts, cycleRadius, footLagZ, env.RadiusProfile(), notes);
+        return new SequentialPlan(found != null, order, cDeg, conflicts, clearanceRadius, clearanceHeight, env.RadiusProfile(), notes);
     }
 
     /// <summary>Null when <paramref name="ok"/> can start printing (first layer at <paramref name="z0"/>) with <paramref name="oi"/> already on the bed at table angle <paramref name="cDeg"/>; otherwise the name of the first solid that hits and that solid's base above the tip.</summary>
-    private static (string DataNote, double Height)? Hit(MachineEnvelope env, SequentialObject oi, List<Vec2> hi, SequentialObject ok, List<Vec2> hk, double cDeg, double margin, double z0, MachineModel mach)
+    private static (string SolidName, double Height)? Hit(MachineEnvelope env, SequentialObject oi, List<Vec2> hi, SequentialObject ok, List<Vec2> hk, double cDeg, double margin, double z0, MachineModel mach)
     {
         double c = cDeg * Math.PI / 180.0;
         double cc = Math.Cos(c), sc = Math.Sin(c);
@@ -259,9 +259,9 @@ public static class SequentialPrinting
             if (axis.Length > 1e-12)
             {
                 axis /= axis.Length;
-                double minA = a.Max(p => p.Dot(axis));
+                double maxA = a.Max(p => p.Dot(axis));
                 double minB = b.Min(p => p.Dot(axis));
-                if (minB - minA > gap)
+                if (minB - maxA > gap)
                     return true;
             }
         }
