@@ -190,7 +190,7 @@ public sealed class MachineEnvelope
     /// <summary>The lowest gantry part over the bed and the furthest-reaching non-gantry part
     /// below it, with the bed axis at x=<paramref name="cx"/>. Without a gantry part over the bed
     /// the height is positive infinity.</summary>
-    public (double classicXY, double classicY, string radPart, string gantryPart) ClassicEquivalent(double bedRadius = 125.0, double cx = 0.0)
+    public (double classicRadius, double classicHeight, string radPart, string gantryPart) ClassicEquivalent(double bedRadius = 125.0, double cx = 0.0)
     {
         var gant = GantryOverBed(bedRadius, cx).OrderBy(s => s.BottomMm).FirstOrDefault();
         double zDatum = gant?.BottomMm ?? double.PositiveInfinity;
@@ -203,10 +203,10 @@ public sealed class MachineEnvelope
     public IReadOnlyList<(double Z, double Xy, string Part)> RadiusProfile()
     {
         var raw = new List<(double Z, double Xy, string Part)>();
-        double zFull = 0;
+        double maxReach = 0;
         foreach (var s in Solids.Where(s => s.Group != EnvelopeGroup.Gantry).OrderBy(s => s.BottomMm))
         {
-            if (s.Reach > zFull + 1e-9) { zFull = s.Reach; raw.Add((s.BottomMm, zFull, s.Name)); }
+            if (s.Reach > maxReach + 1e-9) { maxReach = s.Reach; raw.Add((s.BottomMm, maxReach, s.Name)); }
         }
         return raw;
     }
