@@ -11,7 +11,7 @@ public static class MeshTools
     /// about the centroid of a (nominally watertight) triangle mesh.</summary>
     public static MeshMass Mass(TriangleMesh m)
     {
-        double vol = 0, volR = 0;
+        double vol = 0, area = 0;
         Vec3 c = Vec3.Zero;
         // Accumulate second moments about the origin, then shift to the centroid.
         var I = new double[3, 3];
@@ -20,7 +20,7 @@ public static class MeshTools
             Vec3 a = m.Vertices[i], b = m.Vertices[j], d = m.Vertices[k];
             double dv = a.Dot(b.Cross(d)) / 6.0;   // signed tet volume to origin
             vol += dv;
-            volR += 0.5 * (b - a).Cross(d - a).Length;
+            area += 0.5 * (b - a).Cross(d - a).Length;
             c = c + (a + b + d) * (dv / 4.0);      // tet centroid = (0+a+b+d)/4
 
             Vec3 o = a + b + d;
@@ -35,7 +35,7 @@ public static class MeshTools
                     I[p, q] += (dv / 20.0) * sum;
                 }
         }
-        if (Math.Abs(vol) < 1e-12) return new MeshMass(0, volR, m.Vertices.Count > 0 ? m.Bounds().Center : Vec3.Zero, new double[3, 3]);
+        if (Math.Abs(vol) < 1e-12) return new MeshMass(0, area, m.Vertices.Count > 0 ? m.Bounds().Center : Vec3.Zero, new double[3, 3]);
 
         c = c / vol;
         // Shift to the centroid: subtract V * (c ⊗ c).
@@ -50,7 +50,7 @@ public static class MeshTools
             for (int p = 0; p < 3; p++)
                 for (int q = 0; q < 3; q++) I[p, q] = -I[p, q];
         }
-        return new MeshMass(Math.Abs(vol), volR, c, I);
+        return new MeshMass(Math.Abs(vol), area, c, I);
     }
 
     /// <summary>Eigen-decomposition of a real symmetric 3x3 matrix via Jacobi
