@@ -21,7 +21,7 @@ public static class Estimator
         // --- Filaments as in the G-code: each extruder has its own filament settings, with its own ----
         // ---- filament_type, diameter, density, cost and speed caps.                                  --
         var slots = new SortedDictionary<int, Slot>();
-        Slot Rr(int t)
+        Slot SlotOf(int t)
         {
             if (!slots.TryGetValue(t, out var sl))
                 slots[t] = sl = MakeSlot(t, s, toolFilaments);
@@ -44,7 +44,7 @@ public static class Estimator
             total += dt;
             if (sg.Layer >= 0 && sg.Layer < nL) layerT[sg.Layer] += dt;
             roleT[sg.Role] = roleT.GetValueOrDefault(sg.Role) + dt;
-            Rr(sg.Tool).Time += dt;
+            SlotOf(sg.Tool).Time += dt;
             if (!sg.Tower) objT[sg.Obj] = objT.GetValueOrDefault(sg.Obj) + dt;
         }
 
@@ -56,7 +56,7 @@ public static class Estimator
         {
             double v = p.Volume();
             if (v <= 0) continue;
-            var sl = Rr(p.Tool);
+            var sl = SlotOf(p.Tool);
             if (IsWipeTower(p)) sl.Tower += v;
             else
             {
@@ -67,9 +67,9 @@ public static class Estimator
         }
 
         // --- changes ----------------------------------------------------------------------------------
-        var ch = Changes(model, s, Rr, notes, out var timeByTool);
+        var ch = Changes(model, s, SlotOf, notes, out var timeByTool);
         double changeS = ch.ToolChangeTimeS + ch.ColorChangeTimeS + ch.PauseTimeS;
-        foreach (var (t, sec) in timeByTool) Rr(t).Time += sec;
+        foreach (var (t, sec) in timeByTool) SlotOf(t).Time += sec;
         objT[-1] = objT.GetValueOrDefault(-1) + changeS;   // machine changes/pauses: shared, not per object
         total += changeS;
         double t0 = total;
@@ -144,17 +144,17 @@ public static class Estimator
         var objKeys = oObj.Keys.Union(objT.Keys).OrderBy(k => k);
         foreach (int o in objKeys)
         {
-            double vol = 0, cost = 0;
+            double grams = 0, cost = 0;
             foreach (var ((io, to), v) in oTool)
                 if (io == o)
                 {
-                    var sl = Rr(to);
+                    var sl = SlotOf(to);
                     double mass = v / 1000 * sl.Density;
-                    vol += mass;
+                    grams += mass;
                     cost += mass / 1000 * sl.CostKg;
                 }
             string nm = o >= 0 ? (o < model.ObjectNames.Count ? model.ObjectNames[o] : $"object {o}") : "(shared: support, skirt, brim, tool / colour changes)";
-            byObj.Add(new ObjectUse(o, nm, objT.GetValueOrDefault(o), oObj.GetValueOrDefault(o), vol, cost));
+            byObj.Add(new ObjectUse(o, nm, objT.GetValueOrDefault(o), oObj.GetValueOrDefault(o), grams, cost));
         }
         if (byObj.Count(o => o.ObjectIndex >= 0) > 1)
             foreach (var o in byObj)
@@ -168,7 +168,7 @@ public static class Estimator
 
         notes.Add($"Total: {totalMm3:F1} mm3, {totalLen:F1} mm of filament, {totalG:F2} g, cost {cur}{totalCost:F2}.");
 
-        var pr = Check(model, motion, s, mach, Rr, segs, layerT);
+        var pr = Check(model, motion, s, mach, SlotOf, segs, layerT);
         var est = new PrintEstimate(total, totalLen, totalG, totalCost, roleT, layerT, notes);
         return new EstimateReport(est, layerT, totalMm3, t0, source, pr, notes, byTool, byObj, ch);
     }
