@@ -111,7 +111,7 @@ public static class Overhangs
         Action<int, Vec3, bool, bool>? perFace = null)
     {
         double overhang = 0, cured = 0, residual = 0;
-        double cos = Math.Sin(
+        double sinThreshold = Math.Sin(
             (sm.ThresholdDeg + 1e-9) * Math.PI / 180);
 
         for (int i = 0; i < p.N.Length; i++)
@@ -125,12 +125,12 @@ public static class Overhangs
 
             // The overwhelmingly common case: a face the printer lays on its printed layer, doesn't
             // count.
-            if (sm.Kind == StrategyKind.Planar && -n.Z <= cos && perFace is null) continue;
+            if (sm.Kind == StrategyKind.Planar && -n.Z <= sinThreshold && perFace is null) continue;
 
             Vec3 ln = sm.Kind == StrategyKind.Planar ? Vec3.UnitZ : sm.LayerNormal(n, p.C[i]);
 
-            bool isOverhang = -n.Z > cos;
-            bool needsSupport = -n.Dot(ln) > cos;
+            bool isOverhang = -n.Z > sinThreshold;
+            bool needsSupport = -n.Dot(ln) > sinThreshold;
             perFace?.Invoke(i, ln, isOverhang, needsSupport);
             if (isOverhang) overhang += p.A[i];
             if (needsSupport) residual += p.A[i];
@@ -180,7 +180,7 @@ public static class Overhangs
         string source;
         if (plan is not null && plan.Surfaces.Count > 0)
         {
-            double cos = Math.Sin((sm.ThresholdDeg + 1e-9) * Math.PI / 180);
+            double sinThreshold = Math.Sin((sm.ThresholdDeg + 1e-9) * Math.PI / 180);
             var lookup = new PlanLookup(plan);
             source =
                 $"layer plan '{plan.Strategy}' ({plan.Surfaces.Count} surfaces)";
@@ -195,7 +195,7 @@ public static class Overhangs
                 if (ln.Length < 0.5) ln = Vec3.UnitZ;
                 norms[i] = ln;
                 angles[i] = StrategyModel.OverhangAngle(p.N[i], ln);
-                over[i] = !p.OnBed[i] && -p.N[i].Z > cos;
+                over[i] = !p.OnBed[i] && -p.N[i].Z > sinThreshold;
 
                 // A face below the clearance height for its tilt cannot be reached by the
                 // tilted head, so its overhang counts as residual.
@@ -205,7 +205,7 @@ public static class Overhangs
                 if (!clear && !p.OnBed[i]) onLowTilt++;
 
                 res[i] = !p.OnBed[i]
-                    && (-p.N[i].Dot(ln) > cos || (!clear && over[i]));
+                    && (-p.N[i].Dot(ln) > sinThreshold || (!clear && over[i]));
                 if (over[i]) ov += p.A[i];
                 if (res[i]) re += p.A[i];
                 else if (over[i]) cu += p.A[i];
