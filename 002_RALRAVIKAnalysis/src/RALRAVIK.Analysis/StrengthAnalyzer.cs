@@ -104,11 +104,11 @@ public static class StrengthAnalyzer
                 ol.Add(i);
             }
         }
-        var interface_ = new Dictionary<(int, int), double>();
-        var beam = new Dictionary<(int, int), double>();
+        var lateralArea = new Dictionary<(int, int), double>();
+        var stackedArea = new Dictionary<(int, int), double>();
         var covered = new Dictionary<(int, int), double>();
         // 1 - pi/4: the rounded corners of a bead's cross-section, per square of its height.
-        const double FUZZY = 0.21460183660255172;
+        const double RoundedCornerFraction = 0.21460183660255172;
         for (int p = 0; p < pts.Count; p++)
         {
             var (P, T, Layer, W, H, Ds, _) = pts[p];
@@ -136,7 +136,7 @@ public static class StrengthAnalyzer
             }
             // The facing beads of another tool on the same layer and on the adjacent layers.
             int nSame = -1, nAlt = -1;
-            bool fits = false;
+            bool nearOuterWall = false;
             for (long dx = -1; dx <= 1; dx++)
             {
                 for (long dy = -1; dy <= 1; dy++)
@@ -171,15 +171,15 @@ public static class StrengthAnalyzer
             {
                 continue;
             }
-            fits = false;
+            nearOuterWall = false;
             if (avoid > 0)
             {
                 var o = Pos(P, keepDist);
-                for (long dx = -1; dx <= 1 && !fits; dx++)
+                for (long dx = -1; dx <= 1 && !nearOuterWall; dx++)
                 {
-                    for (long dy = -1; dy <= 1 && !fits; dy++)
+                    for (long dy = -1; dy <= 1 && !nearOuterWall; dy++)
                     {
-                        for (long dz = -1; dz <= 1 && !fits; dz++)
+                        for (long dz = -1; dz <= 1 && !nearOuterWall; dz++)
                         {
                             if (!outerGrid.TryGetValue((o.ix + dx, o.iy + dy, o.iz + dz), out var ol))
                             {
@@ -189,7 +189,7 @@ public static class StrengthAnalyzer
                             {
                                 if (pts[q].Layer == Layer && Vec3.Distance(P, pts[q].P) <= avoid)
                                 {
-                                    fits = true;
+                                    nearOuterWall = true;
                                     break;
                                 }
                             }
@@ -200,8 +200,8 @@ public static class StrengthAnalyzer
             if (nSame >= 0)
             {
                 var key = nSame > T ? (T, nSame) : (nSame, T);
-                interface_[key] = interface_.GetValueOrDefault(key) + 0.5 * pts[p].DsMm * H;
-                if (fits)
+                lateralArea[key] = lateralArea.GetValueOrDefault(key) + 0.5 * pts[p].DsMm * H;
+                if (nearOuterWall)
                 {
                     covered[key] = covered.GetValueOrDefault(key) + 0.5 * pts[p].DsMm * H;
                 }
@@ -209,20 +209,20 @@ public static class StrengthAnalyzer
             if (nAlt >= 0)
             {
                 var key = T < nAlt ? (T, nAlt) : (nAlt, T);
-                double contactWidth = Math.Max(0.1 * W, W - H * FUZZY);
-                beam[key] = beam.GetValueOrDefault(key) + 0.5 * pts[p].DsMm * contactWidth;
-                if (fits)
+                double contactWidth = Math.Max(0.1 * W, W - H * RoundedCornerFraction);
+                stackedArea[key] = stackedArea.GetValueOrDefault(key) + 0.5 * pts[p].DsMm * contactWidth;
+                if (nearOuterWall)
                 {
                     covered[key] = covered.GetValueOrDefault(key) + 0.5 * pts[p].DsMm * contactWidth;
                 }
             }
         }
-        foreach (var key in interface_.Keys.Union(beam.Keys).OrderBy(k => k))
+        foreach (var key in lateralArea.Keys.Union(stackedArea.Keys).OrderBy(k => k))
         {
             var a = ctx.Mats[matIndexByTool.GetValueOrDefault(key.Item1)].M;
             var b = ctx.Mats[matIndexByTool.GetValueOrDefault(key.Item2)].M;
-            double lateral = interface_.GetValueOrDefault(key);
-            double stacked = beam.GetValueOrDefault(key);
+            double lateral = lateralArea.GetValueOrDefault(key);
+            double stacked = stackedArea.GetValueOrDefault(key);
             double area = lateral + stacked;
             var (aff, affClass) = MaterialAffinity.Of(a, b);
             double adhesion = aff * Math.Min(a.SigmaZ, b.SigmaZ);
@@ -370,8 +370,8 @@ public static class StrengthAnalyzer
         }
         // Infill: the in-plane part of the load taken along the strut, scaled by the infill
         // strength per material at this angle to the layer normal.
-        var infill = Math.Sqrt(Math.Max(0, 1 - nC * nC));
-        return TsaiWu(mc, infill, 0, nC) * Infill.StrengthPerMaterial(c.Pattern, c.Rho, nC * nC);
+        var inPlane = Math.Sqrt(Math.Max(0, 1 - nC * nC));
+        return TsaiWu(mc, inPlane, 0, nC) * Infill.StrengthPerMaterial(c.Pattern, c.Rho, nC * nC);
     }
 
     /// <summary>
