@@ -200,8 +200,7 @@ public static class Overhangs
                 // A face below the clearance height for its tilt cannot be reached by the
                 // tilted head, so its overhang counts as residual.
                 double atDeg = Math.Acos(Math.Clamp(ln.Z, -1.0, 1.0)) * 180.0 / Math.PI;
-                double reach = sm.Clearance(atDeg);
-                bool clear = p.C[i].Z >= reach;
+                bool clear = p.C[i].Z >= sm.Clearance(atDeg);
                 if (!clear && !p.OnBed[i]) onLowTilt++;
 
                 res[i] = !p.OnBed[i]
