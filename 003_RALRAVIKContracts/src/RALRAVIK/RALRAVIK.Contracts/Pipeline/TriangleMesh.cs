@@ -19,8 +19,7 @@ public sealed class TriangleMesh
     public Vec3 Normal(int t)
     {
         (int a, int b, int c) = Triangles[t];
-        Vec3 n = (Vertices[b] - Vertices[a]) is var u ? u.Cross(Vertices[c] - Vertices[a]) : default;
-        return n.Normalized();
+        return (Vertices[b] - Vertices[a]).Cross(Vertices[c] - Vertices[a]).Normalized();
     }
 
     public double Area(int t)
