@@ -24,7 +24,7 @@ public static class Kinematics5
         if (naxis.Length < 0.5) naxis = Vec3.UnitZ;
         double b = Math.Atan2(Math.Sqrt(naxis.X * naxis.X + naxis.Y * naxis.Y), naxis.Z);
         double c;
-        if (b < 0.05 * Math.PI / 180 * 2 / 2)      // ~0.87 mrad
+        if (b < EpsDeg * Math.PI / 180 * 2 / 2)      // ~0.87 mrad
         {
             c = cPrev * Math.PI / 180;             // near-vertical: keep spindle azimuth
             b = 0;
