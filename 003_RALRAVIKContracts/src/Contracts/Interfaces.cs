@@ -23,7 +23,7 @@ public interface IProfileStore
     void Save(SettingScope scope, ConfigSet profile);
 }
 
-// ------------------------------------------------------------------ Entregable 2
+// ------------------------------------------------------------------
 public interface IMeshRepair
 {
     MeshReport Analyse(TriangleMesh m);
@@ -46,7 +46,7 @@ public interface IRegionClassifier
     void Classify(IReadOnlyList<LayerSlice> layers, ModelObject obj, ConfigSet settings, IProgressSink progress);
 }
 
-// ------------------------------------------------------------------ Entregable 3
+// ------------------------------------------------------------------
 public interface IKinematics
 {
     MachineModel Machine { get; }
@@ -77,7 +77,7 @@ public interface IGCodeWriter
     void Write(TextWriter output, SlicedModel model, MotionResult motion, ConfigSet settings);
 }
 
-// ------------------------------------------------------------------ Entregables 4-5
+// ------------------------------------------------------------------
 public interface IAnalysis
 {
     PrintEstimate Estimate(SlicedModel model, MotionResult motion, ConfigSet settings);

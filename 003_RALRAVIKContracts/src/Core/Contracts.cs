@@ -3,7 +3,7 @@ using System.Numerics;
 
 namespace RALRAVIK.Contracts;
 
-// ------------------------------------------------------------------ Extrusions per capa (entregable 3)
+// ------------------------------------------------------------------ Extrusions per capa
 
 public enum PathRole
 {

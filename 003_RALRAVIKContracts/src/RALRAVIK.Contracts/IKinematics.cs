@@ -5,7 +5,7 @@ namespace RALRAVIK.Contracts;
 /// min/max = INTERIOR travel range. Plateau, empirical department practice (2026-07-06): ~20 mm
 /// is the max distance the axes can move at full speed while still covering their position — i.e. a
 /// full-bed traverse ≈ 20 mm decel-limited and 40 mm accel-limited. This is a PLATEAU, not a
-/// trapezoid→s-curve boundary: < 20 mm ⇒ decel-limited (emulate §4), > 20 mm ⇒ accel-limited
+/// trapezoid→s-curve boundary: < 20 mm ⇒ decel-limited, > 20 mm ⇒ accel-limited
 /// (v=UD_VMAX + s=UD_DELAY). v_max ≥ ~1.4 m/s (CLIENT-confirmed: B@1000 PASSed ecT 1.4 s; C ~1.6 m/s),
 /// decel 2000→3000 mm/s². (The tunable user ceilings, max_acceleration 2000–40000 / max_velocity 40–400,
 /// are set in Core PrinterProfileDomain — this contract carries the M205/M203 caps.) C continuous (no wrap).
@@ -42,7 +42,7 @@ public sealed class MachineModel
     /// (matches WorkEnvelopeDialog / PrintingHubDomain.BedGridSize).
     public double WorkDiameter { get; set; } = 250.0;
     public double WorkHeight { get; set; } = 250.0;
-    /// v1.8.4a (52-03 SHORTFALL #3 ANSWERED, ADPU §4 #3): minimum LEGAL X — the OBSERVED backlash
+    /// v1.8.4a: minimum LEGAL X — the OBSERVED backlash
     /// and rel-BEHIND limit = capability physics via a stowage mapping DERIVED from the field-519
     /// baseline (no fabrication; a literal half-circle X!B solves INTERIOR ±97, the derived
     /// stowage reaches back to TPA), one swept map at X 0/−8/−15, piecewise-linear by measured

@@ -1,12 +1,11 @@
 namespace RALRAVIK.Contracts;
 
-/// Z-keyed, machine-agnostic layer marker (R2,
-/// docs/superpowers/specs/2026-05-20-fixes-rs232-r2-design.md). The G-code router
+/// Z-keyed, machine-agnostic layer marker. The G-code router
 /// emits one per actual-print move at its marker (Z) EXACTLY in source coords
 /// (print-offset/layer-change-compensation NOT applied → Z MATCHES GcodeIr.Layers).
 /// FrameModel publishes the Z-keyed history + an extruder-selection flag in
 /// Chunk.LayerEvents; ProgressDispatcher consumes them (advance/lastExtruder) and
 /// forwards Color markers to the UI. Order is source order; LayerReady=0..n-1.
-/// Multi-Z (include_initial_eject_layer) is a later refinement (batch-0 scope).
+/// Multi-Z (include_initial_eject_layer) is a later refinement.
 public sealed record LayerEvent(double Z, LayerEventKind Kind,
                                 int Extruder = 0, string Text = "");

@@ -1,7 +1,7 @@
 namespace RALRAVIK.Contracts;
 
 /// The physical state for one emitted tool position — the single per-move primitive
-/// behind movement (kinematics REDESIGN 2026-05-09 design Decision 1). The router emits
+/// behind movement. The router emits
 /// exactly one MachinePose per actual-print G-code move; IK fans each into the two motion
 /// regions' coupled rows in lockstep (one shared Boolean sequences valve/extrusion).
 /// Fields mirror MotionNode's machine coords directly. `role` is carried for metrics/UI

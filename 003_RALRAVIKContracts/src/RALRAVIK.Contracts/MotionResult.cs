@@ -13,11 +13,11 @@ public sealed class MotionResult
     public List<string> Violations { get; } = new();   // a-max breach / a-max uphill-stat breach / motor over-temp
     /// v1.6.0: indices into Poses where the ACTIVE region polyline crosses the
     /// opposing region's geometry (the twin-arm / Zjj nozzle pair). StepIK already
-    /// emits the exact pair position — this SURFACES that signal (chamber §4.1:
-    /// "collision detection exists upstream — feed its output into the IR"). Gate-
+    /// emits the exact pair position — this SURFACES that signal
+    /// ("collision detection exists upstream — feed its output into the IR"). Gate-
     /// shaped: the caller disposition decides step-over / abort / capability block.
     public List<int> CollisionPoses { get; } = new();
-    /// Eml §5.4: ecT's eTaMD3 is ABSENT under a cold solenoid, so ETA_Time comes out 0.
+    /// ecT's eTaMD3 is ABSENT under a cold solenoid, so ETA_Time comes out 0.
     /// Printed time MUST therefore NEVER be computed by summing per-move estimateTime()s
     /// (the old totalEstMs path + the tableMs miss both defaulted to 0.0).
     ///
@@ -26,7 +26,7 @@ public sealed class MotionResult
     /// there is no setter to forget. A frozen "kept-at-end value" field was an
     /// invariant bomb: every trim site had to re-stamp it.
     public double PrintTimeS => Poses.Count > 0 ? Poses[^1].T : 0.0;
-    /// Eml §5.4: cumulative E for the WHOLE run — the cold-solenoid replacement for
+    /// Cumulative E for the WHOLE run — the cold-solenoid replacement for
     /// ecT's eTaMD9 (which stays 0 until the IDLE latch flips it).
     /// DERIVED like PrintTimeS: the kept trajectory's terminal extrusion.
     public double FilamentMm => Poses.Count > 0 ? Poses[^1].E : 0.0;

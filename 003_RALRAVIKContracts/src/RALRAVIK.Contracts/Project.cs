@@ -6,7 +6,7 @@ public sealed class Project
     public List<Scene> Plates { get; } = new() { new Scene() };
 }
 
-/// "Active scene" model (config decomposition 2026-05-17): three per-domain configs
+/// "Active scene" model: three per-domain configs
 /// (Printer/Filament/Process) + a per-object override layer + the extruder->filament
 /// binding. Effective(o) is the ONE merge the slicer/UI read (built-ins <- printer <-
 /// filament <- process <- object); nothing else merges. Machine caps live in
