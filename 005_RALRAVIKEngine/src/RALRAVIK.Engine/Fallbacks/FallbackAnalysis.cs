@@ -13,7 +13,7 @@ public sealed class FallbackAnalysis : IAnalysis
         double dia = Cfg.F(s, "filament_diameter", 1.75);
         double dens = Cfg.F(s, "filament_density", 1.24);
         double price = Cfg.F(s, "filament_cost", 20);
-        double vol = motion.FilamentMm * System.Math.PI * dia * dia / 4.0 / 1000.0 * dens;
+        double filamentG = motion.FilamentMm * System.Math.PI * dia * dia / 4.0 / 1000.0 * dens;
 
         var byRole = new Dictionary<PathRole, double>();
         for (int i = 1; i < motion.Poses.Count; i++)
@@ -22,7 +22,7 @@ public sealed class FallbackAnalysis : IAnalysis
             double dt = pose.T - motion.Poses[i - 1].T;
             byRole[pose.Role] = byRole.TryGetValue(pose.Role, out double cur) ? cur + dt : dt;
         }
-        return new PrintEstimate(motion.PrintTimeS, motion.FilamentMm, vol, vol / 1000.0 * price, byRole, null, null);
+        return new PrintEstimate(motion.PrintTimeS, motion.FilamentMm, filamentG, filamentG / 1000.0 * price, byRole, null, null);
     }
 
     /// <summary>Coarse version of the real FDM "weak axis" model (per-plane, no tetra FEA):

@@ -51,11 +51,11 @@ public sealed class FallbackLayerPlanner : ILayerPlanner
             var (_, areaP, _) = OverhangMath.Analyse(mesh, p => Vec3.UnitZ, overhang);
             var (_, areaC, _) = OverhangMath.Analyse(mesh, p => ConeAxis(p, center, ccr, angle), overhang);
             // The lowest point outside the core must sit above the rim of the tilted head.
-            double rMin = LowestOutside(mesh, center, ccr);
+            double lowestOutsideZ = LowestOutside(mesh, center, ccr);
             double radialMin = 12.0 * Math.Sin(angle * Math.PI / 180) + 1.0; // conical head radius + clearance
-            diags.Add($"auto_5axis: planar needs {areaP:0} mm2 of support, conical {angle:0}deg (core r {ccr:0.0} about ({center.X:0.0},{center.Y:0.0})) needs {areaC:0} mm2; lowest cone point z {rMin:0.0} (head rim needs {radialMin:0.0})");
+            diags.Add($"auto_5axis: planar needs {areaP:0} mm2 of support, conical {angle:0}deg (core r {ccr:0.0} about ({center.X:0.0},{center.Y:0.0})) needs {areaC:0} mm2; lowest cone point z {lowestOutsideZ:0.0} (head rim needs {radialMin:0.0})");
             bool coneCures = areaP > 1.0 && areaC < 0.8 * areaP;
-            bool coneFits  = rMin >= radialMin;
+            bool coneFits  = lowestOutsideZ >= radialMin;
             mode = coneCures && coneFits ? "conical" : "planar";
             diags.Add($"auto_5axis -> {mode}{(coneCures && !coneFits ? " (conical would cure overhangs but the tilted head would hit the bed)" : "")}");
         }

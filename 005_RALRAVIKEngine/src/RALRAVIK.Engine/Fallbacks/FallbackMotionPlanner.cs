@@ -298,8 +298,8 @@ public sealed class FallbackCollisionChecker : ICollisionChecker
             for (int i = 0; i < 16; i++) l.Add((along, 12.0, i * 2 * Math.PI / 16));
         foreach (var r in new[] { 0.0, 6 })
             for (int i = 0; i < 8; i++) l.Add((0.0, r, i * 2 * Math.PI / 8));
-        foreach (var ang in new[] { 16.0, 22, 28, 34, 40 })
-            for (int i = 0; i < 32; i++) l.Add((25.0, ang, i * 2 * Math.PI / 32));
+        foreach (var radial in new[] { 16.0, 22, 28, 34, 40 })
+            for (int i = 0; i < 32; i++) l.Add((25.0, radial, i * 2 * Math.PI / 32));
         foreach (var along in new[] { 32.0, 40, 50, 60 })
             for (int i = 0; i < 32; i++) l.Add((along, 40.0, i * 2 * Math.PI / 32));
         return l.ToArray();

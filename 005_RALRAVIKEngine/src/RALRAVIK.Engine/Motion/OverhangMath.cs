@@ -11,7 +11,7 @@ public static class OverhangMath
     public static (double TotalArea, double OverhangArea, List<int> Faces) Analyse(
         TriangleMesh m, Func<Vec3, Vec3> buildDir, double thresholdDeg)
     {
-        double cosT = System.Math.Sin(System.Math.Clamp(thresholdDeg, 0, 90) * System.Math.PI / 180);
+        double sinT = System.Math.Sin(System.Math.Clamp(thresholdDeg, 0, 90) * System.Math.PI / 180);
         double minZ = m.Vertices.Count > 0 ? m.Vertices.Min(v => v.Z) : 0;
         double total = 0, over = 0;
         var faces = new List<int>();
@@ -22,9 +22,9 @@ public static class OverhangMath
             if (pa.Z < minZ + 0.05 && pb.Z < minZ + 0.05 && pc.Z < minZ + 0.05) continue; // bed contact
             var n = m.Normal(i);
             double ar = m.Area(i);
-            if (-n.Z > cosT) total += ar;
+            if (-n.Z > sinT) total += ar;
             var d = buildDir((pa + pb + pc) / 3);
-            if (-n.Dot(d) > cosT) { over += ar; faces.Add(i); }
+            if (-n.Dot(d) > sinT) { over += ar; faces.Add(i); }
         }
         return (total, over, faces);
     }
