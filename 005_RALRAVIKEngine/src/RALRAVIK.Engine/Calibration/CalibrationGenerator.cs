@@ -488,10 +488,10 @@ public static class CalibrationGenerator
         double x = 10, z = 3;
         foreach (var a in angles)
         {
-            double run = 3.0;
-            double dx = run * Math.Tan(a * Math.PI / 180.0);
+            double rise = 3.0;
+            double dx = rise * Math.Tan(a * Math.PI / 180.0);
             x += dx;
-            z += run;
+            z += rise;
             pts.Add(new Vec2(x, z));
             z += 1.5;
             pts.Add(new Vec2(x, z));
@@ -528,17 +528,17 @@ public static class CalibrationGenerator
         var or = new[] { new Vec2(-outer, -outer), new Vec2(outer, -outer), new Vec2(outer, outer), new Vec2(-outer, outer) };
         var ir = new[] { new Vec2(-inner, -inner), new Vec2(inner, -inner), new Vec2(inner, inner), new Vec2(-inner, inner) };
         int Add(Vec2 p, double z) { m.Vertices.Add(new Vec3(p.X, p.Y, z)); return m.Vertices.Count - 1; }
-        int[] oTop = or.Select(p => Add(p, 0)).ToArray();
-        int[] oBot = or.Select(p => Add(p, h)).ToArray();
-        int[] iTop = ir.Select(p => Add(p, 0)).ToArray();
-        int[] iBot = ir.Select(p => Add(p, h)).ToArray();
+        int[] outerBottom = or.Select(p => Add(p, 0)).ToArray();
+        int[] outerTop = or.Select(p => Add(p, h)).ToArray();
+        int[] innerBottom = ir.Select(p => Add(p, 0)).ToArray();
+        int[] innerTop = ir.Select(p => Add(p, h)).ToArray();
         for (int i = 0; i < 4; i++)
         {
             int j = (i + 1) % 4;
-            m.Triangles.Add((oTop[i], oTop[j], oBot[j])); m.Triangles.Add((oTop[i], oBot[j], oBot[i]));
-            m.Triangles.Add((iTop[i], iBot[j], iTop[j])); m.Triangles.Add((iTop[i], iBot[i], iBot[j]));
-            m.Triangles.Add((oBot[i], oBot[j], iBot[j])); m.Triangles.Add((oBot[i], iBot[j], iBot[i]));
-            m.Triangles.Add((oTop[i], iTop[j], oTop[j])); m.Triangles.Add((oTop[i], iTop[i], iTop[j]));
+            m.Triangles.Add((outerBottom[i], outerBottom[j], outerTop[j])); m.Triangles.Add((outerBottom[i], outerTop[j], outerTop[i]));
+            m.Triangles.Add((innerBottom[i], innerTop[j], innerBottom[j])); m.Triangles.Add((innerBottom[i], innerTop[i], innerTop[j]));
+            m.Triangles.Add((outerTop[i], outerTop[j], innerTop[j])); m.Triangles.Add((outerTop[i], innerTop[j], innerTop[i]));
+            m.Triangles.Add((outerBottom[i], innerBottom[j], outerBottom[j])); m.Triangles.Add((outerBottom[i], innerBottom[i], innerBottom[j]));
         }
         return m;
     }
