@@ -204,7 +204,7 @@ public static class SampleModels
         var trunk = Cylinder(new Vec3(0, 0, 0), new Vec3(0, 0, 60), 8, 64);
         int k = 0;
         double tilt = 60 * Math.PI / 180;                         // from vertical
-        foreach (var (rotZ, length) in new[]
+        foreach (var (rotZ, baseZ) in new[]
         {
             (0.0, 16.0), (120.0, 24), (240.0, 32), (60.0, 40), (180.0, 48), (300.0, 54),
         })
@@ -213,7 +213,7 @@ public static class SampleModels
             var dir = new Vec3(Math.Sin(tilt) * Math.Cos(az),
                                Math.Sin(tilt) * Math.Sin(az),
                                Math.Cos(tilt));
-            var p0 = new Vec3(0, 0, length);
+            var p0 = new Vec3(0, 0, baseZ);
             var p1 = p0 + dir * (k % 2 == 0 ? 30 : 24);            // alternating branch lengths
             trunk = Combine(trunk, Cylinder(p0, p1, 3, 32));
             k++;
