@@ -129,8 +129,8 @@ public sealed class FallbackSupportGenerator : ISupportGenerator
             // Auto brim only for parts taller than three times the footprint span.
             double maxZ = layers.Where(l => l.Islands.Count > 0)
                                 .Select(l => l.Surface.To3D(Vec2.Zero).Z).DefaultIfEmpty(0).Max();
-            double heightIn = PolyOps.Area(first.Islands);
-            double footprintSpan = Math.Sqrt(Math.Max(1e-9, heightIn));
+            double footprintArea = PolyOps.Area(first.Islands);
+            double footprintSpan = Math.Sqrt(Math.Max(1e-9, footprintArea));
             if (maxZ <= 3.0 * footprintSpan) bw = 0;
         }
         var count = (int)Math.Floor(bw / w);
