@@ -27,12 +27,12 @@ public sealed class FallbackProfileStore : IProfileStore
         var petg = P("Generic PETG", _filaments);
         petg.Set("filament_type", "PETG"); petg.Set("temperature", 240); petg.Set("first_layer_temperature", 240);
         petg.Set("bed_temperature", 80); petg.Set("first_layer_bed_temperature", 80); petg.Set("filament_density", 1.27); petg.Set("max_fan_speed", 50);
-        var p05 = P("0.20mm Standard", _processes);
-        p05.Set("slicing_mode", "planar"); p05.Set("layer_height", 0.2);
-        var p20 = P("0.20mm Conical 5-axis", _processes);
-        p20.Set("slicing_mode", "conical"); p20.Set("layer_height", 0.2); p20.Set("conical_angle", 45);
-        var p21 = P("0.20mm Auto 5-axis", _processes);
-        p21.Set("slicing_mode", "auto_5axis"); p21.Set("layer_height", 0.2);
+        var standard = P("0.20mm Standard", _processes);
+        standard.Set("slicing_mode", "planar"); standard.Set("layer_height", 0.2);
+        var conical = P("0.20mm Conical 5-axis", _processes);
+        conical.Set("slicing_mode", "conical"); conical.Set("layer_height", 0.2); conical.Set("conical_angle", 45);
+        var auto5Axis = P("0.20mm Auto 5-axis", _processes);
+        auto5Axis.Set("slicing_mode", "auto_5axis"); auto5Axis.Set("layer_height", 0.2);
         var draft = P("0.28mm Draft", _processes);
         draft.Set("layer_height", 0.28); draft.Set("first_layer_height", 0.28);
         if (_dir != null && Directory.Exists(_dir)) LoadDir(_dir);
