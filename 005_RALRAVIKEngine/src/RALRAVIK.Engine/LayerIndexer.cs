@@ -34,9 +34,9 @@ public static class LayerIndexer
         int minPose = 0;
         for (int l = 0; l < model.Layers.Count; l++)
         {
-            var proper1 = model.Layers[l].Paths.LastOrDefault(path => path.Role is not (PathRole.OuterWall or PathRole.InnerWall) && path.Points.Count > 0);
-            if (proper1 is null) { ends[l] = Math.Max(0, minPose - 1); continue; }
-            var anchor = proper1.Closed ? proper1.Points[0].P : proper1.Points[^1].P;
+            var lastNonWall = model.Layers[l].Paths.LastOrDefault(path => path.Role is not (PathRole.OuterWall or PathRole.InnerWall) && path.Points.Count > 0);
+            if (lastNonWall is null) { ends[l] = Math.Max(0, minPose - 1); continue; }
+            var anchor = lastNonWall.Closed ? lastNonWall.Points[0].P : lastNonWall.Points[^1].P;
 
             int matchedEnd = minPose;
             for (; matchedEnd < motion.Poses.Count; matchedEnd++)
