@@ -52,15 +52,15 @@ public sealed record WipeTowerInfo(
 
         double width = Math.Max(5, Cfg.F(c, "wipe_tower_width", 50));
         double ribWidth = Math.Max(width - 3 * line, line);
-        double taper = Math.Clamp(Cfg.F(c, "wipe_tower_extra_spacing", 100), 50, 300) / 100;
+        double spacing = Math.Clamp(Cfg.F(c, "wipe_tower_extra_spacing", 100), 50, 300) / 100;
         double brim = Math.Max(0, Cfg.F(c, "wipe_tower_brim_width", 2));
 
-        double wallPitch = Span(line, firstLayer) * taper;
+        double wallPitch = Span(line, firstLayer) * spacing;
         double firstColumn = Span(line, firstLayer);
         double wipeLine = Span(line, layer);
 
-        int pairs = Math.Max(1, tools);
-        int tables = Math.Max((int) Math.Round(Cfg.F(c, "extruder_count", 1)), pairs);
+        int toolCount = Math.Max(1, tools);
+        int matrixSize = Math.Max((int) Math.Round(Cfg.F(c, "extruder_count", 1)), toolCount);
         double prime = Math.Max(0, Cfg.F(c, "prime_volume", 45));
         double mult = Math.Max(0, Cfg.F(c, "flush_multiplier", 1));
         double def = Math.Max(0, Cfg.F(c, "flush_volume_default", 140));
@@ -69,31 +69,31 @@ public sealed record WipeTowerInfo(
                 .Split(new[] { ',', ';', ' ', '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries);
         double[] matrix = text
                 .Select(t => double.TryParse(t.Trim().Trim('"'), NumberStyles.Float,
-                        CultureInfo.InvariantCulture, out double @in) ? @in : double.NaN)
+                        CultureInfo.InvariantCulture, out double parsed) ? parsed : double.NaN)
                 .Where(v => !double.IsNaN(v))
                 .ToArray();
         double Purge(int from, int to)
         {
-            double @is = def;
-            int kv = from * tables + to;
-            if (from >= 0 && matrix.Length >= tables * tables && kv < matrix.Length) @is = matrix[kv];
-            return Math.Max(@is * mult, min);
+            double volume = def;
+            int cell = from * matrixSize + to;
+            if (from >= 0 && matrix.Length >= matrixSize * matrixSize && cell < matrix.Length) volume = matrix[cell];
+            return Math.Max(volume * mult, min);
         }
 
         double depth = 4 * line + 2;
-        if (pairs > 1)
+        if (toolCount > 1)
         {
             double prime0 = prime;
-            for (int to = 1; to < pairs; to++) prime0 += Purge(to - 1, to) + prime;
+            for (int to = 1; to < toolCount; to++) prime0 += Purge(to - 1, to) + prime;
             depth = Math.Max(depth, (Math.Ceiling(prime0 / (ribWidth * firstColumn * firstLayer))
-                    + pairs) * wallPitch + 3 * line);
+                    + toolCount) * wallPitch + 3 * line);
             var flushes = new List<double>();
-            for (int from = 0; from < pairs; from++)
-                for (int to = 0; to < pairs; to++)
+            for (int from = 0; from < toolCount; from++)
+                for (int to = 0; to < toolCount; to++)
                     if (from != to) flushes.Add(Purge(from, to));
-            double wipe = flushes.OrderByDescending(x => x).Take(pairs - 1).Sum();
+            double wipe = flushes.OrderByDescending(x => x).Take(toolCount - 1).Sum();
             depth = Math.Max(depth, (Math.Ceiling(wipe / (ribWidth * wipeLine * layer))
-                    + (pairs - 1)) * wallPitch + 3 * line);
+                    + (toolCount - 1)) * wallPitch + 3 * line);
         }
 
         double footprint = brim > 0 ? Math.Floor(brim / firstColumn + 1e-9) * firstColumn : 0;
