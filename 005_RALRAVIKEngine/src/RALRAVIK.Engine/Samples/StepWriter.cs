@@ -11,8 +11,8 @@ public static class StepWriter
 {
     static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
-    internal static string gm(double x) => x.ToString("0.0###########", Inv).Replace("E", "E");
-    internal static string gn(Vec3 v) => $"({gm(v.X)},{gm(v.Y)},{gm(v.Z)})";
+    internal static string FormatNumber(double x) => x.ToString("0.0###########", Inv).Replace("E", "E");
+    internal static string FormatPoint(Vec3 v) => $"({FormatNumber(v.X)},{FormatNumber(v.Y)},{FormatNumber(v.Z)})";
 
     public static string Box(double dx, double dy, double dz)
         => FromMesh(SampleModels.Box(Vec3.Zero, new Vec3(dx, dy, dz)), "box", true);
@@ -58,7 +58,7 @@ public static class StepWriter
         var sb = new StringBuilder();
         int id = 0;
         int E(string s) { sb.Append('#').Append(++id).Append('=').Append(s).Append(";\n"); return id; }
-        int Dir(Vec3 d) { d = d.Normalized(); return E($"DIRECTION(''," + gn(d) + ")"); }
+        int Dir(Vec3 d) { d = d.Normalized(); return E($"DIRECTION(''," + FormatPoint(d) + ")"); }
 
         int gLen = E("( LENGTH_UNIT() NAMED_UNIT(*) SI_UNIT(.MILLI.,.METRE.) )");
         int gAng = E("( NAMED_UNIT(*) PLANE_ANGLE_UNIT() SI_UNIT($,.RADIAN.) )");
@@ -73,7 +73,7 @@ public static class StepWriter
         var vpt = new int[mesh.Vertices.Count]; var vtx = new int[mesh.Vertices.Count];
         for (int i = 0; i < mesh.Vertices.Count; i++)
         {
-            vpt[i] = E("CARTESIAN_POINT(''," + gn(mesh.Vertices[i]) + ")");
+            vpt[i] = E("CARTESIAN_POINT(''," + FormatPoint(mesh.Vertices[i]) + ")");
             vtx[i] = E($"VERTEX_POINT('',#{vpt[i]})");
         }
         var edges = new Dictionary<(int, int), int>();
@@ -82,7 +82,7 @@ public static class StepWriter
             var key = a < b ? (a, b) : (b, a);
             if (edges.TryGetValue(key, out int eid)) return eid;
             var d0 = mesh.Vertices[key.Item2] - mesh.Vertices[key.Item1];
-            int vec = E($"VECTOR('',#{Dir(d0)},{gm(d0.Length)})");
+            int vec = E($"VECTOR('',#{Dir(d0)},{FormatNumber(d0.Length)})");
             int line = E($"LINE('',#{vpt[key.Item1]},#{vec})");
             return edges[key] = E($"EDGE_CURVE('',#{vtx[key.Item1]},#{vtx[key.Item2]},#{line},.T.)");
         }
@@ -101,7 +101,7 @@ public static class StepWriter
             var o0 = mesh.Vertices[poly[0]];
             var ux = (mesh.Vertices[poly[1]] - o0).Cross(mesh.Vertices[poly[2]] - o0).Normalized();
             var uy = (mesh.Vertices[poly[1]] - o0).Normalized();
-            int axis = E($"AXIS2_PLACEMENT_3D('',#{E("CARTESIAN_POINT(''," + gn(o0) + ")")},#{Dir(ux)},#{Dir(uy)})");
+            int axis = E($"AXIS2_PLACEMENT_3D('',#{E("CARTESIAN_POINT(''," + FormatPoint(o0) + ")")},#{Dir(ux)},#{Dir(uy)})");
             int plane = E($"PLANE('',#{axis})");
             faceIds.Add(E($"ADVANCED_FACE('',(#{bound}),#{plane},.T.)"));
         }
