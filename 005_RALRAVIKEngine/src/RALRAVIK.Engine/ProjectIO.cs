@@ -66,7 +66,7 @@ public static class ProjectIO
                     if (lr is not null)
                     {
                         var ov = new ConfigSet("layer range"); Dict(lr["Values"], ov);
-                        obj.LayerRangeOverrides.Add(((double?)lr["From"] ?? 0, (double?)lr["To"] ?? 0, (ConfigSet)ov));
+                        obj.LayerRangeOverrides.Add(((double?)lr["From"] ?? 0, (double?)lr["To"] ?? 0, ov));
                     }
                 foreach (JsonNode ev in o["LayerEvents"] as JsonArray ?? new JsonArray())
                     if (ev is not null)
