@@ -214,7 +214,7 @@ public static class ProjectIO
     public static TriangleMesh ReadMesh(Stream s)
     {
         using var r = new BinaryReader(s, Encoding.UTF8, leaveOpen: true);
-        if (!r.ReadBytes(8).AsSpan().SequenceEqual(Magic)) throw new InvalidDataException("bad mesh block");
+        if (!r.ReadBytes(Magic.Length).AsSpan().SequenceEqual(Magic)) throw new InvalidDataException("bad mesh block");
         int vc = r.ReadInt32(), tc = r.ReadInt32();
         if (vc < 0 || tc < 0) throw new InvalidDataException("bad mesh counts");
         var m = new TriangleMesh();
