@@ -222,7 +222,7 @@ public sealed class ModuleRegistry
         var exporters = new List<IMeshExporter>();
         foreach (var t in _exporters) { try { if (Make(t, 0) is IMeshExporter ex) exporters.Add(ex); } catch { /* an exporter that cannot be constructed is not offered */ } }
 
-        var set = new ModuleSet
+        return new ModuleSet
         {
             Importers = importers,
             Exporter = (IMeshExporter)MakeStage(typeof(IMeshExporter), 0)!,
@@ -242,7 +242,6 @@ public sealed class ModuleRegistry
             Profiles = WithBuiltIns((IProfileStore)MakeStage(typeof(IProfileStore), 0)!),
             Machine = machine,
         };
-        return set;
     }
 
     private static string Sig(Type t) => string.Join("; ", t.GetConstructors().Select(c => "(" + string.Join(", ", c.GetParameters().Select(p => p.ParameterType.Name + " " + p.Name)) + ")"));
