@@ -13,8 +13,7 @@ public static class LayerIndexer
     {
         var poses = motion.Poses;
         if (poses.Count == 0 || model.Layers.Count == 0) return;
-        bool haveLayerPoses = poses.Any(p => p.Layer >= 0);
-        if (haveLayerPoses) return;
+        if (poses.Any(p => p.Layer >= 0)) return;
 
         int[] ends = LayerEnds(model, motion, kin);
         int assigned = 0;
