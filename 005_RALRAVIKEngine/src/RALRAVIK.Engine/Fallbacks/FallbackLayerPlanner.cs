@@ -37,8 +37,7 @@ public sealed class FallbackLayerPlanner : ILayerPlanner
             diags.Add("conical_direction = inward is not in the fallback planner - outward cones used");
 
         // cylindrical and curved need the full planner.
-        bool territory = mode is "cylindrical" or "curved";
-        if (territory)
+        if (mode is "cylindrical" or "curved")
         {
             diags.Add($"strategy '{mode}' is not available in the fallback planner - planar used");
             mode = "planar";
