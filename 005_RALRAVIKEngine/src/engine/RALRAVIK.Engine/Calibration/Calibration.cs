@@ -5,7 +5,7 @@ using RALRAVIK.Contracts;
 namespace RALRAVIK.Engine.Calibration;
 
 // ─────────────────────────────────────────────────  SCHEMA
-/// <summary>S-9.8: calibration coupon kinds.</summary>
+/// <summary>Calibration coupon kinds.</summary>
 public enum CalibrationKind
 {
     TemperatureTower,

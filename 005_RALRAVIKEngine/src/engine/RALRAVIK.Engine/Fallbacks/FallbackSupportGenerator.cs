@@ -6,11 +6,11 @@ using RALRAVIK.Engine.Config;
 namespace RALRAVIK.Engine.Fallbacks;
 
 /// <summary>
-/// Surface field and level, used by the generic overhang metric (S-3.4).
+/// Surface field and level, used by the generic overhang metric.
 /// </summary>
 public interface ISurfaceExtras { double Field(Vec3 p); double Level { get; } }
 
-/// <summary>S-3.4: overhang analysis + polygon-stack support generation.</summary>
+/// <summary>Overhang analysis + polygon-stack support generation.</summary>
 [Fallback("Support")]
 public sealed class FallbackSupportGenerator : ISupportGenerator
 {
@@ -58,7 +58,7 @@ public sealed class FallbackSupportGenerator : ISupportGenerator
     }
 
     /// <summary>
-    /// Support generation (S-3.4): a layer's overhang is what it extends beyond the
+    /// Support generation: a layer's overhang is what it extends beyond the
     /// layer below grown by thickness·tan(threshold), opened by 0.2. Overhangs are
     /// carried downward starting below the Top Z distance, kept clear of the part
     /// by the XY distance.
@@ -161,7 +161,7 @@ public sealed class FallbackSupportGenerator : ISupportGenerator
     }
 }
 
-/// <summary>S-18.2: mesh export to STL/3MF.</summary>
+/// <summary>Mesh export to STL/3MF.</summary>
 [Fallback("Core")]
 public sealed class FallbackMeshExporter : IMeshExporter
 {
