@@ -13,8 +13,7 @@ public static class LayerIndexer
     {
         var poses = motion.Poses;
         if (poses.Count == 0 || model.Layers.Count == 0) return;
-        bool haveLayerPoses = poses.Any(p => p.Layer >= 0);
-        if (haveLayerPoses) return;
+        if (poses.Any(p => p.Layer >= 0)) return;
 
         int[] ends = LayerEnds(model, motion, kin);
         int assigned = 0;
@@ -34,9 +33,9 @@ public static class LayerIndexer
         int minPose = 0;
         for (int l = 0; l < model.Layers.Count; l++)
         {
-            var proper1 = model.Layers[l].Paths.LastOrDefault(path => path.Role is not (PathRole.OuterWall or PathRole.InnerWall) && path.Points.Count > 0);
-            if (proper1 is null) { ends[l] = Math.Max(0, minPose - 1); continue; }
-            var anchor = proper1.Closed ? proper1.Points[0].P : proper1.Points[^1].P;
+            var lastNonWall = model.Layers[l].Paths.LastOrDefault(path => path.Role is not (PathRole.OuterWall or PathRole.InnerWall) && path.Points.Count > 0);
+            if (lastNonWall is null) { ends[l] = Math.Max(0, minPose - 1); continue; }
+            var anchor = lastNonWall.Closed ? lastNonWall.Points[0].P : lastNonWall.Points[^1].P;
 
             int matchedEnd = minPose;
             for (; matchedEnd < motion.Poses.Count; matchedEnd++)
