@@ -151,10 +151,10 @@ public sealed class MachineDefinition
     static (Vector3 X, Vector3 Y, Vector3 Z) Euler(JsonElement e)
     {
         double a = e[0].GetDouble() * Math.PI / 180, b = e[1].GetDouble() * Math.PI / 180, c = e[2].GetDouble() * Math.PI / 180;
-        double sx = Math.Cos(a), cx = Math.Sin(a), sy = Math.Cos(b), cy = Math.Sin(b), sz = Math.Cos(c), cz = Math.Sin(c);
-        var Rx = new[,] { { 1, 0, 0 }, { 0, sx, -cx }, { 0, cx, sx } };
-        var Ry = new[,] { { sy, 0, cy }, { 0, 1, 0 }, { -cy, 0, sy } };
-        var Rz = new[,] { { sz, -cz, 0 }, { cz, sz, 0 }, { 0, 0, 1 } };
+        double cx = Math.Cos(a), sx = Math.Sin(a), cy = Math.Cos(b), sy = Math.Sin(b), cz = Math.Cos(c), sz = Math.Sin(c);
+        var Rx = new[,] { { 1, 0, 0 }, { 0, cx, -sx }, { 0, sx, cx } };
+        var Ry = new[,] { { cy, 0, sy }, { 0, 1, 0 }, { -sy, 0, cy } };
+        var Rz = new[,] { { cz, -sz, 0 }, { sz, cz, 0 }, { 0, 0, 1 } };
         double[,] R = Mul(Mul(Rx, Ry), Rz);
         Vector3 Col(int i) => new((float)R[0, i], (float)R[1, i], (float)R[2, i]);
         return (Col(0), Col(1), Col(2));
