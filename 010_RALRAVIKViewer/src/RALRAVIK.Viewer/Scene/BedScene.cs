@@ -193,9 +193,9 @@ internal sealed class BedScene
                 double g = 0.920 + 0.060 * rnd.NextDouble();
                 double r = rnd.NextDouble();
                 if (r > 0.985) g *= 0.82; else if (r < 0.012) g *= 1.07;
-                double bb = 201 * g, gg = 162 * g, rr = 90 * g;
+                double rr = 201 * g, gg = 162 * g, bb = 90 * g;
                 int i = (y * n + x) * 4;
-                px[i] = (byte)Math.Clamp(rr, 0, 255); px[i + 1] = (byte)Math.Clamp(gg, 0, 255); px[i + 2] = (byte)Math.Clamp(bb, 0, 255); px[i + 3] = 255;
+                px[i] = (byte)Math.Clamp(bb, 0, 255); px[i + 1] = (byte)Math.Clamp(gg, 0, 255); px[i + 2] = (byte)Math.Clamp(rr, 0, 255); px[i + 3] = 255;
             }
         var bmp = System.Windows.Media.Imaging.BitmapSource.Create(n, n, 96, 96, System.Windows.Media.PixelFormats.Bgra32, null, px, n * 4);
         var pngE = new System.Windows.Media.Imaging.PngBitmapEncoder();
