@@ -179,7 +179,7 @@ internal sealed class ToolpathData
         double filArea = Math.PI * filamentDiameter * filamentDiameter / 4.0;
 
         // per-vertex speed, flow and B/C angles; per-segment start/end times
-        var vsB = new Buf<float>(1 << 15); var vsF = new Buf<float>(1 << 15); var vsBl = new Buf<float>(1 << 15); var vsC = new Buf<float>(1 << 15);
+        var vsSpeed = new Buf<float>(1 << 15); var vsF = new Buf<float>(1 << 15); var vsB = new Buf<float>(1 << 15); var vsC = new Buf<float>(1 << 15);
         var tot = new Buf<double>(1 << 15); var tos = new Buf<double>(1 << 15);
 
         var zs = new System.Collections.Generic.List<double>(); var lsT = new System.Collections.Generic.List<double>(); var leT = new System.Collections.Generic.List<double>();
@@ -225,16 +225,16 @@ internal sealed class ToolpathData
                     b.Paths.Add(new PathInfo(ppRole, (float)beadWidth, (float)defaultLayerHeight, 0f, 0f,
                         zs.Count - 1, float.NaN, float.NaN, cur.Tool, cur.ObjectIndex, ppRole == PathRole.WipeTower));
                     b.Vertex(P[i - 1], N[i - 1], curPath);
-                    vsB.Add((float)(dL / dt)); vsF.Add((float)((cur.E - prev.E) * filArea / dt));
-                    vsBl.Add((float)prev.B); vsC.Add((float)prev.C);
+                    vsSpeed.Add((float)(dL / dt)); vsF.Add((float)((cur.E - prev.E) * filArea / dt));
+                    vsB.Add((float)prev.B); vsC.Add((float)prev.C);
                     vsW?.Add((float)(cur.Width > 0 ? cur.Width : beadWidth));
                     vsH?.Add((float)(cur.Height > 0 ? cur.Height : defaultLayerHeight));
                     ext = true;
                 }
                 int v0 = b.V;
                 b.Vertex(P[i], N[i], curPath);
-                vsB.Add((float)(dL / dt)); vsF.Add((float)((cur.E - prev.E) * filArea / dt));
-                vsBl.Add((float)cur.B); vsC.Add((float)cur.C);
+                vsSpeed.Add((float)(dL / dt)); vsF.Add((float)((cur.E - prev.E) * filArea / dt));
+                vsB.Add((float)cur.B); vsC.Add((float)cur.C);
                 vsW?.Add((float)(cur.Width > 0 ? cur.Width : beadWidth));
                 vsH?.Add((float)(cur.Height > 0 ? cur.Height : defaultLayerHeight));
                 b.Segment(v0 - 1, b.Paths[curPath].Role);
@@ -255,7 +255,7 @@ internal sealed class ToolpathData
         b.Finish(d);
 
         int L = d.LayerCount;
-        d.VSpeed = vsB.ToArray(); d.VFlow = vsF.ToArray(); d.VB = vsBl.ToArray(); d.VC = vsC.ToArray();
+        d.VSpeed = vsSpeed.ToArray(); d.VFlow = vsF.ToArray(); d.VB = vsB.ToArray(); d.VC = vsC.ToArray();
         d.SegEndTime = tot.ToArray(); d.SegStartTime = tos.ToArray();
         d.VWidth = vsW?.ToArray(); d.VHeight = vsH?.ToArray();
 
