@@ -654,7 +654,7 @@ internal sealed class ToolpathRenderer
             }
         }
 
-        var (kind, title) = ToolpathData.ModeInfo(mode);
+        var (unit, title) = ToolpathData.ModeInfo(mode);
         LegendTitle = title;
         if (mode == PreviewColorMode.Role)
         {
@@ -703,7 +703,7 @@ internal sealed class ToolpathRenderer
         }
         else if (known)
         {
-            Legend = Palette.RampLegend(vmin, vmax, kind, 6);
+            Legend = Palette.RampLegend(vmin, vmax, unit, 6);
             ValueRange = (vmin, vmax);
         }
         else
