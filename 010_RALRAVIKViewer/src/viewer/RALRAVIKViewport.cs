@@ -319,16 +319,16 @@ public sealed partial class RALRAVIKViewport : UserControl
 
     // the pose being shown
     int n = simPoses.Count;
-    int hi = 0;
+    int lower = 0;
     {
       int lo = 0, up = n - 1;
       while (up - lo > 1) {
         int mid = (lo + up) >> 1;
         if (simT[mid] <= t) lo = mid; else up = mid;
       }
-      hi = n > 1 ? lo : 0;
+      lower = n > 1 ? lo : 0;
     }
-    int a = hi;
+    int a = lower;
     var pa = simPoses[a];
     var pb = simPoses[Math.Min (n - 1, a + 1)];
     double span = simT[Math.Min (n - 1, a + 1)] - simT[a];
