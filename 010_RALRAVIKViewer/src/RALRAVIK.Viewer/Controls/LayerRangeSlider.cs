@@ -177,7 +177,7 @@ public sealed class LayerRangeSlider : Grid
         // faster way to land a range end than grabbing it.
         MouseLeftButtonDown += (_, e) =>
         {
-            if (e.OriginalSource is Thumb || IsChildOf(e.OriginalSource as DependencyObject))
+            if (e.OriginalSource is Thumb || IsInsideThumb(e.OriginalSource as DependencyObject))
                 return;
             var layer = ValueAt(e.GetPosition(canvas).Y);
             if (Math.Abs(layer - UpperValue) <= Math.Abs(layer - LowerValue))
@@ -189,7 +189,7 @@ public sealed class LayerRangeSlider : Grid
     }
 
     /// <summary>Walks up from the clicked element to see if it belongs to a thumb's visual tree.</summary>
-    private bool IsChildOf(DependencyObject? o)
+    private bool IsInsideThumb(DependencyObject? o)
     {
         while (o is not null)
         {
