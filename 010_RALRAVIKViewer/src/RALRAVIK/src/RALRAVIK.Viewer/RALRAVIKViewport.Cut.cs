@@ -6,11 +6,11 @@ using HelixToolkit.Wpf.SharpDX;
 using RALRAVIK.Contracts;
 using RALRAVIK.Viewer.Controls;
 using RALRAVIK.Viewer.Scene;
-using SDir3D = SharpDX.Direct3D11.CullMode;
+using SDCullMode = SharpDX.Direct3D11.CullMode;
 using SDColor4 = SharpDX.Color4;
 using SDMatrix = SharpDX.Matrix;
 using SDVector3 = SharpDX.Vector3;
-using GeometryModel3D = HelixToolkit.Wpf.SharpDX.MeshGeometryModel3D;
+using MeshGeometryModel3D = HelixToolkit.Wpf.SharpDX.MeshGeometryModel3D;
 using WpfColor = System.Windows.Media.Color;
 using WpfPoint = System.Windows.Point;
 
@@ -76,10 +76,10 @@ public sealed partial class RALRAVIKViewport
         // the translate plate
         var plate = new Rendering.MeshAcc();
         Rendering.MeshFactory.Box(plate, SDVector3.Zero, new SDVector3(s * 0.75f, s * 0.75f, 0.05f));
-        cutPlane = new GeometryModel3D
+        cutPlane = new MeshGeometryModel3D
         {
             Geometry = (global::HelixToolkit.SharpDX.Core.Geometry3D)plate.ToMesh(),
-            IsTransparent = true, CullMode = SDir3D.None,
+            IsTransparent = true, CullMode = SDCullMode.None,
             Tag = new CutTag(CutHandle.Plane),
             Material = new PhongMaterial
             {
@@ -101,10 +101,10 @@ public sealed partial class RALRAVIKViewport
             (ringV, CutHandle.TiltV, 0x43A047u),
         })
         {
-            var m = new GeometryModel3D
+            var m = new MeshGeometryModel3D
             {
                 Geometry = (global::HelixToolkit.SharpDX.Core.Geometry3D)acc.ToMesh(),
-                Material = M(col), Tag = new CutTag(h), CullMode = SDir3D.None,
+                Material = M(col), Tag = new CutTag(h), CullMode = SDCullMode.None,
             };
             cutHandles.Add(m); cutRoot.Children.Add(m);
         }
@@ -138,11 +138,11 @@ public sealed partial class RALRAVIKViewport
         CutPlaneChanged?.Invoke(this, new CutEventArgs(cutObject, cutPoint, cutNormal, cutResult?.Above, cutResult?.Below));
     }
 
-    private GeometryModel3D PartModel(GeometryModel3D? model, TriangleMesh mesh, global::SharpDX.Color4 colour)
+    private MeshGeometryModel3D PartModel(MeshGeometryModel3D? model, TriangleMesh mesh, global::SharpDX.Color4 colour)
     {
         if (model == null)
         {
-            model = new GeometryModel3D { IsHitTestVisible = false, CullMode = SDir3D.Back, // genuine FLAT facets
+            model = new MeshGeometryModel3D { IsHitTestVisible = false, CullMode = SDCullMode.Back, // genuine FLAT facets
                 Material = new PhongMaterial { DiffuseColor = colour,
                     AmbientColor = colour * 0.3f, SpecularColor = new global::SharpDX.Color4(0.2f,0.2f,0.2f,1f),
                     SpecularShininess = 30f, EnableFlatShading = true } };
