@@ -78,7 +78,7 @@ public sealed partial class RALRAVIKViewport
         Rendering.MeshFactory.Box(plate, SDVector3.Zero, new SDVector3(s * 0.75f, s * 0.75f, 0.05f));
         cutPlane = new MeshGeometryModel3D
         {
-            Geometry = (global::HelixToolkit.SharpDX.Core.Geometry3D)plate.ToMesh(),
+            Geometry = plate.ToMesh(),
             IsTransparent = true, CullMode = SDCullMode.None,
             Tag = new CutTag(CutHandle.Plane),
             Material = new PhongMaterial
@@ -103,7 +103,7 @@ public sealed partial class RALRAVIKViewport
         {
             var m = new MeshGeometryModel3D
             {
-                Geometry = (global::HelixToolkit.SharpDX.Core.Geometry3D)acc.ToMesh(),
+                Geometry = acc.ToMesh(),
                 Material = M(col), Tag = new CutTag(h), CullMode = SDCullMode.None,
             };
             cutHandles.Add(m); cutRoot.Children.Add(m);
