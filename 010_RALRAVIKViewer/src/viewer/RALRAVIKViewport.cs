@@ -155,8 +155,7 @@ public sealed partial class RALRAVIKViewport : UserControl
   public bool LoadMachine (ConfigSet printer, params string[] searchDirs)
   {
     var dirs = new List<string> (searchDirs);
-    string? startup = AppContext.BaseDirectory;
-    for (var d = new DirectoryInfo (startup); d != null; d = d.Parent) {
+    for (var d = new DirectoryInfo (AppContext.BaseDirectory); d != null; d = d.Parent) {
       dirs.Add (d.FullName);
       dirs.Add (Path.Combine (d.FullName, "profiles"));
     }
