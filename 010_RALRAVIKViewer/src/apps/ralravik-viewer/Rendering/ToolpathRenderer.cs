@@ -800,7 +800,7 @@ internal sealed class ToolpathRenderer
             ppos[vi + 2] = center - binorm * hw; pn[vi + 2] = -binorm;
             ppos[vi + 3] = center - normal * hh; pn[vi + 3] = -normal;
         }
-        var mesh = new MeshGeometry3D
+        c.Tube = new MeshGeometry3D
         {
             IsDynamic = true,
             Positions = pos,
@@ -808,7 +808,6 @@ internal sealed class ToolpathRenderer
             TriangleIndices = new IntCollection((c.SegB - c.SegA) * 24),
             PreDefinedIndexCount = (c.SegB - c.SegA) * 24
         };
-        c.Tube = mesh;
         FillTubeColors(c);
     }
 }
