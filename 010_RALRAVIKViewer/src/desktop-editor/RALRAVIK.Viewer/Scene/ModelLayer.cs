@@ -306,8 +306,7 @@ internal sealed class ModelLayer
 				var col = triIdx < colours.Count ? Conv.C4(colours[triIdx]) : new Color4(.6f, .6f, .6f, 1);
 				var d = t.Apply(m.Vertices[b]) - t.Apply(m.Vertices[a]);
 				d = d.Cross(t.Apply(m.Vertices[c]) - t.Apply(m.Vertices[a]));
-				var lit = d.Normalized();
-				float light = (float)(0.68 + 0.32 * (0.5 + 0.5 * lit.Dot(lightDir)));
+				float light = (float)(0.68 + 0.32 * (0.5 + 0.5 * d.Normalized().Dot(lightDir)));
 				col = new Color4(col.Red * light, col.Green * light, col.Blue * light, col.Alpha);
 				foreach (var p in new[] { pa, pb, pc })
 				{
