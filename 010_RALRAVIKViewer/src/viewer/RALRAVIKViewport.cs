@@ -155,8 +155,7 @@ public sealed partial class RALRAVIKViewport : UserControl
   public bool LoadMachine (ConfigSet printer, params string[] searchDirs)
   {
     var dirs = new List<string> (searchDirs);
-    string? startup = AppContext.BaseDirectory;
-    for (var d = new DirectoryInfo (startup); d != null; d = d.Parent) {
+    for (var d = new DirectoryInfo (AppContext.BaseDirectory); d != null; d = d.Parent) {
       dirs.Add (d.FullName);
       dirs.Add (Path.Combine (d.FullName, "profiles"));
     }
@@ -319,16 +318,16 @@ public sealed partial class RALRAVIKViewport : UserControl
 
     // the pose being shown
     int n = simPoses.Count;
-    int hi = 0;
+    int lower = 0;
     {
       int lo = 0, up = n - 1;
       while (up - lo > 1) {
         int mid = (lo + up) >> 1;
         if (simT[mid] <= t) lo = mid; else up = mid;
       }
-      hi = n > 1 ? lo : 0;
+      lower = n > 1 ? lo : 0;
     }
-    int a = hi;
+    int a = lower;
     var pa = simPoses[a];
     var pb = simPoses[Math.Min (n - 1, a + 1)];
     double span = simT[Math.Min (n - 1, a + 1)] - simT[a];
