@@ -272,9 +272,7 @@ public sealed class LayerRangeSlider : Grid
 
     private void Changed()
     {
-        CoerceValue(LowerValueProperty);
-        CoerceValue(UpperValueProperty);
-        Layout();
+        LimitsChanged();
         RangeChanged?.Invoke(this, EventArgs.Empty);
     }
 
