@@ -87,6 +87,12 @@ public class CliTests
         Assert.Contains("bounds (57, 37, 0) .. (63, 43, 6)", o);
         Assert.Contains("process '0.20mm Conical 5-axis'", o);
         Assert.Contains("(conical)", o);
+
+        var joined = CoreTests.Temp(".ralravik");   // a model added to the project is arranged clear of its objects
+        Assert.Equal(0, Cli(output, Model(MeshPrimitives.Cube(10), "extra"), "-o", joined).Code);
+        var boxes = ProjectIO.Load(joined).Plates[0].Objects.Select(x => x.WorldMesh().Bounds()).ToList();
+        Assert.Equal(3, boxes.Count);
+        Assert.All(boxes, a => Assert.Single(boxes, b => a.Min.X < b.Max.X && b.Min.X < a.Max.X && a.Min.Y < b.Max.Y && b.Min.Y < a.Max.Y));
     }
 
     [Fact]

@@ -28,6 +28,7 @@ public sealed class ScaledSurface : Surface
         _s.PolesV.Select(v => v * _sv).ToList();
 
     public override double MinRadius => _s.MinRadius;
+    public override (double su, double sv) MetricScale => (_s.MetricScale.su / _su, _s.MetricScale.sv / _sv);
 
     public override Vec3 Normal(double u, double v) =>
         _s.Normal(u / _su, v / _sv);

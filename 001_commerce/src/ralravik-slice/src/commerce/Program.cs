@@ -70,7 +70,7 @@ public static class Program
         loaded.Objects.AddRange(SceneTools.Load(mods, models.Where(m => !IsProject(m))));
         scene.Objects.AddRange(loaded.Objects);
         if (orient) SceneTools.AutoOrient(mods, scene);
-        SceneTools.Arrange(loaded); // a project's objects stay where the project placed them
+        if (loaded.Objects.Count > 0) SceneTools.Arrange(scene); // a project alone keeps its placement; new models are arranged with it
 
         foreach (var line in registry.Report()) o.WriteLine(line);
         o.WriteLine($"profiles: printer '{scene.Printer.Name}', filament '{scene.Filament.Name}', process '{scene.Process.Name}'");

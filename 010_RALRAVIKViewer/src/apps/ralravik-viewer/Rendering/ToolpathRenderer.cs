@@ -83,7 +83,7 @@ internal sealed class ToolpathRenderer
         Root = new GroupModel3D { IsHitTestVisible = false };
         foreach (Element3D e in new Element3D[] { lineGroup, tubeGroup, travelModel, wipeModel, retractModel, toolModel }) Root.Children.Add(e);
     }
-    public int TubeBudget { get; set; } = 60_000;
+    public int TubeBudget { get; set; } = 1_000_000;
     public IReadOnlyList<System.Windows.Media.Color> ExtruderColors { get; set; } =
         new[] { System.Windows.Media.Colors.IndianRed, System.Windows.Media.Colors.SeaGreen, System.Windows.Media.Colors.CornflowerBlue };
     public static bool IsCategorical(PreviewColorMode m) => m is PreviewColorMode.ColorPrint or PreviewColorMode.Tool or PreviewColorMode.ObjectIndex;
