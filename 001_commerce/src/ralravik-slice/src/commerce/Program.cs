@@ -66,11 +66,10 @@ public static class Program
             scene.Objects.AddRange(plate.Objects);
         }
         var mods = registry.Create(scene.Printer);
-        var loaded = new Scene();
-        loaded.Objects.AddRange(SceneTools.Load(mods, models.Where(m => !IsProject(m))));
-        scene.Objects.AddRange(loaded.Objects);
+        var loaded = SceneTools.Load(mods, models.Where(m => !IsProject(m)));
+        scene.Objects.AddRange(loaded);
         if (orient) SceneTools.AutoOrient(mods, scene);
-        if (loaded.Objects.Count > 0) SceneTools.Arrange(scene); // a project alone keeps its placement; new models are arranged with it
+        if (loaded.Count > 0) SceneTools.Arrange(scene); // a project alone keeps its placement; new models are arranged with it
 
         foreach (var line in registry.Report()) o.WriteLine(line);
         o.WriteLine($"profiles: printer '{scene.Printer.Name}', filament '{scene.Filament.Name}', process '{scene.Process.Name}'");
